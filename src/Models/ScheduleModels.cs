@@ -1,0 +1,25 @@
+using System.Text.Json.Serialization;
+
+namespace SydaFen.Models
+{
+    public enum ScheduleKind { Task, Event }
+
+    /// <summary>
+    /// UrgentImportant is 0, so an unset priority reads as UrgentImportant, not Normal.
+    /// </summary>
+    public enum TaskPriority
+    {
+        UrgentImportant,
+        Important,
+        Urgent,
+        Normal
+    }
+
+    public enum RepeatRule
+    {
+        None,
+        Daily,
+        Weekly,
+        Monthly
+    }
+}

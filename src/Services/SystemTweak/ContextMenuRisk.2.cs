@@ -1,0 +1,12 @@
+namespace SydaFen.Services.SystemTweak
+{
+    public enum ContextMenuRisk
+    {
+        /// <summary>
+        /// Green is first and is the default risk.
+        /// </summary>
+        Green,
+        Yellow,
+        Red
+    }
+}

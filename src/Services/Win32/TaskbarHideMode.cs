@@ -1,0 +1,11 @@
+namespace SydaFen.Services.Win32;
+
+/// <summary>
+/// None is 0, the default, and is neither AutoHide nor FullyHide.
+/// </summary>
+internal enum TaskbarHideMode
+{
+    None,
+    AutoHide,
+    FullyHide
+}

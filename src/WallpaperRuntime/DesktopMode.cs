@@ -1,0 +1,12 @@
+namespace SydaFen.WallpaperRuntime
+{
+    internal enum DesktopMode
+    {
+        /// <summary>
+        /// LegacyWorker is the default mode.
+        /// </summary>
+        LegacyWorker,
+        NestedWorker,
+        RaisedDesktop
+    }
+}
