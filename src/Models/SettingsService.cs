@@ -8,7 +8,7 @@ using SydaFen.Models;
 namespace SydaFen.Models;
 
 /// <summary>
-/// 持久化到 LocalAppData\FenriNor\settings.json
+/// 持久化到 %AppData%\FenriNor\settings.json
 /// </summary>
 public class AppSettings
 {
@@ -96,6 +96,14 @@ public class AppSettings
     /// yet.
     /// </summary>
     public bool CacheAutoCleanEnabled { get; set; } = false; // 武器库·清理缓存自动清理开关（默认关）
+    /// <summary>物理内存使用率达到该百分比时自动压缩后台进程工作集。</summary>
+    public int MemoryAutoCleanThreshold { get; set; } = 85;
+    /// <summary>是否自动在高负载时压缩后台进程工作集。</summary>
+    public bool MemoryAutoCleanEnabled { get; set; } = false;
+    /// <summary>CPU 调度模式：Smart（前台加权）/ PCoreHigh（P 核高优先）。</summary>
+    public string CpuSchedulerMode { get; set; } = "Smart";
+    /// <summary>是否启用前台窗口 CPU 优先级微调。</summary>
+    public bool CpuForegroundBoostEnabled { get; set; } = true;
     /// <summary>清理缓存上次自动清理时间（UTC）</summary>
     public System.DateTime CacheLastCleanUtc { get; set; } = System.DateTime.MinValue;
     /// <summary>全局玻璃表面不透明度（0.0-1.0）</summary>

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using SydaFen.Interop;
 
 namespace SydaFen.Models;
 

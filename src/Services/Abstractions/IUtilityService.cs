@@ -137,7 +137,7 @@ public sealed class UtilityServiceHost : IDisposable
 
                 // Only these two states trigger initialisation; any other state goes straight to
                 // the work.
-                if (entry.Service.State is UtilityServiceState.Uninitialized or UtilityServiceState.Suspended)
+                if (entry.Service.State is UtilityServiceState.Unloaded or UtilityServiceState.Suspended)
                 {
                     await entry.Service.InitializeAsync(ct).ConfigureAwait(false);
                 }
