@@ -7,5 +7,6 @@ public enum FocusTaskPeriod
     /// </summary>
     Day,
     Week,
-    Month
+    Month,
+    Overdue
 }
