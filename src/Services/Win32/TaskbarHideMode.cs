@@ -6,6 +6,8 @@ namespace SydaFen.Services.Win32;
 internal enum TaskbarHideMode
 {
     None,
+    /// <summary>The taskbar is left as it is (the same as None).</summary>
+    NoChange = None,
     AutoHide,
     FullyHide
 }
