@@ -358,10 +358,10 @@ namespace SydaFen.Services.Audio
                     DisplayName: displayName,
                     ExePath: exePath,
                     Pid: pid,
-                    Percent: percent,
-                    Mute: mute,
-                    Active: state == SessionStateActive,
-                    IsSystemSound: isSystemSound);
+                    Volume: percent,
+                    Muted: mute,
+                    IsActive: state == SessionStateActive,
+                    IsSystemSounds: isSystemSound);
             }
             catch
             {
