@@ -164,7 +164,7 @@ public partial class GlassStudioWindow : Window
             return;
         }
 
-        PreviewStage.Background = GlassPreviewSample.Get(0, isHeader: false);
+        PreviewStage.Background = GlassPreviewSample.Get(0);
         var backdrop = GlassPreviewSample.GetBackdropObject("aurora");
         var spec = AtriumFullGlassSpec.FromParameters(
             p,

@@ -40,7 +40,7 @@ internal static class WallpaperProtocol
     /// Frame layout: 4-byte little-endian length, then the UTF-8 JSON payload; flushed so the peer
     /// sees the whole frame at once.
     /// </summary>
-    internal static async Task WriteAsync<T>(Stream stream, T message, CancellationToken token)
+    internal static async Task WriteAsync<T>(Stream stream, T message, CancellationToken token = default)
     {
         var payload = JsonSerializer.SerializeToUtf8Bytes(message);
         if (payload.Length > MaxFrame) throw new InvalidDataException("Wallpaper frame too large");
@@ -50,7 +50,7 @@ internal static class WallpaperProtocol
         await stream.WriteAsync(payload, token).ConfigureAwait(false);
         await stream.FlushAsync(token).ConfigureAwait(false);
     }
-    internal static async Task<T> ReadAsync<T>(Stream stream, CancellationToken token)
+    internal static async Task<T> ReadAsync<T>(Stream stream, CancellationToken token = default)
     {
         var header = new byte[4];
         await stream.ReadExactlyAsync(header, token).ConfigureAwait(false);

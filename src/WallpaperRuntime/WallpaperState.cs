@@ -9,6 +9,9 @@ namespace SydaFen.WallpaperRuntime
         Opening,
         Playing,
         Paused,
-        Failed
+        Failed,
+        Idle,
+        Interacting,
+        SourceUnavailable
     }
 }

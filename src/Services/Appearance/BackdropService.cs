@@ -27,6 +27,7 @@ public static class BackdropService
     {
         public bool Success;
         public bool Hooked;
+        public bool FollowsTheme;
         public BackdropKind Kind = BackdropKind.Acrylic;
         public string Path = "未请求";
     }
@@ -37,13 +38,30 @@ public static class BackdropService
         return new BackdropStatus(state.Kind, state.Success, state.Path);
     }
 
+    /// <summary>
+    /// transparentBackground clears the client background so the backdrop shows through;
+    /// adaptsToColorScheme re-applies the frame theme when the app theme changes; force registers the
+    /// start-up hook even when DisableDwmBackdrop already took the shared Hooked flag.
+    /// </summary>
     public static void ApplyGlass(
         Window window,
         BackdropKind kind = BackdropKind.Acrylic,
-        bool roundCorners = true)
+        bool roundCorners = true,
+        bool force = false,
+        bool adaptsToColorScheme = false,
+        bool transparentBackground = false)
     {
         var state = States.GetValue(window, _ => new State());
         state.Kind = kind;
+        if (transparentBackground && !window.AllowsTransparency)
+            window.SetCurrentValue(Window.BackgroundProperty, Brushes.Transparent);
+        if (adaptsToColorScheme && !state.FollowsTheme)
+        {
+            state.FollowsTheme = true;
+            Action onTheme = () => ApplyWindowTheme(window, roundCorners);
+            ThemeService.ThemeChanged += onTheme;
+            window.Closed += (_, _) => ThemeService.ThemeChanged -= onTheme;
+        }
 
         // A window without an HWND yet is only hooked once. The hook reads the latest Kind when it
         // fires, so later calls before SourceInitialized still take effect.
@@ -52,7 +70,7 @@ public static class BackdropService
             Enable(window, kind, roundCorners);
             return;
         }
-        if (state.Hooked) return;
+        if (state.Hooked && !force) return;
         state.Hooked = true;
         window.SourceInitialized += (_, _) => Enable(window, States.GetValue(window, _ => new State()).Kind, roundCorners);
     }

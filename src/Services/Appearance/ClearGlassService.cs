@@ -417,7 +417,7 @@ public static class ClearGlassService
                LiveBackdropCaptureService.CaptureNowSync(
                    LiveTargetKey(window.GetType().Name, element),
                    physicalRect,
-                   submenuTriggered: true,
+                   highPriority: true,
                    timeoutMs);
     }
 

@@ -173,9 +173,7 @@ internal static class GlassPreviewSample
     internal static ImageBrush RenderMagnifiedCorner(AtriumBackdrop backdrop, Rect normRect,
         System.Windows.Size panelDip, double cornerRadius, AtriumFullGlassSpec spec)
     {
-        var scaled = spec;
-        scaled.Edge = spec.Edge * 2.2f;      // edge and refraction grow with the panel
-        scaled.Refract = spec.Refract * 2.2f;
+        var scaled = spec with { Edge = spec.Edge * 2.2f, Refract = spec.Refract * 2.2f }; // edge and refraction grow with the panel
         var src = AtriumGlassRenderer.RenderFullGlassPanel(backdrop, normRect,
             new System.Windows.Size(panelDip.Width * 2.2, panelDip.Height * 2.2),
             cornerRadius * 2.2, scaled, out _, 768);

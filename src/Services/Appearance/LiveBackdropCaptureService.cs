@@ -1144,7 +1144,7 @@ internal static class LiveBackdropCaptureService
         var copyNeeded = uw * uh * 4;
         var copy = new byte[copyNeeded];
         Buffer.BlockCopy(upload, 0, copy, 0, copyNeeded);
-        var snap = AtriumBackdrop.FromBgra(copy, uw, uh, freeze: true);
+        var snap = AtriumBackdrop.FromBgra(copy, uw, uh, isLive: true);
 
         Captures[key] = new LivePanelCapture(
             snap,

@@ -13,5 +13,5 @@ internal interface IWallpaperWorker : IAsyncDisposable
 {
     bool IsAlive { get; }
 
-    Task<WallpaperReply> SendAsync(WallpaperRequest request, CancellationToken token);
+    Task<WallpaperReply> SendAsync(WallpaperRequest request, CancellationToken token = default);
 }

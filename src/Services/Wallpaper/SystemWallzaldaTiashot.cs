@@ -1,6 +1,5 @@
 using System.IO;
 using System.Security.Cryptography;
-using SydaFen.Settings;
 using Microsoft.Win32;
 
 namespace SydaFen.Services.Wallpaper;

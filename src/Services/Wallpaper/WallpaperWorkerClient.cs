@@ -1,3 +1,4 @@
+using System.IO;
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Security.Principal;
@@ -27,7 +28,7 @@ internal sealed class WallpaperWorkerClient : IWallpaperWorker
         }
     }
 
-    public async Task<WallpaperReply> SendAsync(WallpaperRequest request, CancellationToken token)
+    public async Task<WallpaperReply> SendAsync(WallpaperRequest request, CancellationToken token = default)
     {
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
         // Load/Diagnose must complete the slow hidden-child probe; a short poll timeout was orphaning
