@@ -210,8 +210,18 @@ internal static class DesktopSurfacePalette
         bool? workspaceOverride = null,
         bool? stableInkOverride = null,
         bool? workbenchBlackOverride = null,
-        float? backdropLuma = null)
+        float? backdropLuma = null,
+        bool? dark = null,
+        bool materialOpaque = false,
+        float? liveBackdropLuma = null,
+        bool solidDefaultThisSession = false,
+        bool isClearGlass = false)
     {
+        // dark forces the dark or light palette; materialOpaque and solidDefaultThisSession paint
+        // the surface solid; liveBackdropLuma is the sampled backdrop luma; a clear-glass target is
+        // painted as a glass panel rather than the workspace surface.
+        backdropLuma ??= liveBackdropLuma;
+        if (isClearGlass) workspaceOverride ??= false;
         // Mix always returns an opaque colour and drops alpha; callers set A afterwards where they
         // need it.
         static Color Mix(Color on, Color op, double or) => Color.FromRgb(
@@ -221,7 +231,7 @@ internal static class DesktopSurfacePalette
         var onWhite = ThemeService.PanelBackground;
         // Forces the panel colour opaque before it seeds the card and face tints.
         onWhite.A = 255;
-        var dark = ThemeService.IsDark;
+        var isDark = dark ?? ThemeService.IsDark;
         var workspaceSurface = workspaceOverride
             ?? target.GetType().Name == "UtilityHubWindow";
         var pureFrost = ClearGlassService.MaterialStyle == "purefrosted";
@@ -248,7 +258,7 @@ internal static class DesktopSurfacePalette
         // a change to it will hit the cache below and leave stale brushes in place. Backdrop luma
         // is rounded to three places so tiny sampling jitter does not force a rebuild; -1 marks
         // "not sampled".
-        var shellSignature = $"{dark}|{workspaceSurface}|{ClearGlassService.MaterialStyle}|{workbenchBlack}|{workbench}|{ThemeService.CurrentTheme.Id}|{ThemeService.PanelBackground}|{ThemeService.Accent}|{ThemeService.UsesDarkText}|{ThemeService.IsPalette}|{ThemeService.IsLensIce}|{ThemeService.IsClearWhite}|{ClearGlassService.StableLightContent}|{Math.Round(AppearanceService.GlobalOpacity, 3)}|{highContrast}|{glassEnabled}|{darkGlassTint}|{(backdropLuma.HasValue ? MathF.Round(backdropLuma.Value, 3) : -1f)}|{tintHex}|{stableInkOverride}";
+        var shellSignature = $"{isDark}|{workspaceSurface}|{ClearGlassService.MaterialStyle}|{workbenchBlack}|{workbench}|{ThemeService.CurrentTheme.Id}|{ThemeService.PanelBackground}|{ThemeService.Accent}|{ThemeService.UsesDarkText}|{ThemeService.IsPalette}|{ThemeService.IsLensIce}|{ThemeService.IsClearWhite}|{ClearGlassService.StableLightContent}|{Math.Round(AppearanceService.GlobalOpacity, 3)}|{highContrast}|{glassEnabled}|{darkGlassTint}|{(backdropLuma.HasValue ? MathF.Round(backdropLuma.Value, 3) : -1f)}|{tintHex}|{stableInkOverride}|{materialOpaque || solidDefaultThisSession}";
         // The early exit applies only to workbench targets. It also requires "Desktop.Surface" to
         // be present, so a resource dictionary that was cleared gets rebuilt even when the
         // signature matches.
@@ -257,9 +267,9 @@ internal static class DesktopSurfacePalette
             return;
         }
         var card = workspaceSurface
-            ? Mix(onWhite, dark ? Colors.White : Colors.Black, dark ? 0.08 : 0.025)
-            : Mix(onWhite, dark ? Color.FromRgb(46, 55, 68) : Colors.White, dark ? 0.86 : 0.92);
-        var surface = ClearGlassService.MaterialTint(dark, AppearanceService.GlobalOpacity);
+            ? Mix(onWhite, isDark ? Colors.White : Colors.Black, isDark ? 0.08 : 0.025)
+            : Mix(onWhite, isDark ? Color.FromRgb(46, 55, 68) : Colors.White, isDark ? 0.86 : 0.92);
+        var surface = ClearGlassService.MaterialTint(isDark, AppearanceService.GlobalOpacity);
 
         var text = Color.FromRgb(17, 24, 39);
         var muted = Color.FromRgb(71, 85, 105);
@@ -285,7 +295,7 @@ internal static class DesktopSurfacePalette
             actionSource = Mix(actionSource, Colors.Black, 0.10);
         }
 
-        var border = Mix(surface, dark ? Colors.White : Color.FromRgb(90, 110, 135), dark ? 0.21 : 0.24);
+        var border = Mix(surface, isDark ? Colors.White : Color.FromRgb(90, 110, 135), isDark ? 0.21 : 0.24);
         // High contrast replaces the palette with system colours. Otherwise the card becomes
         // translucent at alpha 72.
         if (SystemParameters.HighContrast)
@@ -299,7 +309,7 @@ internal static class DesktopSurfacePalette
         }
         else
         {
-            surface = ClearGlassService.MaterialTint(dark, AppearanceService.GlobalOpacity);
+            surface = ClearGlassService.MaterialTint(isDark, AppearanceService.GlobalOpacity);
             card.A = 72;
         }
 
@@ -314,11 +324,11 @@ internal static class DesktopSurfacePalette
         {
             if (pureFrost)
             {
-                surface = FrostMaterial.PureFrostedTint(dark, AppearanceService.GlobalOpacity);
-                card = dark
+                surface = FrostMaterial.PureFrostedTint(isDark, AppearanceService.GlobalOpacity);
+                card = isDark
                     ? Color.FromArgb(30, 255, 255, 255)
                     : Color.FromArgb(52, 255, 255, 255);
-                border = dark
+                border = isDark
                     ? Color.FromArgb(52, 255, 255, 255)
                     : Color.FromArgb(95, 255, 255, 255);
                 text = Color.FromRgb(17, 24, 39);
@@ -334,10 +344,10 @@ internal static class DesktopSurfacePalette
                 card = Color.FromArgb(32, faceColor.R, faceColor.G, faceColor.B);
                 if (ClearGlassService.MaterialStyle == "liquid")
                 {
-                    border = dark
+                    border = isDark
                         ? Color.FromArgb(40, 255, 255, 255)
                         : Color.FromArgb(35, 0, 0, 0);
-                    card = Color.FromArgb(dark ? (byte)32 : (byte)38, faceColor.R, faceColor.G, faceColor.B);
+                    card = Color.FromArgb(isDark ? (byte)32 : (byte)38, faceColor.R, faceColor.G, faceColor.B);
                     text = Color.FromRgb(17, 24, 39);
                     muted = Color.FromRgb(71, 85, 105);
                 }
@@ -455,7 +465,7 @@ internal static class DesktopSurfacePalette
             aSoft = Color.FromArgb(36, ws.R, ws.G, ws.B);
             aBorder = Color.FromArgb(87, ws.R, ws.G, ws.B);
             // Dark themes and dark tints keep a faint field; light glass gets a near-opaque one.
-            var stableScheduleField = dark || darkGlassTint;
+            var stableScheduleField = isDark || darkGlassTint;
             var scheduleField = glassEnabled
                 ? (stableScheduleField
                     ? Color.FromArgb(46, 255, 255, 255)
@@ -498,6 +508,7 @@ internal static class DesktopSurfacePalette
 
         var canvasBg = highContrast ? SystemColors.WindowColor : Colors.Transparent;
         SetWorkbenchBrush("Desktop.WorkspaceContent", canvasBg);
+        if (materialOpaque || solidDefaultThisSession) surface.A = 255;
         SetWorkbenchBrush("Desktop.Surface", surface);
         SetWorkbenchBrush("Desktop.Card", card);
         // The sidebar is 45% of the way from surface to card, then given its own alpha.
@@ -510,7 +521,7 @@ internal static class DesktopSurfacePalette
         SetWorkbenchBrush("Desktop.Placeholder", placeholder);
         SetWorkbenchBrush("Desktop.Accent", highContrast ? actionSource : action);
         SetWorkbenchBrush("Desktop.Action", actionSource);
-        var sidebar = workbench ? Color.FromArgb(workbenchBlack ? (byte)96 : (byte)56, 255, 255, 255) : Mix(card, actionSource, dark ? 0.22 : 0.1);
+        var sidebar = workbench ? Color.FromArgb(workbenchBlack ? (byte)96 : (byte)56, 255, 255, 255) : Mix(card, actionSource, isDark ? 0.22 : 0.1);
         if (!workbench)
         {
             sidebar.A = workbenchBlack ? (byte)96 : (byte)72;
@@ -535,7 +546,7 @@ internal static class DesktopSurfacePalette
             ? SystemColors.WindowColor
             : workbenchBlack
                 ? Color.FromArgb(72, 255, 255, 255)
-                : Color.FromArgb(dark ? (byte)36 : (byte)42, 255, 255, 255);
+                : Color.FromArgb(isDark ? (byte)36 : (byte)42, 255, 255, 255);
         var readable = highContrast
             ? SystemColors.WindowColor
             : Color.FromArgb(242, 245, 248, 252);
@@ -565,18 +576,18 @@ internal static class DesktopSurfacePalette
 
         SetWorkbenchBrush(
             "Launchpad.CellHover",
-            dark
+            isDark
                 ? Color.FromArgb(26, 255, 255, 255)
                 : Color.FromArgb(22, 255, 255, 255));
         SetWorkbenchBrush("Launchpad.CellLabel", Colors.Black);
         SetWorkbenchBrush(
             "Launchpad.PillFill",
-            dark
+            isDark
                 ? Color.FromArgb(30, 255, 255, 255)
                 : Color.FromArgb(176, 255, 255, 255));
         SetWorkbenchBrush(
             "Launchpad.PillEdge",
-            dark
+            isDark
                 ? Color.FromArgb(40, 255, 255, 255)
                 : Color.FromArgb(26, 22, 30, 42));
         // A vertical edge gradient runs from top to bottom. It is frozen before it is stored.
@@ -585,7 +596,7 @@ internal static class DesktopSurfacePalette
             StartPoint = new Point(0, 0),
             EndPoint = new Point(0, 1)
         };
-        if (dark)
+        if (isDark)
         {
             launchpadEdge.GradientStops.Add(
                 new GradientStop(Color.FromArgb(64, 255, 255, 255), 0));

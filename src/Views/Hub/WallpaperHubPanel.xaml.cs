@@ -23,7 +23,7 @@ namespace SydaFen.Views.Hub
         private string _activeMode = "static";
 
         public WallpaperHubPanel()
-            : this(() => new StaticWallpaperPanel(), () => new LivelyWallpaperPanel())
+            : this(() => new StaticWallpaperPanel(), () => new LivelyWallpaperPanel(), App.CurrentApp?.Wallpaper)
         {
         }
 
