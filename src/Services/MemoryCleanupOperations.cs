@@ -19,7 +19,7 @@ internal sealed class MemoryCleanupOperations
     /// <summary>
     /// Quota is keyed by today's date, so the daily count starts again each day.
     /// </summary>
-    internal Func<(bool Persisted, int Count)> LoadQuota = () => DailyCleanCountStore.TryLoad(DateTime.Today);
+    internal Func<(bool Known, int Used)> LoadQuota = () => DailyCleanCountStore.TryLoad(DateTime.Today);
     internal Func<bool> ReserveQuota = () => DailyCleanCountStore.TryIncrement(DateTime.Today);
     /// <summary>
     /// TickCount64 is monotonic, so wait computations are not affected by changes to the wall

@@ -149,20 +149,20 @@ public sealed class SystemInfoService : IDisposable
                     // GlobalMemoryStatusEx requires dwLength to be set before the call.
                     var mem = new MEMORYSTATUSEX { dwLength = (uint)Marshal.SizeOf<MEMORYSTATUSEX>() };
                     bool memOk = GlobalMemoryStatusEx(ref mem);
-                    bool commitOk = CommitPressureProbe.TryRead(out ulong commitLimit, out ulong commitTotal);
+                    bool commitOk = CommitPressureProbe.TryRead(out ulong commitTotal, out ulong commitLimit);
                     var power = default(SYSTEM_POWER_STATUS);
                     bool powerOk = GetSystemPowerStatus(ref power);
                     return (
                         // The timestamp is the capture instant on the worker thread.
                         new SystemMonitorSnapshot(
-                            Capture: now,
+                            Timestamp: now,
                             CpuPercent: p ?? prior?.CpuPercent ?? 0,
-                            CpuTimestamp: _sampler.LastInstant,
-                            CpuAvailable: _sampler.LastStatus == CpuSampleStatus.Sampled
+                            InstantCpuPercent: _sampler.LastInstant,
+                            CpuAvailable: _sampler.LastStatus == CpuSampleStatus.Valid
                                           && p is not null
                                           && _sampler.ConsecutiveInvalidSamples == 0,
                             RamPercent: memOk ? mem.dwMemoryLoad : prior?.RamPercent ?? 0,
-                            RamAvailable: memOk,
+                            MemoryAvailable: memOk,
                             AvailablePhysicalBytes: memOk ? mem.ullAvailPhys : 0,
                             TotalPhysicalBytes: memOk ? mem.ullTotalPhys : 0,
                             CommitLimitBytes: commitOk ? commitLimit : 0,
