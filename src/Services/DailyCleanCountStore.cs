@@ -21,7 +21,7 @@ internal static class DailyCleanCountStore
         {
             using var document = JsonDocument.Parse(json);
             // Anything that is not a positive Int32 Count reads as 0.
-            return document.RootElement.TryGetProperty("Count", out var value) && value.TryGetInt32(out var count) && count > 0 ? count : 0;
+            return document.RootElement.TryGetProperty("Count", out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var count) && count > 0 ? count : 0;
         }
         catch (JsonException) { return 0; }
     }

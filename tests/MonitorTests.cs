@@ -1,0 +1,127 @@
+using System.IO;
+using SydaFen.Services;
+using SydaFen.Services.Hardware;
+
+namespace SydaFen.Tests;
+
+public class MonitorTests
+{
+    private static string TempFolder()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "monitor-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    [Fact]
+    public void AutoCleanNeedsRealPressureAndWaitsOutRetryAndCooldown()
+    {
+        const ulong gb = 1UL << 30;
+        // The threshold is clamped to 70..95: 50 acts as 70.
+        Assert.True(MemoryAutoCleanPolicy.UnderPressure(true, 72, 16 * gb, 4 * gb, 50));
+        Assert.False(MemoryAutoCleanPolicy.UnderPressure(false, 99, 16 * gb, 1 * gb, 85));
+        Assert.False(MemoryAutoCleanPolicy.UnderPressure(true, 90, 16 * gb, 17 * gb, 85));
+        Assert.True(MemoryAutoCleanPolicy.Critical(80, 16 * gb, 200UL << 20));
+        // 10 s after an attempt and 100 s after an action: max(20 s retry, 80 s cooldown).
+        Assert.Equal(80_000, MemoryAutoCleanPolicy.WaitMilliseconds(200_000, 190_000, 100_000, critical: false));
+        Assert.Equal(0, MemoryAutoCleanPolicy.WaitMilliseconds(200_000, 0, 0, critical: true));
+    }
+
+    [Fact]
+    public void ReclaimPlanTargetsBelowThresholdAndUnknownDiskOnlyTightens()
+    {
+        const ulong gb = 1UL << 30;
+        var plan = MemoryReclaimPolicy.Create(true, 16 * gb, 2 * gb, 85);
+        Assert.Equal(8, plan.MaxProcesses);
+        Assert.InRange(plan.TargetBytes, 700L << 20, 740L << 20);
+        var critical = MemoryReclaimPolicy.Create(true, 16 * gb, 100UL << 20, 85);
+        Assert.Equal(12, critical.MaxProcesses);
+        Assert.Equal(64L << 20, critical.MinimumWorkingSet);
+        var limited = MemoryReclaimPolicy.LimitForUnknownDisk(plan, critical: false);
+        Assert.Equal(new MemoryReclaimPlan(2, 128L << 20, 256L << 20, 1500), limited);
+    }
+
+    [Fact]
+    public void OnlyACaptionlessWindowCoveringTheScreenBlocksReclamation()
+    {
+        Assert.True(MemoryForegroundPolicy.BlocksReclamation("Game", true, false, 0, 0, 1920, 1080, 0, 0, 1920, 1080, caption: false));
+        Assert.False(MemoryForegroundPolicy.BlocksReclamation("Game", true, false, 0, 0, 1920, 1080, 0, 0, 1920, 1080, caption: true));
+        Assert.False(MemoryForegroundPolicy.BlocksReclamation("WorkerW", true, false, 0, 0, 1920, 1080, 0, 0, 1920, 1080, caption: false));
+        Assert.False(MemoryForegroundPolicy.BlocksReclamation("Game", true, true, 0, 0, 1920, 1080, 0, 0, 1920, 1080, caption: false));
+    }
+
+    [Fact]
+    public void DailyCountRoundTripsAndReadsAnythingElseAsZero()
+    {
+        // TryLoad/TryIncrement log through App on failure, which needs WPF; the file format is tested here.
+        Assert.Equal(7, DailyCleanCountStore.ParseJson(DailyCleanCountStore.BuildJson(7)));
+        Assert.Equal(0, DailyCleanCountStore.ParseJson("{\"Count\":-3}"));
+        Assert.Equal(0, DailyCleanCountStore.ParseJson("{\"Count\":\"5\"}"));
+        Assert.Equal(0, DailyCleanCountStore.ParseJson("not json"));
+    }
+
+    [Fact]
+    public void CpuSamplerComputesBusyShareAndMedianDropsASpike()
+    {
+        var outcome = CpuUsageSampler.Compute(new CpuTimesSnapshot(0, 0, 0), new CpuTimesSnapshot(600_000, 800_000, 200_000));
+        Assert.True(outcome.IsValid);
+        Assert.Equal(40, outcome.Percent, 6);
+        Assert.Equal(CpuSampleStatus.CounterWentBackwards,
+            CpuUsageSampler.Compute(new CpuTimesSnapshot(10, 10, 10), new CpuTimesSnapshot(5, 20, 20)).Status);
+
+        var sampler = new CpuUsageSampler(alpha: 1.0);
+        Assert.Null(sampler.Push(new CpuTimesSnapshot(0, 0, 0)));
+        // Intervals of 10%, 90%, 30% busy: the median of the three is 30.
+        sampler.Push(new CpuTimesSnapshot(900_000, 1_000_000, 0));
+        sampler.Push(new CpuTimesSnapshot(1_000_000, 2_000_000, 0));
+        Assert.Equal(30, sampler.Push(new CpuTimesSnapshot(1_700_000, 3_000_000, 0))!.Value, 6);
+    }
+
+    [Fact]
+    public void BatteryPercentIsTypedAndDevicesAreMergedByContainer()
+    {
+        Assert.Equal(55, ConnectedBatteryPolicy.Percent(3, new byte[] { 55 }));
+        Assert.Equal(-1, ConnectedBatteryPolicy.Percent(3, new byte[] { 101 }));
+        Assert.Equal(-1, ConnectedBatteryPolicy.Percent(9, new byte[] { 55 }));
+
+        var container = Guid.NewGuid();
+        var devices = new[]
+        {
+            new ConnectedBatteryDevice("classic", "Buds", container, true),
+            new ConnectedBatteryDevice("le", "Buds LE", container, true),
+            new ConnectedBatteryDevice("mouse", "", Guid.Empty, true),
+            new ConnectedBatteryDevice("gone", "Old", Guid.NewGuid(), false),
+        };
+        var result = ConnectedBatteryPolicy.Select(devices, new Dictionary<Guid, int> { [container] = 80 }, _ => "i");
+        Assert.Equal(2, result.Count);
+        Assert.Equal(("Buds", 80), (result[0].Name, result[0].BatteryPercent));
+        Assert.Equal(("已连接蓝牙设备", -1), (result[1].Name, result[1].BatteryPercent));
+    }
+
+    [Fact]
+    public void ClockTimeRollsOverToTomorrowOnceItHasPassed()
+    {
+        // Local times in mid-January, away from any daylight-saving change.
+        var now = new DateTimeOffset(new DateTime(2024, 1, 15, 8, 30, 15, DateTimeKind.Local));
+        Assert.Equal(new DateTime(2024, 1, 16, 8, 30, 0), ScheduledShutdownPolicy.ResolveNextOccurrence(now, 8, 30).DateTime);
+        Assert.Equal(new DateTime(2024, 1, 15, 9, 0, 0), ScheduledShutdownPolicy.ResolveNextOccurrence(now, 9, 0).DateTime);
+        Assert.Equal("将于今天 09:00休眠（约 30 分钟后）",
+            ScheduledShutdownPolicy.DescribeTargetTime(now, 9, 0, ScheduledPowerTarget.Sleep).Description);
+        Assert.Equal("01:01:02", ScheduledShutdownPolicy.FormatRemaining(TimeSpan.FromSeconds(3661.5)));
+        Assert.Equal(ScheduledShutdownPolicy.MaxMinutes, ScheduledShutdownPolicy.ClampMinutes(5000));
+    }
+
+    [Fact]
+    public void TwoRecentCrashLogsMakeACrashLoop()
+    {
+        var dir = TempFolder();
+        Assert.False(SafeMode.DetectCrashLoop(dir));
+        var first = Path.Combine(dir, "crash-1.log");
+        File.WriteAllText(first, "x");
+        File.WriteAllText(Path.Combine(dir, "crash-2.log"), "x");
+        Assert.True(SafeMode.DetectCrashLoop(dir));
+        File.SetLastWriteTime(first, DateTime.Now.AddHours(-1));
+        Assert.False(SafeMode.DetectCrashLoop(dir));
+        Assert.False(SafeMode.DetectCrashLoop(Path.Combine(dir, "missing")));
+    }
+}
