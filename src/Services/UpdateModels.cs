@@ -28,6 +28,13 @@ public sealed class UpdateManifest
 
     [JsonPropertyName("publishedAt")]
     public string? PublishedAt { get; set; }
+
+    /// <summary>Other download locations for the same installer, tried after DownloadUrl.</summary>
+    [JsonPropertyName("mirrorUrls")]
+    public string[]? MirrorUrls { get; set; }
+
+    [JsonPropertyName("fallbackUrls")]
+    public string[]? FallbackUrls { get; set; }
 }
 
 public sealed class UpdateConfig

@@ -241,7 +241,7 @@ public sealed class AuthGateWindow : Window
         Grid.SetRow(headerPanel, 0);
         contentGrid.Children.Add(headerPanel);
 
-        _accountPanel = new AccountPanel(authService, allowBypass: true, initialNotice: initialNotice)
+        _accountPanel = new AccountPanel(authService, isGateMode: true, initialNotice: initialNotice)
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
             VerticalAlignment = VerticalAlignment.Stretch

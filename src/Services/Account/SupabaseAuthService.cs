@@ -2185,6 +2185,15 @@ public sealed class SupabaseAuthService : ISupabaseAuthService, IDisposable
         }
     }
 
+    /// <summary>
+    /// The App's log, reached through this nested name so that the service's own methods load
+    /// without WPF (the tests run them); only a call that actually logs needs the App.
+    /// </summary>
+    private static class App
+    {
+        public static void Log(string message) => SydaFen.App.Log(message);
+    }
+
     public void Dispose()
     {
         if (_isDisposed) return;
