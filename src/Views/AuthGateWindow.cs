@@ -131,7 +131,7 @@ public sealed class AuthGateWindow : Window
             var bg = new Image
             {
                 Source = new System.Windows.Media.Imaging.BitmapImage(
-                    new Uri("pack://application:,,,/MomiDesk;component/Resources/app.png")),
+                    new Uri("pack://application:,,,/FenriNor;component/Resources/app.png")),
                 Stretch = Stretch.Uniform,
             };
             System.Windows.Media.RenderOptions.SetBitmapScalingMode(bg,

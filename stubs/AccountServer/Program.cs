@@ -20,8 +20,8 @@ public static class Program
     public static void Main(string[] args)
     {
         using var server = StandInAccountServer.Start(args.Length > 0 ? int.Parse(args[0]) : 54321);
-        Console.WriteLine($"Stand-in account server on {server.BaseUrl} (membership always refused). Enter stops it.");
-        Console.ReadLine();
+        Console.WriteLine($"Stand-in account server on {server.BaseUrl} (membership always refused). Ctrl+C stops it.");
+        Thread.Sleep(Timeout.Infinite);
     }
 }
 
