@@ -131,7 +131,7 @@ public sealed class AuthGateWindow : Window
             var bg = new Image
             {
                 Source = new System.Windows.Media.Imaging.BitmapImage(
-                    new Uri("pack://application:,,,/MomiDesk;component/Resources/app.png")),
+                    new Uri("pack://application:,,,/FenriNor;component/Resources/app.png")),
                 Stretch = Stretch.Uniform,
             };
             System.Windows.Media.RenderOptions.SetBitmapScalingMode(bg,
@@ -241,7 +241,7 @@ public sealed class AuthGateWindow : Window
         Grid.SetRow(headerPanel, 0);
         contentGrid.Children.Add(headerPanel);
 
-        _accountPanel = new AccountPanel(authService, allowBypass: true, initialNotice: initialNotice)
+        _accountPanel = new AccountPanel(authService, isGateMode: true, initialNotice: initialNotice)
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
             VerticalAlignment = VerticalAlignment.Stretch
