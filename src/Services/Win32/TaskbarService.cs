@@ -364,6 +364,23 @@ internal static class TaskbarService
         }
     }
 
+    /// <summary>
+    /// Re-hides bars that Windows showed on its own (Explorer restores them on some focus and
+    /// work-area changes) while this service owns the hidden state. A flyout lease, a corner
+    /// reveal or a UAC prompt each own visibility, so nothing is touched while one is active.
+    /// </summary>
+    public static void SuppressUnexpectedShow()
+    {
+        if (!HiddenByUs || _flyoutLease > 0 || _cornerRevealed || _uacActive) return;
+        foreach (var bar in FindAll())
+        {
+            if (NativeMethodsShell.IsWindowVisible(bar))
+            {
+                NativeMethodsShell.ShowWindow(bar, NativeMethodsShell.SW_HIDE);
+            }
+        }
+    }
+
     public static bool RevealForSystemFlyout()
     {
         if (!HiddenByUs) return false;

@@ -168,6 +168,23 @@ internal static class WindowChromeService
     }
 
     /// <summary>
+    /// True when the foreground window is a visible, non-minimised window covering its whole
+    /// monitor (a game, a video or a presentation). The desktop and the taskbar never count.
+    /// </summary>
+    public static bool IsFullscreenForeground()
+    {
+        var hwnd = NativeMethods.GetForegroundWindow();
+        if (hwnd == IntPtr.Zero || !NativeMethods.IsWindowVisible(hwnd) || NativeMethods.IsIconic(hwnd)) return false;
+        var cls = new System.Text.StringBuilder(64);
+        NativeMethods.GetClassName(hwnd, cls, cls.Capacity);
+        if (cls.ToString() is "Progman" or "WorkerW" or "Shell_TrayWnd" or "Shell_SecondaryTrayWnd") return false;
+        if (!NativeMethods.GetWindowRect(hwnd, out var rect)) return false;
+        var bounds = DisplayScreen.FromHandle(hwnd).Bounds;
+        return rect.Left <= bounds.Left && rect.Top <= bounds.Top
+            && rect.Right >= bounds.Right && rect.Bottom >= bounds.Bottom;
+    }
+
+    /// <summary>
     /// Return the executable name (without extension) of the current
     /// foreground window's process, e.g. "devenv", "code", "notepad".
     /// Returns empty string if anything fails.
