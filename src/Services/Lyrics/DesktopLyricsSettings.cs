@@ -96,6 +96,10 @@ namespace SydaFen.Services.Lyrics
         [JsonPropertyName("OnlineEnabled")]
         public bool OnlineEnabled { get; set; } = true;
 
+        /// <summary>在线歌词源（LRCLIB 式接口）的基地址；可指向本机。</summary>
+        [JsonPropertyName("OnlineBaseAddress")]
+        public string? OnlineBaseAddress { get; set; } = "https://lrclib.net/";
+
         /// <summary>浮窗是否锁定位置。</summary>
         [JsonPropertyName("Locked")]
         public bool Locked { get; set; }

@@ -285,7 +285,7 @@ internal static class FallbackMediaController
     /// 扫描所有顶层窗口，按 <see cref="SelectBestNetEaseWindow"/> 优先级挑选最佳候选。
     /// 过滤：进程 cloudmusic/orpheusbrowserhost + 类名 OrpheusBrowserHost。
     /// </summary>
-    private static IntPtr FindBestNetEaseWindow()
+    internal static IntPtr FindBestNetEaseWindow()
     {
         var candidates = new List<NetEaseWindowCandidate>();
         // A process lookup costs one call per process rather than one per window. Failed lookups

@@ -94,7 +94,7 @@ namespace SydaFen.Services.Lyrics
                         ? oi : positionFallback;
                     if (!entry.TryGetProperty("track", out var tr) || tr.ValueKind != JsonValueKind.Object)
                         continue;
-                    var record = NetEaseWebDbReader.ParseTrackElement(tr, 0, fileIdForTime, logicQuality: 120);
+                    var record = NetEaseWebDbReader.ParseTrackElement(tr, 0, fileIdForTime, coverSizePx: 120);
                     if (record is null) continue;
                     // Without a track id, the key falls back to upper-cased title and artist.
                     var key = record.TrackId.Length > 0
