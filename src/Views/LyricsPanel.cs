@@ -172,7 +172,7 @@ public sealed class LyricsPanel : StackPanel, IDisposable
     private static CheckBox Toggle(string text, bool value, Action<bool> changed)
     {
         var box = new CheckBox { Content = text, IsChecked = value, Margin = new Thickness(0, 4, 0, 4) };
-        box.SetResourceReference(ForegroundProperty, "Desktop.Text");
+        box.SetResourceReference(Control.ForegroundProperty, "Desktop.Text");
         box.Click += (_, _) => changed(box.IsChecked == true);
         return box;
     }
