@@ -100,9 +100,9 @@ public static class DiskCleanupPlanner
             // A plan older than 30 minutes, an unknown candidate, a root no longer known, a path
             // off the volume or a repeated path is skipped rather than deleted.
             if(ct.IsCancellationRequested)break;if(SafeMode.Active)break;if(DateTime.UtcNow-plan.ScannedUtc>TimeSpan.FromMinutes(30)||!valid.Contains(c)||!roots.Contains(Path.GetFullPath(c.Root))||!DiskAnalysisService.Under(plan.VolumeRoot,c.Path)||!seen.Add(c.Path)){skipped++;continue;}
-            // Size, times and extension are re-checked against the scan, and directoryFallback is
-            // off so only the single file can be removed.
-            if(SafeCacheCleaner.DeleteOld(c.Root,c.Path,DateTime.UtcNow.AddHours(-1),long.MaxValue,out var freed,expectedBytes:c.Bytes,expectedWrittenUtc:c.WrittenUtc,expectedCreatedUtc:c.CreatedUtc,extensionAllowed:ManualExtensionAllowed,directoryFallback:false))
+            // Size, times and extension are re-checked against the scan; only the single file can be
+            // removed.
+            if(SafeCacheCleaner.DeleteOld(c.Root,c.Path,DateTime.UtcNow.AddHours(-1),long.MaxValue,out var freed,expectedLength:c.Bytes,expectedWritten:c.WrittenUtc,expectedCreated:c.CreatedUtc,extensionAllowed:ManualExtensionAllowed))
             {deleted++;bytes+=freed;}else skipped++;
             // Progress is reported every 25 files and once more at the end.
             if(++done%25==0)progress?.Report(done);

@@ -10,10 +10,3 @@ namespace SydaFen.Services.Maintenance;
 /// </summary>
 internal sealed record DiskEntry(string Path, FileAttributes Attributes, long Bytes, DateTime WrittenUtc);
 
-internal interface IDiskDirectorySource : IDisposable
-{
-    /// <summary>
-    /// Yields the direct children of one directory.
-    /// </summary>
-    IEnumerable<DiskEntry> Read(string path, CancellationToken ct);
-}

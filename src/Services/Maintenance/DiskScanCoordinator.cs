@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.IO;
 using System.IO.Pipes;
 using System.Reflection;
 using System.Security.Principal;
@@ -76,9 +77,9 @@ internal sealed class DiskDirectoryWorker : IBatchedDiskDirectorySource, IDiskDi
         if (_prepared.Count == 0) Send(new Request(path, delay), ct);
         else if (!string.Equals(_prepared.Peek(), path, StringComparison.OrdinalIgnoreCase))
             throw new IOException("扫描目录批次顺序不一致。");
+        Reply reply;
         do
         {
-            Reply reply;
             try
             {
                 var line = _reader!.ReadLineAsync(ct).AsTask().WaitAsync(TimeSpan.FromMilliseconds(_timeout), ct).GetAwaiter().GetResult();

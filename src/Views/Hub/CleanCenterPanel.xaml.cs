@@ -1036,7 +1036,7 @@ public partial class CleanCenterPanel : System.Windows.Controls.UserControl
                     deepWinSxS = vm.DeepWinSxS;
                     risks.Add("• WinSxS 清理可能需要 5–30 分钟，期间请勿关机。");
                 }
-                if (vm.Op.Safety != SystemCleanSafety.Safe)
+                if (vm.Op.Safety != CleanSafety.Safe)
                 {
                     risks.Add("• " + vm.Op.Title + ": " + vm.Op.SideEffect);
                 }

@@ -95,7 +95,7 @@ namespace SydaFen.Services.Maintenance.Clean
             [JsonPropertyName("group")] public string? Group { get; set; }
             [JsonPropertyName("name")] public string? Name { get; set; }
             [JsonPropertyName("description")] public string? Description { get; set; }
-            [JsonPropertyName("safety")] public string? Safety { get; set; } // Safe | Careful
+            [JsonPropertyName("safety")] public string? Safety { get; set; } // Safe | Suggested | Caution
             [JsonPropertyName("isRecycleBin")] public bool IsRecycleBin { get; set; }
             [JsonPropertyName("processNames")] public string[]? ProcessNames { get; set; }
             [JsonPropertyName("targets")] public List<CleanTargetDto>? Targets { get; set; }

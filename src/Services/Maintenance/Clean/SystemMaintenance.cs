@@ -23,4 +23,4 @@ public sealed record SystemCleanEstimate(
     long? Bytes,
     bool LowerBound,
     bool Present,
-    string Note);
+    string? Note = null);

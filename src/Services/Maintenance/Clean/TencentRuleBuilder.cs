@@ -46,12 +46,12 @@ public static class TencentRuleBuilder
 
         // 通用日志：无论是否侦测到账号，都追加统一的「客户端缓存与日志」规则。
         rules.Add(new CleanRule(
-            key: "tencent_logs",
-            app: "通用日志",
-            title: "微信 / QQ 客户端缓存与日志",
-            detail: "客户端运行日志、网页缓存与临时文件",
-            safety: CleanSafety.Safe,
-            targets: new[]
+            Id: "tencent_logs",
+            Group: "通用日志",
+            Name: "微信 / QQ 客户端缓存与日志",
+            Description: "客户端运行日志、网页缓存与临时文件",
+            Safety: CleanSafety.Safe,
+            Targets: new[]
             {
                 new CleanTarget(@"%APPDATA%\Tencent\WeChat\log"),
                 new CleanTarget(@"%APPDATA%\Tencent\xwechat\log"),
@@ -60,7 +60,7 @@ public static class TencentRuleBuilder
                 new CleanTarget(@"%APPDATA%\QQ\Code Cache"),
                 new CleanTarget(@"%APPDATA%\QQ\GPUCache"),
             },
-            processNames: TencentProcesses));
+            ProcessNames: TencentProcesses));
 
         return rules;
     }
@@ -80,12 +80,12 @@ public static class TencentRuleBuilder
         // The cache targets have no age limit. Only the media and file rules below receive
         // ageHours. Targets stay inside FileStorage; Msg and the account root are never listed.
         rules.Add(new CleanRule(
-            key: keyBase + "_cache",
-            app: idTag,
-            title: "缓存与临时文件",
-            detail: "微信缩略图、网页、收藏与朋友圈临时缓存（绝对保留 Msg 数据库与登录态）",
-            safety: CleanSafety.Safe,
-            targets: new[]
+            Id: keyBase + "_cache",
+            Group: idTag,
+            Name: "缓存与临时文件",
+            Description: "微信缩略图、网页、收藏与朋友圈临时缓存（绝对保留 Msg 数据库与登录态）",
+            Safety: CleanSafety.Safe,
+            Targets: new[]
             {
                 new CleanTarget(Path.Combine(account.AccountDir, "FileStorage", "Cache")),
                 new CleanTarget(Path.Combine(account.AccountDir, "FileStorage", "Temp")),
@@ -93,34 +93,34 @@ public static class TencentRuleBuilder
                 new CleanTarget(Path.Combine(account.AccountDir, "FileStorage", "Fav", "Temp")),
                 new CleanTarget(Path.Combine(account.AccountDir, "FileStorage", "CustomEmotion", "Temp")),
             },
-            processNames: TencentProcesses));
+            ProcessNames: TencentProcesses));
 
         // Safety rises from Safe (cache) to Suggested (media) to Caution (files), because each
         // step removes content that chat history points to.
         rules.Add(new CleanRule(
-            key: keyBase + "_media",
-            app: idTag,
-            title: "聊天图片 / 视频",
-            detail: "删除后聊天记录中对应图片/视频无法再查看",
-            safety: CleanSafety.Suggested,
-            targets: new[]
+            Id: keyBase + "_media",
+            Group: idTag,
+            Name: "聊天图片 / 视频",
+            Description: "删除后聊天记录中对应图片/视频无法再查看",
+            Safety: CleanSafety.Suggested,
+            Targets: new[]
             {
-                new CleanTarget(Path.Combine(account.AccountDir, "FileStorage", "Image"), minAgeHours: ageHours),
-                new CleanTarget(Path.Combine(account.AccountDir, "FileStorage", "Video"), minAgeHours: ageHours),
+                new CleanTarget(Path.Combine(account.AccountDir, "FileStorage", "Image"), MinAgeHours: ageHours),
+                new CleanTarget(Path.Combine(account.AccountDir, "FileStorage", "Video"), MinAgeHours: ageHours),
             },
-            processNames: TencentProcesses));
+            ProcessNames: TencentProcesses));
 
         rules.Add(new CleanRule(
-            key: keyBase + "_file",
-            app: idTag,
-            title: "收到的文件",
-            detail: "聊天中接收和发送的离线文档、压缩包等本地副本",
-            safety: CleanSafety.Caution,
-            targets: new[]
+            Id: keyBase + "_file",
+            Group: idTag,
+            Name: "收到的文件",
+            Description: "聊天中接收和发送的离线文档、压缩包等本地副本",
+            Safety: CleanSafety.Caution,
+            Targets: new[]
             {
-                new CleanTarget(Path.Combine(account.AccountDir, "FileStorage", "File"), minAgeHours: ageHours),
+                new CleanTarget(Path.Combine(account.AccountDir, "FileStorage", "File"), MinAgeHours: ageHours),
             },
-            processNames: TencentProcesses));
+            ProcessNames: TencentProcesses));
     }
 
     // ---------------------------------------------------------------
@@ -136,42 +136,42 @@ public static class TencentRuleBuilder
         // Only the cache and temp folders at the account root are targeted here. Nothing outside
         // them, such as db_storage, is listed.
         rules.Add(new CleanRule(
-            key: keyBase + "_cache",
-            app: idTag,
-            title: "缓存与临时文件",
-            detail: "微信 4.x 缩略图与临时缓存（绝对保留 db_storage 与配置）",
-            safety: CleanSafety.Safe,
-            targets: new[]
+            Id: keyBase + "_cache",
+            Group: idTag,
+            Name: "缓存与临时文件",
+            Description: "微信 4.x 缩略图与临时缓存（绝对保留 db_storage 与配置）",
+            Safety: CleanSafety.Safe,
+            Targets: new[]
             {
                 new CleanTarget(Path.Combine(account.AccountDir, "cache")),
                 new CleanTarget(Path.Combine(account.AccountDir, "temp")),
             },
-            processNames: TencentProcesses));
+            ProcessNames: TencentProcesses));
 
         rules.Add(new CleanRule(
-            key: keyBase + "_media",
-            app: idTag,
-            title: "聊天图片 / 视频",
-            detail: "删除后聊天记录中对应图片/视频无法再查看",
-            safety: CleanSafety.Suggested,
-            targets: new[]
+            Id: keyBase + "_media",
+            Group: idTag,
+            Name: "聊天图片 / 视频",
+            Description: "删除后聊天记录中对应图片/视频无法再查看",
+            Safety: CleanSafety.Suggested,
+            Targets: new[]
             {
-                new CleanTarget(Path.Combine(account.AccountDir, "msg", "attach"), minAgeHours: ageHours),
-                new CleanTarget(Path.Combine(account.AccountDir, "msg", "video"), minAgeHours: ageHours),
+                new CleanTarget(Path.Combine(account.AccountDir, "msg", "attach"), MinAgeHours: ageHours),
+                new CleanTarget(Path.Combine(account.AccountDir, "msg", "video"), MinAgeHours: ageHours),
             },
-            processNames: TencentProcesses));
+            ProcessNames: TencentProcesses));
 
         rules.Add(new CleanRule(
-            key: keyBase + "_file",
-            app: idTag,
-            title: "收到的文件",
-            detail: "微信 4.x 聊天中收发的本地文件副本",
-            safety: CleanSafety.Caution,
-            targets: new[]
+            Id: keyBase + "_file",
+            Group: idTag,
+            Name: "收到的文件",
+            Description: "微信 4.x 聊天中收发的本地文件副本",
+            Safety: CleanSafety.Caution,
+            Targets: new[]
             {
-                new CleanTarget(Path.Combine(account.AccountDir, "msg", "file"), minAgeHours: ageHours),
+                new CleanTarget(Path.Combine(account.AccountDir, "msg", "file"), MinAgeHours: ageHours),
             },
-            processNames: TencentProcesses));
+            ProcessNames: TencentProcesses));
     }
 
     // ---------------------------------------------------------------
@@ -194,48 +194,48 @@ public static class TencentRuleBuilder
         // Both branches give the same nt_temp. "…\12345\nt_qq\nt_data" maps to
         // "…\12345\nt_qq\nt_temp", and the fallback "…\12345" maps to that same folder.
         rules.Add(new CleanRule(
-            key: keyBase + "_cache",
-            app: idTag,
-            title: "QQNT 补清 · 缩略图与临时缓存",
-            detail: "补充清理 QQNT 图片缩略图缓存、临时文件与运行日志（保留聊天原图与数据库）",
-            safety: CleanSafety.Safe,
-            targets: new[]
+            Id: keyBase + "_cache",
+            Group: idTag,
+            Name: "QQNT 补清 · 缩略图与临时缓存",
+            Description: "补充清理 QQNT 图片缩略图缓存、临时文件与运行日志（保留聊天原图与数据库）",
+            Safety: CleanSafety.Safe,
+            Targets: new[]
             {
                 new CleanTarget(Path.Combine(account.AccountDir, "Pic", "*", "Thumb")),
                 new CleanTarget(Path.Combine(account.AccountDir, "Pic", "*", "*", "Thumb")),
                 new CleanTarget(Path.Combine(account.AccountDir, "Log")),
                 new CleanTarget(ntTempBase),
             },
-            processNames: TencentProcesses));
+            ProcessNames: TencentProcesses));
 
         // Ori folders are listed at the same two depths as the Thumb folders. Pic itself is listed
-        // with recursive: false, and every target here carries the age limit.
+        // with Recursive: false, and every target here carries the age limit.
         rules.Add(new CleanRule(
-            key: keyBase + "_media",
-            app: idTag,
-            title: "QQNT 聊天原图 / 视频",
-            detail: "删除后聊天记录中对应图片/视频原件无法再查看",
-            safety: CleanSafety.Suggested,
-            targets: new[]
+            Id: keyBase + "_media",
+            Group: idTag,
+            Name: "QQNT 聊天原图 / 视频",
+            Description: "删除后聊天记录中对应图片/视频原件无法再查看",
+            Safety: CleanSafety.Suggested,
+            Targets: new[]
             {
-                new CleanTarget(Path.Combine(account.AccountDir, "Pic", "*", "Ori"), minAgeHours: ageHours),
-                new CleanTarget(Path.Combine(account.AccountDir, "Pic", "*", "*", "Ori"), minAgeHours: ageHours),
-                new CleanTarget(Path.Combine(account.AccountDir, "Pic"), recursive: false, minAgeHours: ageHours),
-                new CleanTarget(Path.Combine(account.AccountDir, "Video"), minAgeHours: ageHours),
+                new CleanTarget(Path.Combine(account.AccountDir, "Pic", "*", "Ori"), MinAgeHours: ageHours),
+                new CleanTarget(Path.Combine(account.AccountDir, "Pic", "*", "*", "Ori"), MinAgeHours: ageHours),
+                new CleanTarget(Path.Combine(account.AccountDir, "Pic"), Recursive: false, MinAgeHours: ageHours),
+                new CleanTarget(Path.Combine(account.AccountDir, "Video"), MinAgeHours: ageHours),
             },
-            processNames: TencentProcesses));
+            ProcessNames: TencentProcesses));
 
         rules.Add(new CleanRule(
-            key: keyBase + "_file",
-            app: idTag,
-            title: "收到的文件",
-            detail: "QQNT 接收和保存的本地文件副本",
-            safety: CleanSafety.Caution,
-            targets: new[]
+            Id: keyBase + "_file",
+            Group: idTag,
+            Name: "收到的文件",
+            Description: "QQNT 接收和保存的本地文件副本",
+            Safety: CleanSafety.Caution,
+            Targets: new[]
             {
-                new CleanTarget(Path.Combine(account.AccountDir, "File"), minAgeHours: ageHours),
+                new CleanTarget(Path.Combine(account.AccountDir, "File"), MinAgeHours: ageHours),
             },
-            processNames: TencentProcesses));
+            ProcessNames: TencentProcesses));
     }
 
     // ---------------------------------------------------------------
@@ -250,43 +250,43 @@ public static class TencentRuleBuilder
     {
         // Only AppTemp is cleaned without an age check for the classic layout.
         rules.Add(new CleanRule(
-            key: keyBase + "_cache",
-            app: idTag,
-            title: "QQ 补清 · 运行临时缓存",
-            detail: "QQ 临时缓存文件（保留聊天图片、文件与消息库）",
-            safety: CleanSafety.Safe,
-            targets: new[]
+            Id: keyBase + "_cache",
+            Group: idTag,
+            Name: "QQ 补清 · 运行临时缓存",
+            Description: "QQ 临时缓存文件（保留聊天图片、文件与消息库）",
+            Safety: CleanSafety.Safe,
+            Targets: new[]
             {
                 new CleanTarget(Path.Combine(account.AccountDir, "AppTemp")),
             },
-            processNames: TencentProcesses));
+            ProcessNames: TencentProcesses));
 
         // Only the Group2 and C2C folders under Image are targeted. Any other Image subfolders are
         // left in place.
         rules.Add(new CleanRule(
-            key: keyBase + "_media",
-            app: idTag,
-            title: "聊天图片 / 视频",
-            detail: "删除后聊天记录中对应图片/视频无法再查看",
-            safety: CleanSafety.Suggested,
-            targets: new[]
+            Id: keyBase + "_media",
+            Group: idTag,
+            Name: "聊天图片 / 视频",
+            Description: "删除后聊天记录中对应图片/视频无法再查看",
+            Safety: CleanSafety.Suggested,
+            Targets: new[]
             {
-                new CleanTarget(Path.Combine(account.AccountDir, "Image", "Group2"), minAgeHours: ageHours),
-                new CleanTarget(Path.Combine(account.AccountDir, "Image", "C2C"), minAgeHours: ageHours),
-                new CleanTarget(Path.Combine(account.AccountDir, "Video"), minAgeHours: ageHours),
+                new CleanTarget(Path.Combine(account.AccountDir, "Image", "Group2"), MinAgeHours: ageHours),
+                new CleanTarget(Path.Combine(account.AccountDir, "Image", "C2C"), MinAgeHours: ageHours),
+                new CleanTarget(Path.Combine(account.AccountDir, "Video"), MinAgeHours: ageHours),
             },
-            processNames: TencentProcesses));
+            ProcessNames: TencentProcesses));
 
         rules.Add(new CleanRule(
-            key: keyBase + "_file",
-            app: idTag,
-            title: "收到的文件",
-            detail: "QQ 接收到的本地文件目录 (FileRecv)",
-            safety: CleanSafety.Caution,
-            targets: new[]
+            Id: keyBase + "_file",
+            Group: idTag,
+            Name: "收到的文件",
+            Description: "QQ 接收到的本地文件目录 (FileRecv)",
+            Safety: CleanSafety.Caution,
+            Targets: new[]
             {
-                new CleanTarget(Path.Combine(account.AccountDir, "FileRecv"), minAgeHours: ageHours),
+                new CleanTarget(Path.Combine(account.AccountDir, "FileRecv"), MinAgeHours: ageHours),
             },
-            processNames: TencentProcesses));
+            ProcessNames: TencentProcesses));
     }
 }
