@@ -1,7 +1,6 @@
 using System.Windows;
 using SydaFen.Services;
 using SydaFen.Services.Hardware;
-using SydaFen.Services.Win32;
 
 namespace SydaFen;
 
@@ -14,7 +13,6 @@ public partial class App
     public CpuSchedulerService CpuScheduler { get; private set; } = null!;
     public ProcessSnapshotProvider ProcessSnapshots { get; private set; } = null!;
     public IslandSystemMonitorService IslandMonitor { get; private set; } = null!;
-    public ScheduledShutdownService ScheduledShutdown { get; private set; } = null!;
 
     /// <summary>
     /// Two or more crash logs (written by the crash handlers into DataFolder) within 30 minutes
@@ -38,14 +36,9 @@ public partial class App
         CpuScheduler.InitFromSettings(Settings);
         ProcessSnapshots = new ProcessSnapshotProvider();
         IslandMonitor = new IslandSystemMonitorService();
-        ScheduledShutdown = new ScheduledShutdownService(new SystemPowerBackend(), () =>
-        {
-            SaveSettingsImmediate();
-            RestoreShellAfterCrash();
-        });
+        StartScheduledShutdown();
         OnExit(() =>
         {
-            ScheduledShutdown.Dispose();
             IslandMonitor.Dispose();
             ProcessSnapshots.Dispose();
             // Gives back every priority/EcoQoS lease the scheduler holds.
@@ -55,4 +48,7 @@ public partial class App
             SystemInfoService.DisposeStaticCounters();
         });
     }
+
+    /// <summary>In App.Monitor.Power.cs, built once its warning card (ShutdownCountdownWindow) can be.</summary>
+    partial void StartScheduledShutdown();
 }

@@ -4,9 +4,6 @@ using SydaFen.Views;
 
 namespace SydaFen.Services;
 
-/// <summary>Outcome of a power action; Error holds the reason shown to the user when it failed.</summary>
-public sealed record PowerActionResult(bool Succeeded, string? Error = null);
-
 /// <summary>
 /// The one scheduled shutdown/sleep of this run (not persisted): by countdown or by clock time,
 /// with the warning card in the last 60 seconds, snooze and cancel, plus the immediate
@@ -89,7 +86,7 @@ public sealed class ScheduledShutdownService : IDisposable
         ExecuteImmediate(action);
     }
 
-    public PowerActionResult ExecuteImmediate(SystemPowerAction action)
+    internal PowerActionResult ExecuteImmediate(SystemPowerAction action)
     {
         LastError = null;
         if (action is SystemPowerAction.Shutdown or SystemPowerAction.Restart)
