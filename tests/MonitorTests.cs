@@ -124,4 +124,41 @@ public class MonitorTests
         Assert.False(SafeMode.DetectCrashLoop(dir));
         Assert.False(SafeMode.DetectCrashLoop(Path.Combine(dir, "missing")));
     }
+
+    [Fact]
+    public void SchedulerThrottlesOnlyHiddenSustainedBackgroundLoad()
+    {
+        Assert.True(CpuSchedulerService.ShouldThrottle(CpuScheduleMode.Smart, 3, 120_000, false));
+        Assert.False(CpuSchedulerService.ShouldThrottle(CpuScheduleMode.Smart, 3, 119_999, false));
+        Assert.True(CpuSchedulerService.ShouldThrottle(CpuScheduleMode.Eco, 1, 60_000, false));
+        Assert.False(CpuSchedulerService.ShouldThrottle(CpuScheduleMode.Eco, 50, 600_000, true));
+        Assert.False(CpuSchedulerService.ShouldThrottle(CpuScheduleMode.Turbo, 50, 600_000, false));
+        Assert.False(CpuSchedulerService.ShouldThrottle(CpuScheduleMode.Eco, null, 600_000, false));
+        Assert.Equal(80L << 20, CpuSchedulerService.ThrottleThresholdBytes(CpuScheduleMode.Eco));
+    }
+
+    [Fact]
+    public void InspectorGroupsByFullPathAndRanksMeasuredAppsFirst()
+    {
+        var chrome = Path.Combine(Path.GetTempPath(), "apps", "chrome.exe");
+        var other = Path.Combine(Path.GetTempPath(), "apps", "tool.exe");
+        var rows = new[]
+        {
+            new InspectorProcess(10, "chrome", 1, 100 << 20, 70, "") { ImagePath = chrome },
+            new InspectorProcess(11, "chrome", 2, 50 << 20, 45, "") { ImagePath = chrome },
+            new InspectorProcess(12, "chrome", 3, 10 << 20, null, "") { ImagePath = chrome },
+            new InspectorProcess(20, "tool", 4, 500 << 20, null, "受保护，仅查看") { ImagePath = other },
+            new InspectorProcess(30, "nopath", 5, 1 << 20, 1, ""),
+        };
+        var apps = InspectorApps.Group(rows);
+        Assert.Equal(3, apps.Count);
+        var browser = apps.Single(a => a.Name == "Google Chrome");
+        Assert.Equal((3, 100.0, true), (browser.Count, browser.CpuPercent!.Value, browser.CpuPartial));
+        Assert.Equal("闲置时可考虑关闭", browser.Assessment);
+        Assert.Equal("受保护 / 仅查看", apps.Single(a => a.Name == "tool").Assessment);
+        Assert.Equal("unknown:30:5", apps.Single(a => a.Name == "nopath").Key);
+
+        Assert.Equal(new[] { "Google Chrome", "nopath", "tool" }, InspectorApps.Top(apps, cpu: true).Select(a => a.Name));
+        Assert.Equal("tool", InspectorApps.Top(apps, cpu: false)[0].Name);
+    }
 }
