@@ -101,6 +101,29 @@ public sealed class CleanTests : IDisposable
     }
 
     [Fact]
+    public async Task ExecutorDeletesScannedFilesKeepsDatabaseAndRemovesEmptyFolders()
+    {
+        Write("cache/a.tmp", 10);
+        Write("cache/deep/b.tmp", 20);
+        var db = Write("cache/index.db");
+        var root = Path.Combine(_dir, "cache");
+        var target = new CleanTarget(root);
+        var files = CleanScanner.EnumerateMatchingEntries(root, target, DateTime.UtcNow, default)
+            .Select(e => new CleanFile(root, e.FullPath, e.Length)).ToList();
+        var rule = new CleanRule("r1", "g", "n", "d", CleanSafety.Safe, new[] { target });
+        var item = new CleanScanItem(rule, files, files.Sum(f => f.Bytes), files.Count, true, false);
+
+        var outcome = await CleanExecutor.ExecuteAsync(new[] { item });
+
+        Assert.Equal(30, outcome.FreedBytes);
+        Assert.Equal(2, outcome.Deleted);
+        Assert.Equal(30, outcome.PerRule["r1"]);
+        Assert.True(File.Exists(db));
+        Assert.False(Directory.Exists(Path.Combine(root, "deep")));
+        Assert.True(Directory.Exists(root));
+    }
+
+    [Fact]
     public void WeChatRulesProtectDatabasesAndConfigButAllowCaches()
     {
         Assert.True(WeChatPathRules.IsProtectedPath(@"wxid_1\Msg\MicroMsg.db"));
@@ -110,6 +133,21 @@ public sealed class CleanTests : IDisposable
         Assert.True(WeChatPathRules.IsCleanableWeChatPath(@"wxid_1\msg\attach\x\img.jpg"));
         Assert.True(WeChatPathRules.IsCleanableWeChatPath("wxid_1/FileStorage/Cache/a.jpg"));
         Assert.False(WeChatPathRules.IsCleanableWeChatPath(@"wxid_1\FileStorage\File\report.pdf"));
+    }
+
+    [Fact]
+    public void CleanupPreviewListsOnlyTransientExtensionsInsideTheVolume()
+    {
+        Write("temp/a.tmp", 5);
+        Write("temp/b.log", 7);
+        Write("temp/photo.jpg", 9);
+        Write("temp/nested/c.dmp", 11);
+        var plan = DiskCleanupPlanner.Preview(_dir, new[] { Path.Combine(_dir, "temp"), Path.Combine(Path.GetTempPath(), "elsewhere-" + Guid.NewGuid()) },
+            DateTime.UtcNow.AddDays(1), default, manualMode: true);
+
+        Assert.Equal(new[] { "c.dmp", "b.log", "a.tmp" }, plan.Files.Select(f => Path.GetFileName(f.Path)).ToArray());
+        Assert.Equal(23, plan.Bytes);
+        Assert.False(plan.Limited);
     }
 
     [Fact]
