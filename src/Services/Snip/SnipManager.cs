@@ -9,6 +9,9 @@ using SydaFen.Views.Snip;
 
 namespace SydaFen.Services.Snip;
 
+/// <summary>How a snip session ended, its image (none on Cancel) and its region in physical pixels.</summary>
+public sealed record SnipResult(SnipExitAction Action, BitmapSource? Image, Int32Rect RegionPhys);
+
 public sealed class SnipManager
 {
     private const int HistoryCap = 10;

@@ -69,7 +69,7 @@ public sealed class NumberAnnotation : SnipAnnotation
             var a = i * Math.PI * 2 / n;
             ring.Add(new Point(Center.X + Radius * Math.Cos(a), Center.Y + Radius * Math.Sin(a)));
         }
-        return PolylineHitsPolygon(ring, polygon, closeRing: true);
+        return PolylineHitsPolygon(ring, polygon, closed: true);
     }
 
     public override SnipAnnotationState CaptureState() => new NumberState(Center, Radius, Number);

@@ -269,7 +269,7 @@ public sealed class ShapeAnnotation : SnipAnnotation
                 var r = new Rect(Start, End);
                 return PolylineHitsPolygon(
                     new[] { new Point(r.Left, r.Top), new Point(r.Right, r.Top), new Point(r.Right, r.Bottom), new Point(r.Left, r.Bottom) },
-                    polygon, closeRing: true);
+                    polygon, closed: true);
             case SnipTool.Ellipse:
                 var er = new Rect(Start, End);
                 // The ellipse outline is approximated by a 16-vertex ring.
@@ -281,21 +281,21 @@ public sealed class ShapeAnnotation : SnipAnnotation
                     var a = i * Math.PI * 2 / es;
                     ring.Add(new Point(cx + rx * Math.Cos(a), cy + ry * Math.Sin(a)));
                 }
-                return PolylineHitsPolygon(ring, polygon, closeRing: true);
+                return PolylineHitsPolygon(ring, polygon, closed: true);
             case SnipTool.Line:
-                return PolylineHitsPolygon(new[] { Start, End }, polygon, closeRing: false);
+                return PolylineHitsPolygon(new[] { Start, End }, polygon, closed: false);
             case SnipTool.Arrow:
                 if (IsCurved)
                 {
                     var ctrl = Control;
-                    if (PolylineHitsPolygon(SampleQuadraticBezier(Start, ctrl, End), polygon, closeRing: false))
+                    if (PolylineHitsPolygon(SampleQuadraticBezier(Start, ctrl, End), polygon, closed: false))
                         return true;
                     var (wing1, wing2) = ArrowWings((End - ctrl).Length >= 0.01 ? ctrl : Start, End, ArrowHeadLength(Width));
-                    return PolylineHitsPolygon(new[] { wing1, End, wing2 }, polygon, closeRing: false);
+                    return PolylineHitsPolygon(new[] { wing1, End, wing2 }, polygon, closed: false);
                 }
                 var (wA, wB) = ArrowWings(Start, End, ArrowHeadLength(Width));
-                return PolylineHitsPolygon(new[] { Start, End }, polygon, closeRing: false)
-                    || PolylineHitsPolygon(new[] { wA, End, wB }, polygon, closeRing: false);
+                return PolylineHitsPolygon(new[] { Start, End }, polygon, closed: false)
+                    || PolylineHitsPolygon(new[] { wA, End, wB }, polygon, closed: false);
         }
         return base.HitsLasso(polygon);
     }

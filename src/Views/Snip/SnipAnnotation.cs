@@ -3,19 +3,6 @@ using System.Windows.Media;
 
 namespace SydaFen.Views.Snip;
 
-/// <summary>工具模式。</summary>
-public enum SnipTool
-{
-    Select,
-    Rectangle,
-    Ellipse,
-    Arrow,
-    Brush,
-    Mosaic,
-    Text,
-    Pin
-}
-
 /// <summary>标注状态（不同 Tool 实现不同的 State，由各自的 ApplyTransform 解释）。</summary>
 public abstract record SnipAnnotationState;
 

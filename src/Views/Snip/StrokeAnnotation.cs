@@ -1,3 +1,6 @@
+using System.Windows;
+using System.Windows.Media;
+
 namespace SydaFen.Views.Snip;
 
 /// <summary>Freehand stroke in physical px; the marker gets its 3× widening from
