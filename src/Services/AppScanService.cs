@@ -123,7 +123,7 @@ internal static class AppScanService
 
                     var kind = LaunchpadFilter.Classify(name, target, args);
                     // 位于系统工具目录、且目标不是常见用户应用的未分类项，归为系统工具。
-                    if (kind == LaunchpadItemKind.Other &&
+                    if (kind == LaunchpadItemKind.NormalApp &&
                         LaunchpadFilter.IsInSystemToolsFolder(file) &&
                         !LaunchpadFilter.IsCommonUserApp(target))
                         kind = LaunchpadItemKind.SystemUtility;

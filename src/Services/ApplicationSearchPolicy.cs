@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace SydaFen.Services;
 
 internal static class ApplicationSearchPolicy

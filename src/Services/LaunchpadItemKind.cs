@@ -1,4 +1,3 @@
-using System.Drawing.Imaging;
 
 namespace SydaFen.Services
 {

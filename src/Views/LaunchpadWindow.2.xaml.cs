@@ -1,4 +1,3 @@
-using SydaFen.Helpers;
 using SydaFen.Models;
 using SydaFen.Services;
 using System.Collections.Generic;

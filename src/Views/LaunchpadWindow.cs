@@ -1825,7 +1825,7 @@ namespace SydaFen.Views
                 // Saved when the catalogue or the options changed; an unchanged catalogue is saved
                 // again under the new options.
                 if (catalogueChanged || !string.Equals(cacheOptions, options, StringComparison.Ordinal))
-                    _ = LaunchpadAppCache.SaveAsync(catalogueChanged ? scanned : _allApps, options);
+                    LaunchpadAppCache.SaveAsync(catalogueChanged ? scanned : _allApps, options);
                 if (!catalogueChanged) return;
                 // While hidden, the root view is rebuilt quietly if no query is pending, ready for
                 // the next show.

@@ -71,7 +71,6 @@ public sealed class EverythingIpcClient : IUtilityService, IDisposable
 
         var candidates = new[]
         {
-            @"D:\Apps\图吧工具箱202601\tools\其他工具\Everything\everything.exe",
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),    @"Everything\Everything.exe"),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Everything\Everything.exe"),
             @"D:\Everything\Everything.exe",

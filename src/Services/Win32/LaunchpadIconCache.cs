@@ -203,6 +203,15 @@ internal static class LaunchpadIconCache
         Decoding.Clear();
     }
 
+    /// <summary>空闲时只留最近放入的 <paramref name="keep"/> 个强引用，其余仍可经弱引用表取回。</summary>
+    public static void TrimHotCache(int keep)
+    {
+        while (HotMemory.Count > Math.Max(0, keep) && HotOrder.TryDequeue(out var oldest))
+        {
+            HotMemory.TryRemove(oldest, out _);
+        }
+    }
+
     private static ImageSource? DecodeFile(string path)
     {
         try

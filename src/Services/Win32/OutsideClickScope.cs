@@ -19,6 +19,10 @@ internal sealed class OutsideClickScope
     private NativeMethods.LowLevelMouseProc? _proc;
     private IntPtr _hook;
     private bool _pending;
+    private long _lastDismissTick;
+
+    /// <summary>How long after an outside-click dismissal it still counts as recent.</summary>
+    private const long RecentDismissalMs = 400;
 
     public OutsideClickScope(Window window, Action dismiss, Func<bool>? canDismiss = null, FrameworkElement? surface = null)
     {
@@ -33,6 +37,13 @@ internal sealed class OutsideClickScope
 
     /// <summary>Drops a dismissal queued by a click that has not run yet.</summary>
     public void ResetPending() => _pending = false;
+
+    /// <summary>
+    /// True while a dismissal is queued or ran moments ago, so the click that dismissed the panel
+    /// (for example on the button that toggles it) does not open it again.
+    /// </summary>
+    public bool PendingOrRecentDismissal =>
+        _pending || (_lastDismissTick > 0 && Environment.TickCount64 - _lastDismissTick < RecentDismissalMs);
 
     private void Install()
     {
@@ -74,6 +85,7 @@ internal sealed class OutsideClickScope
         _pending = false;
         if (!_window.IsVisible) return;
         if (_canDismiss != null && !_canDismiss()) return;
+        _lastDismissTick = Environment.TickCount64;
         _dismiss();
     }
 
