@@ -131,7 +131,7 @@ internal static partial class ComputerApplicationSearch
                 // The external index is only used if it is already running; it is never started
                 // from here.
                 if (client is null ||
-                    !client.IsEverythingRunning(forceRefresh: false)) {
+                    !client.IsEverythingRunning(startIfNotRunning: false)) {
                     return new List<AppItem>();
                 }
 

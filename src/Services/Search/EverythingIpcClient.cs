@@ -131,9 +131,9 @@ public sealed class EverythingIpcClient : IUtilityService, IDisposable
     public EverythingIpcClient() { }
 
     /// <summary>
-    /// 检查 Everything 是否在运行（结果缓存 5 秒）；未运行时尝试启动一次。
+    /// 检查 Everything 是否在运行（结果缓存 5 秒）；未运行时尝试启动一次（startIfNotRunning 为 false 时不启动）。
     /// </summary>
-    public bool IsEverythingRunning(bool forceRefresh = false)
+    public bool IsEverythingRunning(bool forceRefresh = false, bool startIfNotRunning = true)
     {
         // The lock lets only one caller probe or launch at a time. Both true and false are cached
         // for 5 seconds, so a failed start is not retried within that window unless forceRefresh
@@ -148,7 +148,7 @@ public sealed class EverythingIpcClient : IUtilityService, IDisposable
             // the 5-second window.
             _lastHealthCheck = now;
             nint hwnd = FindEverythingHwnd();
-            if (hwnd == IntPtr.Zero)
+            if (hwnd == IntPtr.Zero && startIfNotRunning)
             {
                 TryStartEverything();
                 hwnd = FindEverythingHwnd();
