@@ -36,13 +36,13 @@ public partial class SettingsWindow : Window
         DesktopSurfacePalette.Apply(this, true);
 
         _panel = new SettingsPanel(
-            onOpenWidgetStore: () =>
+            onRequestWidgets: () =>
             {
                 // Hidden first so the gallery is not covered by this window.
                 Hide();
                 App.CurrentApp?.ShowWidgetGallery();
             },
-            onOpenGlassStudio: () => App.CurrentApp?.OpenGlassStudio());
+            onRequestOpenGlassStudio: () => App.CurrentApp?.OpenGlassStudio());
 
         SettingsHost.Content = _panel;
 
