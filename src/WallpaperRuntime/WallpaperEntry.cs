@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.IO.Pipes;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -33,6 +34,12 @@ internal static class WallpaperEntry
         if (args.Length == 1 && args[0] == "--disk-scan-ipc-smoke")
         {
             Environment.ExitCode = DiskDirectoryWorker.Smoke();
+            return;
+        }
+
+        if (args.Length == 2 && args[0] == "--elevated-worker")
+        {
+            Environment.ExitCode = SydaFen.Services.Elevated.ElevatedActionDispatcher.RunWorker(args[1]);
             return;
         }
 

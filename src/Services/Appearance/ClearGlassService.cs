@@ -838,7 +838,7 @@ public static class ClearGlassService
     /// when it is fully transparent, or when IsSemantic keeps it. Otherwise the context picks
     /// hover, pressed or inset, with Hover checked first when both words appear.
     /// </summary>
-    public static Brush Background(Brush original, string context)
+    public static Brush Background(Brush original, string context = "")
     {
         if (!Enabled || original is not SolidColorBrush brush || brush.Color.A == 0)
         {
@@ -851,6 +851,9 @@ public static class ClearGlassService
         return Make(Resolve(context.Contains("Hover", StringComparison.OrdinalIgnoreCase) ? "hover" :
             context.Contains("Pressed", StringComparison.OrdinalIgnoreCase) ? "pressed" : "inset"));
     }
+
+    public static Brush Background<T>(T original, string context = "") where T : Brush
+        => Background((Brush)original, context);
 
     public static bool IsSemantic(Color color, string context)
     {
