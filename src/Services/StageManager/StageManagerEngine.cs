@@ -491,6 +491,41 @@ public sealed class StageManagerEngine
         return activeWindowBounds.IntersectsWith(stripBounds);
     }
 
+    /// <summary>
+    /// Tiles count windows over the work area with 8 px gaps: side by side for two, one left half
+    /// and two stacked right halves for three, otherwise a grid whose last row fills the width.
+    /// </summary>
+    public static IReadOnlyList<(int X, int Y, int Width, int Height)> ComputeSplitLayoutRects(Rect workArea, int count)
+    {
+        var rects = new List<(int X, int Y, int Width, int Height)>();
+        if (count <= 0 || workArea.IsEmpty) return rects;
+        const double gap = 8;
+        void Add(double x, double y, double w, double h) =>
+            rects.Add(((int)Math.Round(x), (int)Math.Round(y), (int)Math.Max(1, Math.Round(w)), (int)Math.Max(1, Math.Round(h))));
+
+        if (count == 3)
+        {
+            var half = (workArea.Width - gap) / 2;
+            var halfH = (workArea.Height - gap) / 2;
+            Add(workArea.Left, workArea.Top, half, workArea.Height);
+            Add(workArea.Left + half + gap, workArea.Top, half, halfH);
+            Add(workArea.Left + half + gap, workArea.Top + halfH + gap, half, halfH);
+            return rects;
+        }
+
+        int cols = (int)Math.Ceiling(Math.Sqrt(count));
+        int rows = (int)Math.Ceiling(count / (double)cols);
+        var cellH = (workArea.Height - gap * (rows - 1)) / rows;
+        for (int row = 0, index = 0; row < rows; row++)
+        {
+            int inRow = Math.Min(cols, count - index);
+            var cellW = (workArea.Width - gap * (inRow - 1)) / inRow;
+            for (int col = 0; col < inRow; col++, index++)
+                Add(workArea.Left + col * (cellW + gap), workArea.Top + row * (cellH + gap), cellW, cellH);
+        }
+        return rects;
+    }
+
     public IReadOnlyList<StageWindowInfo> ComputeOverflowWindowsToMinimize(
         IReadOnlyList<StageWindowInfo> liveWindows,
         IntPtr foregroundHwnd)

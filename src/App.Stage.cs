@@ -1,0 +1,47 @@
+using SydaFen.Services;
+using SydaFen.Services.StageManager;
+
+namespace SydaFen;
+
+/// <summary>The stage part's share of App: the stage manager (service and strip) and the clipboard history.</summary>
+public partial class App
+{
+    private StageManagerService? _stageManager;
+
+    /// <summary>Clipboard history, created once the shell starts after sign-in; null when it failed.</summary>
+    public ClipboardHistoryService? ClipboardHistory { get; private set; }
+
+    partial void StartClipboardHistory()
+    {
+        try
+        {
+            ClipboardHistory = new ClipboardHistoryService(Settings.ClipboardRetentionPolicy);
+            OnExit(() => ClipboardHistory?.Dispose());
+        }
+        catch (Exception ex)
+        {
+            Log("clipboard history failed to start: " + ex.Message);
+        }
+    }
+
+    partial void StartStageManager()
+    {
+        // Windows a crashed run left stashed off screen come back before anything else moves them.
+        try { StageManagerService.RecoverOrphanedOnStartup(); }
+        catch (Exception ex) { Log("stage: recovery failed: " + ex.Message); }
+        ApplyStageManagerSettingsCore();
+    }
+
+    /// <summary>Starts, updates or stops the stage manager and its strip from the settings.</summary>
+    partial void ApplyStageManagerSettingsCore()
+    {
+        if (_stageManager is null)
+        {
+            if (!Settings.StageManagerEnabled) return;
+            _stageManager = new StageManagerService(Dispatcher);
+            OnExit(() => _stageManager?.Dispose());
+            OnCrashRestore(() => _stageManager?.RestoreAllSynchronously());
+        }
+        _stageManager.ApplySettings(Settings);
+    }
+}
