@@ -78,8 +78,9 @@ internal sealed class StageWindowStashGuard
         {
             var hwnd = (nint)snapshot.HwndValue;
             // A handle can have been reused by another window since; only one still parked at the
-            // stash position is moved.
-            if (!StageWindowInterop.IsWindow(hwnd) || !StageWindowInterop.GetWindowRect(hwnd, out var rect)
+            // stash position (and not minimized, which Windows parks there too) is moved.
+            if (!StageWindowInterop.IsWindow(hwnd) || StageWindowInterop.IsIconic(hwnd)
+                || !StageWindowInterop.GetWindowRect(hwnd, out var rect)
                 || rect.Left != StashX || rect.Top != StashY) continue;
             try { Put(snapshot, activate: false); }
             catch (Exception ex) { App.Log("stage: recovery failed: " + ex.Message); }
