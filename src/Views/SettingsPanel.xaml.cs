@@ -852,7 +852,7 @@ public partial class SettingsPanel : System.Windows.Controls.UserControl, IDispo
         _lastPreviewSig = sig;
 
         // 预览舞台内底采样
-        GlassPreviewStage.Background = GlassPreviewSample.GetBackdrop(_previewBackdrop);
+        GlassPreviewStage.Background = GlassPreviewSample.GetBackdrop(_previewBackdrop, 0);
         var backdrop = GlassPreviewSample.GetBackdropObject(_previewBackdrop);
         var fullSpec = AtriumFullGlassSpec.FromParameters(
             parameters,

@@ -1606,7 +1606,7 @@ public partial class UtilityHubWindow : Window
                 var tintRect = new Rect(
                     (Left + 12) * dpiX, (Top + 12) * dpiY,
                     hubNative.Width * dpiX, hubNative.Height * dpiY);
-                LiveBackdropCaptureService.CaptureNowSync("HubShell", tintRect);
+                LiveBackdropCaptureService.CaptureNowSync("HubShell", tintRect, highPriority: true);
                 if (ClearGlassService.PrePaintLiveElement(
                     this, HubShell, tintRect, hubNative,
                     blurRadius: 20, out float hubLuma))
