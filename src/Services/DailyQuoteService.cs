@@ -14,13 +14,17 @@ namespace SydaFen.Services;
 
 public sealed record DailyQuote(string Text, string Source, DateTime Date);
 
-public sealed class DailyQuoteService : IDisposable
+public sealed partial class DailyQuoteService : IDisposable
 {
     public static DailyQuoteService Instance { get; } = new();
 
     public DailyQuote Current { get; private set; } = Offline(DateTime.Today);
     public string Status { get; private set; } = "English · offline daily selection";
     public event Action? Updated;
+    /// <summary>Why the last online refresh failed (type and message); null after a success.</summary>
+    public string? DebugLastError { get; private set; }
+    public bool LastRefreshFailed { get; private set; }
+    public string DebugMode => Status;
 
     private readonly HttpClient _http = new()
     {
@@ -147,6 +151,7 @@ public sealed class DailyQuoteService : IDisposable
             if (!IsEnglishText(text) || source.Length > 240) throw new InvalidDataException("Invalid English quote");
             Current = new DailyQuote(text.Trim(), source.Trim() + " · ZenQuotes.io", DateTime.Today);
             _onlineDate = DateTime.Today;
+            DebugLastError = null; LastRefreshFailed = false;
             Status = "English · ZenQuotes.io · " + DateTime.Today.ToString("yyyy-MM-dd");
             Notify();
             // The UI is notified before the cache write, so a disk failure after this point only
@@ -169,6 +174,7 @@ public sealed class DailyQuoteService : IDisposable
         catch (Exception ex)
         {
             if (_disposed) return;
+            DebugLastError = ex.GetType().Name + ": " + ex.Message; LastRefreshFailed = true;
             // The offline quote replaces Current only when no online or cached quote was ever
             // loaded; a cached quote is kept.
             if (_onlineDate == DateTime.MinValue) Current = Offline(DateTime.Today);

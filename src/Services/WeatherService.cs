@@ -860,7 +860,7 @@ public sealed class WeatherService : IDisposable
 
         // Built-in hits are added last and only fill the slots still under the cap of 8.
         foreach (var hit in ChinaCityGeo.Search(query, 4))
-            TryAddCandidate(list, new WeatherLocationCandidate(hit.name, hit.name, "中国常用城市", hit.lat, hit.lon));
+            TryAddCandidate(list, new WeatherLocationCandidate(hit.Name, hit.Name, "中国常用城市", hit.Lat, hit.Lon));
 
         return list;
     }
@@ -878,7 +878,7 @@ public sealed class WeatherService : IDisposable
         // 0) 内置常用城市表（离线兜底）
         if (ChinaCityGeo.TryFind(city, out var zh))
         {
-            App.Log($"城市命中内置表: {zh.name}（{zh.lat:0.##}, {zh.lon:0.##}）");
+            App.Log($"城市命中内置表: {zh.Name}（{zh.Lat:0.##}, {zh.Lon:0.##}）");
             return zh;
         }
 
