@@ -24,6 +24,7 @@ namespace SydaFen.Services
         public string NoteTitle { get; set; } = "";
         public string NoteContent { get; set; } = "";
         public string NoteColor { get; set; } = "#FFF59D";
+        public double NoteFontSize { get; set; } = 14;
 
         public int WaterIntake { get; set; }
         public int QuoteIndex { get; set; }
@@ -205,6 +206,7 @@ namespace SydaFen.Services
         public string Title { get; set; } = "";
         public DateTime TargetDate { get; set; } = DateTime.Today;
         public string Subtitle { get; set; } = "";
+        public DateTime CreatedDate { get; set; } = DateTime.Today;
 
         [JsonExtensionData]
         public Dictionary<string, JsonElement>? Extra { get; set; }

@@ -838,7 +838,7 @@ public static class ClearGlassService
     /// when it is fully transparent, or when IsSemantic keeps it. Otherwise the context picks
     /// hover, pressed or inset, with Hover checked first when both words appear.
     /// </summary>
-    public static Brush Background(Brush original, string context)
+    public static Brush Background(Brush original, string context = "")
     {
         if (!Enabled || original is not SolidColorBrush brush || brush.Color.A == 0)
         {

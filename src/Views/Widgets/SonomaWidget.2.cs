@@ -172,20 +172,13 @@ public sealed partial class SonomaWidget : UserControl, IDisposable, IWidgetSize
         // also be made to the other.
         bottom.Children.Add(WidgetEditorControls.PrimaryButton("保存便签内容", () =>
         {
-            // This runs before the mutation because the lambda dereferences StickyNote with the
-            // null-forgiving operator.
-            _document.EnsureNoteStyle();
-            _document.Mutate(document =>
+            Change(document =>
             {
-                // Trimming turns whitespace-only input into an empty string. The size is written
-                // both to FontSize and to Format.BodyFontSize, and Format is created if it is
-                // missing.
-                document.StickyNote!.Content = contentInput.Text.Trim();
-                document.StickyNote!.Title = titleInput.Text.Trim();
-                document.StickyNote!.BackgroundColor = selected;
-                document.StickyNote!.FontSize = selectedSize;
-                document.StickyNote!.Format = document.StickyNote.Format ?? new StickyNoteFormat();
-                document.StickyNote!.Format!.BodyFontSize = selectedSize;
+                // Trimming turns whitespace-only input into an empty string.
+                document.NoteContent = contentInput.Text.Trim();
+                document.NoteTitle = titleInput.Text.Trim();
+                document.NoteColor = selected;
+                document.NoteFontSize = selectedSize;
             });
         }));
 
@@ -197,15 +190,12 @@ public sealed partial class SonomaWidget : UserControl, IDisposable, IWidgetSize
         window.Closed += (_, _) => _editor = null;
         window.SaveRequested += () =>
         {
-            _document.EnsureNoteStyle();
-            _document.Mutate(document =>
+            Change(document =>
             {
-                document.StickyNote!.Content = contentInput.Text.Trim();
-                document.StickyNote!.Title = titleInput.Text.Trim();
-                document.StickyNote!.BackgroundColor = selected;
-                document.StickyNote!.FontSize = selectedSize;
-                document.StickyNote!.Format = document.StickyNote.Format ?? new StickyNoteFormat();
-                document.StickyNote!.Format!.BodyFontSize = selectedSize;
+                document.NoteContent = contentInput.Text.Trim();
+                document.NoteTitle = titleInput.Text.Trim();
+                document.NoteColor = selected;
+                document.NoteFontSize = selectedSize;
             });
         };
         // The effect is applied on Loaded rather than here, once the window has been shown and

@@ -176,7 +176,7 @@ public sealed partial class SonomaWidget : UserControl, IDisposable, IWidgetSize
         return root;
     }
 
-    private static readonly (string zh, string en, string author)[] Quotes =
+    internal static readonly (string en, string zh, string author)[] Quotes =
     [
         ("Stay hungry, stay foolish.", "求知若饥，虚心若愚。", "史蒂夫·乔布斯"),
         ("Free man is by necessity insecure; thinking man by necessity uncertain.", "自由者必然不安，思考者注定犹豫。", "艾瑞克·弗洛姆"),

@@ -10,17 +10,43 @@ namespace SydaFen.Views.Widgets;
 
 public sealed partial class SonomaWidget : UserControl, IDisposable, IWidgetSizeAware, IWidgetMenuProvider
 {
-    private sealed partial class lx
+    private void OpenCalendar()
     {
-        internal void RenderEvents()
+        if (_editor is not null) { _editor.Activate(); return; }
+        var zh = System.Globalization.CultureInfo.GetCultureInfo("zh-CN");
+        var listHost = new StackPanel();
+        var chips = new List<Button>();
+        Button? activeChip = null;
+        var datePick = new DatePicker { SelectedDate = DateTime.Today, Height = 34, Margin = new Thickness(0, 8, 0, 8) };
+        var input = new EditorInput("日程内容，如：书法 16:00-17:00");
+        input.EnterPressed += AddEntry;
+        var chipRow = new WrapPanel();
+        chipRow.Children.Add(CreateDateChip("今天", () => DateTime.Today));
+        chipRow.Children.Add(CreateDateChip("明天", () => DateTime.Today.AddDays(1)));
+        chipRow.Children.Add(CreateDateChip("周末", () => WidgetEditorLogic.NextWeekend(DateTime.Today)));
+        chipRow.Children.Add(CreateDateChip("下周", () => DateTime.Today.AddDays(7)));
+        var body = new StackPanel { Width = 360 };
+        body.Children.Add(new ScrollViewer { Content = listHost, MaxHeight = 320, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        body.Children.Add(chipRow);
+        body.Children.Add(datePick);
+        body.Children.Add(input);
+        RenderEvents();
+        var window = new WidgetEditorWindow("日程时间线", "按日期分组 · 双击修改 · Enter 添加", _accent.Color, body, WidgetEditorControls.PrimaryButton("添加日程", AddEntry));
+        _editor = window;
+        window.Closed += OnEditorClosed;
+        window.Loaded += OnEditorLoaded;
+        window.Show();
+        window.Activate();
+
+        void RenderEvents()
         {
             listHost.Children.Clear();
-            if (egl._document.Events.Count == 0)
+            if (_document.Events.Count == 0)
             {
                 listHost.Children.Add(new EditorEmptyState("📅", "暂无日程\n在下方添加第一条日程", null, null));
                 return;
             }
-            foreach (var (title, entries) in WidgetEditorLogic.GroupEvents(egl._document.Events, DateTime.Today))
+            foreach (var (title, entries) in WidgetEditorLogic.GroupEvents(_document.Events, DateTime.Today))
             {
                 // The past group is recognised only by this exact title, so it must match what
                 // GroupEvents produces for earlier dates.
@@ -31,13 +57,13 @@ public sealed partial class SonomaWidget : UserControl, IDisposable, IWidgetSize
                     // Handlers capture the position in the document list, not in the group. Every
                     // successful change re-renders, so indices are rebuilt before they can go
                     // stale.
-                    int index = egl._document.Events.IndexOf(entry);
+                    int index = _document.Events.IndexOf(entry);
                     var marker = new Border
                     {
                         Width = 8,
                         Height = 8,
                         CornerRadius = new CornerRadius(4),
-                        Background = ClearGlassService.Background<SolidColorBrush>(egl._accent, "OpenCalendar:Background:_accent"),
+                        Background = ClearGlassService.Background(_accent, "OpenCalendar:Background:_accent"),
                         VerticalAlignment = VerticalAlignment.Center,
                         HorizontalAlignment = HorizontalAlignment.Center
                     };
@@ -46,14 +72,14 @@ public sealed partial class SonomaWidget : UserControl, IDisposable, IWidgetSize
                     {
                         // Nothing is re-rendered when Change returns false, so the list keeps its
                         // current handlers.
-                        if (egl.Change(d => d.Events.RemoveAt(index), false))
+                        if (Change(d => d.Events.RemoveAt(index), false))
                         {
                             RenderEvents();
                         }
                     };
                     item.TextEdited += text =>
                     {
-                        if (egl.Change(d => d.Events[index].Text = text, false))
+                        if (Change(d => d.Events[index].Text = text, false))
                         {
                             RenderEvents();
                         }
@@ -63,7 +89,7 @@ public sealed partial class SonomaWidget : UserControl, IDisposable, IWidgetSize
             }
         }
 
-        internal Button CreateDateChip(string label, Func<DateTime> date)
+        Button CreateDateChip(string label, Func<DateTime> date)
         {
             // Declared before assignment so the click lambda can refer to its own chip; it is set
             // before any click can run.
@@ -86,7 +112,7 @@ public sealed partial class SonomaWidget : UserControl, IDisposable, IWidgetSize
             return chip;
         }
 
-        internal void AddEntry()
+        void AddEntry()
         {
             string value = input.Text.Trim();
             if (value.Length == 0)
@@ -99,7 +125,7 @@ public sealed partial class SonomaWidget : UserControl, IDisposable, IWidgetSize
                 return;
             }
             // Only the date part is stored, so a time on the picker value never splits entries.
-            if (egl.Change(d => d.Events.Add(new CalendarEntry { Date = selected.Date, Text = value }), false))
+            if (Change(d => d.Events.Add(new CalendarEntry { Date = selected.Date, Text = value }), false))
             {
                 input.Clear();
                 // The chip highlight is dropped after a successful add, while the picker keeps its
@@ -115,12 +141,12 @@ public sealed partial class SonomaWidget : UserControl, IDisposable, IWidgetSize
             }
         }
 
-        internal void OnEditorClosed(object sender, EventArgs e)
+        void OnEditorClosed(object? sender, EventArgs e)
         {
-            egl._editor = null;
+            _editor = null;
         }
 
-        internal void OnEditorLoaded(object sender, RoutedEventArgs e)
+        void OnEditorLoaded(object sender, RoutedEventArgs e)
         {
             input.Focus();
         }

@@ -375,9 +375,8 @@ public sealed partial class SonomaWidget : UserControl, IDisposable, IWidgetSize
         composerStack.Children.Add(emojiStack);
 
         titleInput = new EditorInput("事件名，如：国庆节") { Margin = new Thickness(0, 0, 0, 10) };
-        titleInput.InputReturnPressed += (_, ev) =>
+        titleInput.EnterPressed += () =>
         {
-            ev.Handled = true;
             submitNew();
         };
         composerStack.Children.Add(titleInput);
@@ -404,6 +403,7 @@ public sealed partial class SonomaWidget : UserControl, IDisposable, IWidgetSize
         Attach(card, 300, 120, 800, 800);
     }
 
+#if STICKY_NOTE_CARD_EDITOR // another copy of OpenStickyNoteEditor; the one in SonomaWidget.2.cs is built
     /// <summary>
     /// Edits the note's title, content, colour and size with a live preview. Nothing reaches the
     /// document until Apply is clicked.
@@ -600,6 +600,7 @@ public sealed partial class SonomaWidget : UserControl, IDisposable, IWidgetSize
         card.Loaded += (_, _) => contentInput.Focus();
         Attach(card, 380, 340);
     }
+#endif
 
     /// <summary>
     /// Daily to-do list. Pending items sit in the main list, done items in a collapsible section,
@@ -808,9 +809,8 @@ public sealed partial class SonomaWidget : UserControl, IDisposable, IWidgetSize
             }
         }
 
-        input.InputReturnPressed += (_, ev) =>
+        input.EnterPressed += () =>
         {
-            ev.Handled = true;
             submitNew();
         };
         card.Content.Children.Add(listBorder);

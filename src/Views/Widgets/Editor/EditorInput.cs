@@ -103,6 +103,9 @@ public sealed class EditorInput : Border
         }
     }
 
+    /// <summary>Fill of the form rows and composers that hold these inputs.</summary>
+    public static Brush FormRowBackground { get; } = new SolidColorBrush(Color.FromArgb(0x18, 0xFF, 0xFF, 0xFF));
+
     public string Text { get => Box.Text; set => Box.Text = value; }
     public void Clear() => Box.Clear();
     public void Focus() => Box.Focus();

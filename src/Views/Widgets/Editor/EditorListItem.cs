@@ -187,4 +187,12 @@ public sealed class EditorListItem : Border
 
     /// <summary>在尾插序列末尾（删除钮之后）追加一个元素。</summary>
     public void AddTrailing(FrameworkElement element) => _trailingHost.Children.Add(element);
+
+    /// <summary>Scrolling frame around a list of these rows.</summary>
+    public static Border CreateListBorder(Panel rows) => new()
+    {
+        CornerRadius = new CornerRadius(10),
+        Margin = new Thickness(0, 0, 0, 10),
+        Child = new ScrollViewer { Content = rows, MaxHeight = 360, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }
+    };
 }

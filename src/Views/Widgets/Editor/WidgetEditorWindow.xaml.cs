@@ -36,7 +36,7 @@ namespace SydaFen.Views.Widgets.Editor
             SourceInitialized += (_, _) =>
                 BackdropService.ApplyGlass(this,
                     BackdropService.BackdropKind.Acrylic,
-                    preferBackdrop: true);
+                    transparentBackground: true);
 
             // PreviewKeyDown runs before child controls see the key. Escape closes the window even
             // while a list item is editing, and Ctrl+Z goes to UndoRequested before a text box can
