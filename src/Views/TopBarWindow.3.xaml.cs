@@ -6,16 +6,13 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Interop;
 using System.Windows.Media;
-using SydaFen.Diagnostics;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using SydaFen.Models;
 using SydaFen.Services;
 using SydaFen.Services.Appearance;
 using SydaFen.Services.Lyrics;
-using SydaFen.Services.Taskbar;
 using SydaFen.Services.Win32;
-using SydaFen.ViewModels;
 using TextBlock = System.Windows.Controls.TextBlock;
 
 namespace SydaFen.Views;

@@ -7,7 +7,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using SydaFen.Services;
 using SydaFen.Services.Appearance;
-using SydaFen.Services.Setup;
 using SydaFen.Services.Snip;
 using SydaFen.Services.Win32;
 using SydaFen.Views.Hub;

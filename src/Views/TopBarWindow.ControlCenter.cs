@@ -8,9 +8,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using SydaFen.Services;
 using SydaFen.Services.Appearance;
-using SydaFen.Services.Dock;
 using SydaFen.Services.Win32;
-using SydaFen.Services.Personalization;
 
 namespace SydaFen.Views;
 

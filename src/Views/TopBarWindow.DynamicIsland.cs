@@ -15,18 +15,10 @@ using System.Windows.Threading;
 using SydaFen.Models;
 using SydaFen.Services;
 using SydaFen.Services.Appearance;
-using SydaFen.Services.Clipboard;
 using SydaFen.Services.Hardware;
-using SydaFen.Services.Health;
 using SydaFen.Services.Lyrics;
-using SydaFen.Services.Memory;
-using SydaFen.Services.Network;
-using SydaFen.Services.SystemMonitor;
 using SydaFen.Services.Tasks;
-using SydaFen.Services.Todo;
 using SydaFen.Services.Win32;
-using SydaFen.TaskManager;
-using SydaFen.TaskManager.Page;
 using SydaFen.Views;
 using ListViewItem = System.Windows.Controls.ListViewItem;
 

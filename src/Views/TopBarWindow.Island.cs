@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using SydaFen.Helpers;
 using SydaFen.Models;
 using SydaFen.Services;
 using SydaFen.Services.Win32;

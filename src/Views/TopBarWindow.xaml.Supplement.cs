@@ -8,7 +8,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using SydaFen.Services;
 using SydaFen.Services.Appearance;
-using SydaFen.Services.TopIsland;
 using SydaFen.Services.Lyrics;
 using WpfApplication = System.Windows.Application;
 using WpfBrush = System.Windows.Media.Brush;
