@@ -179,7 +179,7 @@ namespace SydaFen.Views
                 hostPercent < 100 &&
                 hostPercent < threshold)
             {
-                results.Add(new BatteryAlertTarget("host:pc", "电脑本机", hostPercent, deviceLost: false));
+                results.Add(new BatteryAlertTarget("host:pc", "电脑本机", hostPercent, IsCharging: false));
             }
 
             if (bluetoothDevices != null)
@@ -195,7 +195,7 @@ namespace SydaFen.Views
                         ? device.DeviceId
                         : "bt:" + device.Name;
                     string deviceName = string.IsNullOrWhiteSpace(device.Name) ? "蓝牙设备" : device.Name.Trim();
-                    results.Add(new BatteryAlertTarget(deviceId, deviceName, device.BatteryPercent, deviceLost: false));
+                    results.Add(new BatteryAlertTarget(deviceId, deviceName, device.BatteryPercent, IsCharging: false));
                 }
             }
 

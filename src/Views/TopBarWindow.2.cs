@@ -261,7 +261,8 @@ public partial class TopBarWindow
     /// 设备格：**不固定列数**。按设备数动态重排 UniformGrid 的列与行，每格 94px，
     /// 需要时横向滚动，所有设备全量可见。
     /// </summary>
-    internal void RefreshSystemMonitorDevices(SystemInfoService? info, int fallbackBatteryPct = -1, bool fallbackCharging = false, bool fallbackAc = true)
+    // Every call re-reads the devices, so force (asked for by the island modules panel) is always met.
+    internal void RefreshSystemMonitorDevices(SystemInfoService? info, int fallbackBatteryPct = -1, bool fallbackCharging = false, bool fallbackAc = true, bool force = false)
     {
         if (IslandSysDevicesHost is null) return;
         IslandSysDevicesHost.Children.Clear();

@@ -303,7 +303,7 @@ public partial class TopBarWindow : System.Windows.Window
                         playlistCardSlot.CoverImage.Source = cachedCover;
                         playlistCardSlot.CoverImage.Visibility = Visibility.Visible;
                         playlistCardSlot.FallbackGlyph.Visibility = Visibility.Collapsed;
-                        playlistCardSlot.AccentColor = TopBarWindow.GetCachedCoverAccent(cachedCover);
+                        playlistCardSlot.AccentColor = this.GetCachedCoverAccent(cachedCover);
                     }
                 }
                 else
@@ -619,7 +619,7 @@ public partial class TopBarWindow : System.Windows.Window
 
     private void OnPlaylistViewportPreviewMouseWheel(object sender, MouseWheelEventArgs e)
     {
-        if (!this._musicPlaylistOpen || this._currentPage != DynamicIslandPolicy.IslandPage.Music || e.Delta == 0)
+        if (!this._musicPlaylistOpen || this._currentPage != DynamicIslandPage.Music || e.Delta == 0)
             return;
         // Wheel down (negative delta) moves to the next track.
         this.StepPlaylistFocus(e.Delta < 0 ? 1 : -1);

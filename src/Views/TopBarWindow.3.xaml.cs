@@ -529,7 +529,7 @@ public partial class TopBarWindow : Window
         if (svc == null) return;
 
         // 关机/重启前先关闭弹出层
-        if (action is SystemPowerAction.Shutdown or SystemPowerAction.Reboot)
+        if (action is SystemPowerAction.Shutdown or SystemPowerAction.Restart)
             ClosePopups();
 
         // Only Succeeded is consulted; any other detail of the result is ignored here.
@@ -537,7 +537,7 @@ public partial class TopBarWindow : Window
         if (executed)
         {
             // Lock and suspend close the popups only after success.
-            if (action is SystemPowerAction.Lock or SystemPowerAction.Suspend)
+            if (action is SystemPowerAction.Lock or SystemPowerAction.Sleep)
                 ClosePopups();
             return;
         }

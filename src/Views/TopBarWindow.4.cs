@@ -612,7 +612,7 @@ public partial class TopBarWindow : Window
             EventHandler onShiftChanged = (_, _) =>
             {
                 // 每帧前跑实时镜头 Tick
-                SydaFen.Services.Appearance.ClearGlassService.RequestHeroWindowTickBeforeTopBarFrame();
+                SydaFen.Services.Appearance.LiveBackdropCaptureService.RequestImmediateCapture();
             };
             _popupShiftHandlers[shift] = onShiftChanged;
             shift.Changed += onShiftChanged;
@@ -653,6 +653,24 @@ public partial class TopBarWindow : Window
         // DockIconScale is shown as a percentage: 1.25 becomes 125.
         CcDockSizeSlider.SetValueSilent(Math.Round(s.DockIconScale * 100));
         CcLaunchpadSizeSlider.SetValueSilent(s.LaunchpadIconSize);
+    }
+    // Once a popup has slid in, its surface gets the current glass or popup brush.
+    private void ApplyPopupSurface(bool open)
+    {
+        if (open) UpdatePopupGlass();
+    }
+    // Re-anchors the open popups to their current size: the control center is refitted, and
+    // nudging the offset makes WPF recompute each popup's placement.
+    private void UpdatePopupLayoutNow()
+    {
+        if (ControlCenterPopup.IsOpen) FitControlCenterHeight();
+        foreach (var popup in new[] { ControlCenterPopup, ThemingCenterPopup })
+        {
+            if (!popup.IsOpen) continue;
+            var offset = popup.HorizontalOffset;
+            popup.HorizontalOffset = offset + 1;
+            popup.HorizontalOffset = offset;
+        }
     }
     private void OnPopupClosed(object? sender, EventArgs e)
     {

@@ -151,11 +151,6 @@ namespace SydaFen.Views
             public bool IsHovered;
             public System.Windows.Media.Imaging.BitmapSource? AppliedCover;
         }
-        /// <summary>
-        /// Shorter alias for CreateFrozen used by the tile brush table.
-        /// </summary>
-        private static SolidColorBrush Frozen(byte a, byte r, byte g, byte b)
-            => CreateFrozen(a, r, g, b);
         private sealed class QuickTile
         {
             public Button Root = null!;
@@ -373,19 +368,6 @@ namespace SydaFen.Views
                 PillHeight = pillHeight,
                 UpdateVisual = UpdateFillVisual,
             };
-        }
-        /// <summary>
-        /// Keys keep their CCGroupOrder sequence. A null list counts as empty, and duplicates in
-        /// the order list are not removed.
-        /// </summary>
-        private List<string> VisibleCCGroupOrder()
-        {
-            var o = _settings.PageVisibility.Normalized();
-            // Preserve the normalized order, skipping the keys listed in CCGroupVisible.
-            var visibleKeys = new HashSet<string>(o.CCGroupVisible ?? []);
-            return (o.CCGroupOrder ?? [])
-                .Where(k => !visibleKeys.Contains(k))
-                .ToList();
         }
     }
 }

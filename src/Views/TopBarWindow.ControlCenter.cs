@@ -305,7 +305,7 @@ public partial class TopBarWindow
         }
         else if (danger)
         {
-            btn.Background = ClearGlassService.Background<SolidColorBrush>(
+            btn.Background = ClearGlassService.Background(
                 new SolidColorBrush(Color.FromArgb(216, 255, 69, 58)),
                 "PowerDangerBadge");
             btn.BorderBrush = new SolidColorBrush(Color.FromArgb(112, 248, 113, 113));
@@ -398,9 +398,9 @@ public partial class TopBarWindow
         _proximityOwned = true;
         _hideTimer.Stop();
         _hideTimer.Interval = TimeSpan.FromSeconds(30);
-        // While the island is Active or Expanding, hit-testing is left as it is, so it is not
+        // While the island shows a toast or is expanded, hit-testing is left as it is, so it is not
         // turned off under an open island.
-        if (_lastAppliedState is not (DynamicIslandState.Active or DynamicIslandState.Expanding))
+        if (_lastAppliedState is not (DynamicIslandState.Toast or DynamicIslandState.Expanded))
         {
             IsHitTestVisible = IsRevealed;
         }
@@ -540,7 +540,7 @@ public partial class TopBarWindow
             ControlCenterPopup.Opened += (_, _) =>
             {
                 FitControlCenterHeight();
-                SyncQuickPanel(refreshState: true);
+                SyncQuickPanel(firstOpen: true);
                 OnSoundCardOpened();
                 _quickTimer.Start();
             };
@@ -633,7 +633,7 @@ public partial class TopBarWindow
                         TopBarLayoutPolicy.DockPopupScrollerMaxHeight(
                             dockTopDip,
                             screenTopDip,
-                            verticalOffsetLift: 148));
+                            chromeHeightDip: 148));
                 }
                 catch
                 {
@@ -671,7 +671,7 @@ public partial class TopBarWindow
         }
 
         RadioService.RefreshAsync();
-        SyncQuickPanel(refreshState: false);
+        SyncQuickPanel(firstOpen: false);
     }
 
     private void OnRadioChanged()

@@ -386,7 +386,7 @@ public partial class TopBarWindow : IComponentConnector
 		e.Handled = true;
 	}
 
-	internal void ApplyIslandState(bool animate)
+	internal void ApplyIslandState(bool animate = true)
 	{
 		// Guards against re-entry, since rendering can trigger another state apply. The finally
 		// block always clears the flag, even if rendering throws.
@@ -445,7 +445,7 @@ public partial class TopBarWindow : IComponentConnector
 			// app monitor (or the fallback) is switched off.
 			if (dynamicIslandState == DynamicIslandState.Expanded && _currentPage == DynamicIslandPage.SystemMonitor && !_clipboardOpen)
 			{
-				CurrentSystemMonitorService(requestRefresh: true)?.SetActive(active: true);
+				CurrentSystemMonitorService(createFallbackIfDetached: true)?.SetActive(active: true);
 			}
 			else
 			{
@@ -694,7 +694,7 @@ public partial class TopBarWindow : IComponentConnector
 		IslandCompactWeather.Visibility = (hasWeather ? Visibility.Visible : Visibility.Collapsed);
 		IslandEqualizer.Visibility = (mediaActive && !showCompactLyric ? Visibility.Visible : Visibility.Collapsed);
 		IslandCompactPomodoro.Visibility = (hasTimer ? Visibility.Visible : Visibility.Collapsed);
-		double width = DynamicIslandPolicy.CompactPillWidth(hasWeather, hasTimer, mediaActive, hasExpandedMeasurement: false, _screenWidthDip, hasBattery, showCompactLyric);
+		double width = DynamicIslandPolicy.CompactPillWidth(hasWeather, hasTimer, mediaActive, hasToast: false, _screenWidthDip, hasBattery, showCompactLyric);
 		if (!showCompactLyric)
 		{
 			Bar.Padding = new Thickness(12.0, 0.0, 12.0, 0.0);
@@ -729,7 +729,7 @@ public partial class TopBarWindow : IComponentConnector
 			Bar.CornerRadius = new CornerRadius(12.0);
 			Bar.Margin = new Thickness(4.0, 2.0, 4.0, 2.0);
 			base.IsHitTestVisible = true;
-			RevealSurface(targetTranslateY: 0.0, animate);
+			RevealSurface(targetY: 0.0, animate);
 			if (surfaceChanged)
 			{
 				ApplyPillBackground();

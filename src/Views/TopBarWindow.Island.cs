@@ -257,7 +257,7 @@ public partial class TopBarWindow
     /// <summary>折叠药丸：点击唤起展开面板（同时结束 Toast）。</summary>
     private void OnBarCompactClick(object? sender, MouseButtonEventArgs e)
     {
-        if (_lastAppliedState is DynamicIslandState.CompactPill or DynamicIslandState.CompactHovered)
+        if (_lastAppliedState is DynamicIslandState.CompactPill)
         {
             // The click ends any toast, so revealing shows the panel instead of the toast.
             _hasToast = false; _toastTimer?.Stop();
@@ -587,7 +587,7 @@ public partial class TopBarWindow
     /// <summary>光标是否落在折叠药丸 / Toast 范围内。</summary>
     internal bool IsPointerOverBarOrToast(NativeMethods.POINT cursor)
     {
-        var over = _lastAppliedState is DynamicIslandState.CompactPill or DynamicIslandState.CompactHovered;
+        var over = _lastAppliedState is DynamicIslandState.CompactPill;
         // Only the collapsed states count, and the bar is tested with 1 px of padding.
         return over && IsVisible && ContainsPhysical(Bar, cursor, 1.0);
     }

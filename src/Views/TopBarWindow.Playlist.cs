@@ -303,7 +303,7 @@ public partial class TopBarWindow
         IslandPlaylistViewport.PreviewMouseMove += OnPlaylistViewportMouseMove;
         IslandPlaylistViewport.PreviewMouseLeftButtonUp += OnPlaylistViewportMouseUp;
         // Losing capture ends the drag at once, without a settle animation.
-        IslandPlaylistViewport.LostMouseCapture += (_, _) => EndPlaylistDrag(animate: false);
+        IslandPlaylistViewport.LostMouseCapture += (_, _) => EndPlaylistDrag(commitSnap: false);
         Closed += (_, _) => StopPlaylistSpring();
     }
 

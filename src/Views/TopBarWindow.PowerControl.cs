@@ -123,7 +123,7 @@ public partial class TopBarWindow
             int near = DynamicIslandPolicy.NearestPlaylistIndexFromOffset(projectedOffset, _playlistCardSlots.Count, ResolvePlaylistViewportWidth(), PlaylistSlotWidth);
             // Adding the window start turns it into a playlist index. The snap animation inherits
             // 45% of the fling, capped at ±1100 px/s.
-            FocusPlaylistIndex(_playlistWindowStart + near, animate: true, releaseVelocityX: Math.Clamp(releaseVelocity * 0.45, -1100, 1100));
+            FocusPlaylistIndex(_playlistWindowStart + near, animate: true, carryVelocity: Math.Clamp(releaseVelocity * 0.45, -1100, 1100));
         }
     }
 
@@ -300,8 +300,8 @@ public partial class TopBarWindow
 
             // The execute button is kept in a field. The cancel button is only wired to
             // ClearPendingConfirm.
-            _powerConfirmExecuteBtn = BuildCompactPillButton("CcPowerConfirmExecuteBtn", "确认执行", accent: true, danger: false, onClick: ExecutePendingConfirmAction);
-            var cancelBtn = BuildCompactPillButton("CcPowerConfirmCancelBtn", "取消", accent: false, danger: false, onClick: ClearPendingConfirm);
+            _powerConfirmExecuteBtn = BuildCompactPillButton("CcPowerConfirmExecuteBtn", "确认执行", primary: true, danger: false, onClick: ExecutePendingConfirmAction);
+            var cancelBtn = BuildCompactPillButton("CcPowerConfirmCancelBtn", "取消", primary: false, danger: false, onClick: ClearPendingConfirm);
             Grid.SetColumn(_powerConfirmExecuteBtn, 0);
             Grid.SetColumn(cancelBtn, 2);
             btnGrid.Children.Add(_powerConfirmExecuteBtn);

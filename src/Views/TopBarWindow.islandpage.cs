@@ -122,8 +122,8 @@ public partial class TopBarWindow
         IslandCompactPanel.Visibility = Visibility.Collapsed;
         IslandExpandedPanel.Visibility = Visibility.Collapsed;
 
-        var cardWidth = DynamicIslandPolicy.CompactPillWidth(hasBattery: false, mediaPlaying: false,
-            pomodoroActive: false, toastVisible: true, screenWidth: _screenWidthDip);
+        var cardWidth = DynamicIslandPolicy.CompactPillWidth(hasWeather: false, hasPomodoro: false, hasMedia: false,
+            hasToast: true, availableScreenDip: _screenWidthDip, hasBattery: false);
         // The window is 8 wider than the card for the 4px bar margin on each side. Height 34 is
         // the 30px bar plus 2+2 margin. Left centers it, e.g. screen left 0, width 1920, Width 308
         // gives 806.
