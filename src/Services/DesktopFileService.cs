@@ -135,7 +135,7 @@ public sealed class DesktopFileService : IDisposable
     private static string ResolveLnkTargetSafe(string lnkPath)
     {
         if (!lnkPath.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase)) return "";
-        try { return AppScanService.ResolveShortcut(lnkPath).TargetPath; }
+        try { return AppScanService.ResolveShortcut(lnkPath).target; }
         catch { return ""; }
     }
 

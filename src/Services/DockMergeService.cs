@@ -122,10 +122,10 @@ namespace SydaFen.Services
             // Phase 3: add running-but-not-pinned apps (ephemeral items).
             // Insert before the trailing special items (trash / add / control-center)
             // so ephemeral window tiles appear to the left of the system group.
-            var trashIdx = FindSpecialIndex(items, "trash");
-            // The insert point falls back from trash to add to controlcenter to the end of the
-            // list, so new ephemerals always land before the first system tile found.
-            if (trashIdx < 0) trashIdx = FindSpecialIndex(items, "add");
+            // The group starts at add (EnsureAnchoredUtilities puts it just before trash), so the
+            // insert point is add, then trash, then controlcenter, then the end of the list.
+            var trashIdx = FindSpecialIndex(items, "add");
+            if (trashIdx < 0) trashIdx = FindSpecialIndex(items, "trash");
             if (trashIdx < 0) trashIdx = FindSpecialIndex(items, "controlcenter");
             if (trashIdx < 0) trashIdx = items.Count;
             var ephemeralInsertIdx = trashIdx;
