@@ -12,14 +12,21 @@ internal static class WpfShim
     {
         AssemblyLoadContext.Default.Resolving += (context, name) =>
         {
-            if (name.Name != "PresentationFramework") return null;
-            var path = Path.Combine(Path.GetTempPath(), "fenrinor-shim-" + Environment.ProcessId, "PresentationFramework.dll");
+            // [dock] PresentationCore holds ImageSource, the type of DockItem's icon.
+            var typeName = name.Name switch
+            {
+                "PresentationFramework" => "System.Windows.Application",
+                "PresentationCore" => "System.Windows.Media.ImageSource",
+                _ => null
+            };
+            if (typeName == null) return null;
+            var path = Path.Combine(Path.GetTempPath(), "fenrinor-shim-" + Environment.ProcessId, name.Name + ".dll");
             if (!File.Exists(path))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-                var builder = new PersistedAssemblyBuilder(new AssemblyName("PresentationFramework") { Version = name.Version }, typeof(object).Assembly);
-                var module = builder.DefineDynamicModule("PresentationFramework");
-                var app = module.DefineType("System.Windows.Application", TypeAttributes.Public | TypeAttributes.Class);
+                var builder = new PersistedAssemblyBuilder(new AssemblyName(name.Name!) { Version = name.Version }, typeof(object).Assembly);
+                var module = builder.DefineDynamicModule(name.Name!);
+                var app = module.DefineType(typeName, TypeAttributes.Public | TypeAttributes.Class);
                 app.DefineDefaultConstructor(MethodAttributes.Public);
                 app.CreateType();
                 builder.Save(path);
