@@ -161,4 +161,36 @@ public class MonitorTests
         Assert.Equal(new[] { "Google Chrome", "nopath", "tool" }, InspectorApps.Top(apps, cpu: true).Select(a => a.Name));
         Assert.Equal("tool", InspectorApps.Top(apps, cpu: false)[0].Name);
     }
+
+    [Fact]
+    public void EndPlanTakesVerifiedRootsAndTheirLaterStartedDescendants()
+    {
+        var nodes = new[]
+        {
+            new ProcessTreeNode(300, 200, 50, "c"),   // grandchild listed before its parent
+            new ProcessTreeNode(200, 100, 20, "b"),
+            new ProcessTreeNode(100, 1, 10, "app"),
+            new ProcessTreeNode(400, 100, 5, "old"),  // started before the root: a reused parent PID
+            new ProcessTreeNode(500, 1, 10, "app"),
+        };
+        var seeds = new[] { new ProcessTreeNode(100, 0, 10, "APP"), new ProcessTreeNode(500, 0, 11, "app") };
+        Assert.Equal(new[] { 100, 200, 300 }, ApplicationEndPlan.Select(nodes, seeds).Select(n => n.Pid).OrderBy(p => p));
+    }
+
+    [Fact]
+    public void InspectorProtectionNamesTheFirstFailingCheckAndCpuDeltaNormalisesByCores()
+    {
+        Assert.Equal("系统/本程序，仅查看", ProcessInspectorService.Protection(4, "x", 1, 1, 1, 1, 9, true, false, "p"));
+        Assert.Equal("进程已变更，请刷新", ProcessInspectorService.Protection(50, "x", 1, 2, 1, 1, 9, true, false, "p"));
+        Assert.Equal("其他会话，仅查看", ProcessInspectorService.Protection(50, "x", 1, 1, 2, 1, 9, true, false, "p"));
+        Assert.Equal("前台/状态未知，仅查看", ProcessInspectorService.Protection(50, "x", 1, 1, 1, 1, 0, true, false, "p"));
+        Assert.Equal("受保护，仅查看", ProcessInspectorService.Protection(50, "explorer", 1, 1, 1, 1, 9, true, false, "p"));
+        Assert.Equal("受保护，仅查看", ProcessInspectorService.Protection(50, "x", 1, 1, 1, 1, 9, false, false, "p"));
+        Assert.Equal("路径未知，仅查看", ProcessInspectorService.Protection(50, "x", 1, 1, 1, 1, 9, true, false, null));
+
+        long second = System.Diagnostics.Stopwatch.Frequency;
+        Assert.Equal(12.5, ProcessInspectorService.CpuDelta(0, 5_000_000, 0, second, 4)!.Value, 6);
+        Assert.Null(ProcessInspectorService.CpuDelta(10, 5, 0, second, 4));
+        Assert.Null(ProcessInspectorService.CpuDelta(0, 5, 0, second / 10, 4));
+    }
 }
