@@ -8,31 +8,14 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using SydaFen.Services.Win32;
-using SydaFen.Services.Woowa;
 using SydaFen.Services.Snip;
 using SydaFen.Services.Appearance;
-using SydaFen.Services.Streaming;
-using SydaFen.Services.System;
-using SydaFen.Services.Utilities;
-using SydaFen.Services.Battery;
-using SydaFen.Services.AirPods;
-using SydaFen.Services.Media;
-using SydaFen.Services.Clipboard;
-using SydaFen.ViewModels;
 
 using SydaFen.Services;
-using SydaFen.Services.History;
-using SydaFen.Services.Events;
 using SydaFen.Models;
-using SydaFen.Services.AI;
-using SydaFen.Services.Notify;
 using MediaBrush = System.Windows.Media.Brush;
 using Microsoft.Win32;
 using SydaFen.Views.ControlCenter;
-using SydaFen.Services.Links;
-using SydaFen.Services.Launcher;
-using SydaFen.Services.Finance;
-using SydaFen.Services.Markets;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 using System.Runtime.InteropServices;
@@ -629,7 +612,7 @@ public partial class TopBarWindow : Window
             EventHandler onShiftChanged = (_, _) =>
             {
                 // 每帧前跑实时镜头 Tick
-                SydaFen.Services.Appearance.ClearGlassService.RequestHeroWindowTickBeforeTopBarFrame();
+                SydaFen.Services.Appearance.LiveBackdropCaptureService.RequestImmediateCapture();
             };
             _popupShiftHandlers[shift] = onShiftChanged;
             shift.Changed += onShiftChanged;
@@ -670,6 +653,24 @@ public partial class TopBarWindow : Window
         // DockIconScale is shown as a percentage: 1.25 becomes 125.
         CcDockSizeSlider.SetValueSilent(Math.Round(s.DockIconScale * 100));
         CcLaunchpadSizeSlider.SetValueSilent(s.LaunchpadIconSize);
+    }
+    // Once a popup has slid in, its surface gets the current glass or popup brush.
+    private void ApplyPopupSurface(bool open)
+    {
+        if (open) UpdatePopupGlass();
+    }
+    // Re-anchors the open popups to their current size: the control center is refitted, and
+    // nudging the offset makes WPF recompute each popup's placement.
+    private void UpdatePopupLayoutNow()
+    {
+        if (ControlCenterPopup.IsOpen) FitControlCenterHeight();
+        foreach (var popup in new[] { ControlCenterPopup, ThemingCenterPopup })
+        {
+            if (!popup.IsOpen) continue;
+            var offset = popup.HorizontalOffset;
+            popup.HorizontalOffset = offset + 1;
+            popup.HorizontalOffset = offset;
+        }
     }
     private void OnPopupClosed(object? sender, EventArgs e)
     {
