@@ -51,13 +51,20 @@ public class MonitorTests
     }
 
     [Fact]
-    public void DailyCountRoundTripsAndReadsAnythingElseAsZero()
+    public void DailyCountIncrementsPerDayAndLeavesACorruptFileAlone()
     {
-        // TryLoad/TryIncrement log through App on failure, which needs WPF; the file format is tested here.
-        Assert.Equal(7, DailyCleanCountStore.ParseJson(DailyCleanCountStore.BuildJson(7)));
-        Assert.Equal(0, DailyCleanCountStore.ParseJson("{\"Count\":-3}"));
+        var dir = TempFolder();
+        var day = new DateTime(2024, 1, 18);
+        Assert.Equal((true, 0), DailyCleanCountStore.TryLoad(day, dir));
+        Assert.True(DailyCleanCountStore.TryIncrement(day, dir));
+        Assert.True(DailyCleanCountStore.TryIncrement(day, dir));
+        Assert.Equal((true, 2), DailyCleanCountStore.TryLoad(day, dir));
+
+        var path = Path.Combine(dir, "clean-count-20240119.json");
+        File.WriteAllText(path, "{\"Count\":\"5\"}");
+        Assert.False(DailyCleanCountStore.TryIncrement(new DateTime(2024, 1, 19), dir));
+        Assert.Equal("{\"Count\":\"5\"}", File.ReadAllText(path));
         Assert.Equal(0, DailyCleanCountStore.ParseJson("{\"Count\":\"5\"}"));
-        Assert.Equal(0, DailyCleanCountStore.ParseJson("not json"));
     }
 
     [Fact]
