@@ -6,16 +6,13 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Interop;
 using System.Windows.Media;
-using SydaFen.Diagnostics;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using SydaFen.Models;
 using SydaFen.Services;
 using SydaFen.Services.Appearance;
 using SydaFen.Services.Lyrics;
-using SydaFen.Services.Taskbar;
 using SydaFen.Services.Win32;
-using SydaFen.ViewModels;
 using TextBlock = System.Windows.Controls.TextBlock;
 
 namespace SydaFen.Views;
@@ -532,7 +529,7 @@ public partial class TopBarWindow : Window
         if (svc == null) return;
 
         // 关机/重启前先关闭弹出层
-        if (action is SystemPowerAction.Shutdown or SystemPowerAction.Reboot)
+        if (action is SystemPowerAction.Shutdown or SystemPowerAction.Restart)
             ClosePopups();
 
         // Only Succeeded is consulted; any other detail of the result is ignored here.
@@ -540,7 +537,7 @@ public partial class TopBarWindow : Window
         if (executed)
         {
             // Lock and suspend close the popups only after success.
-            if (action is SystemPowerAction.Lock or SystemPowerAction.Suspend)
+            if (action is SystemPowerAction.Lock or SystemPowerAction.Sleep)
                 ClosePopups();
             return;
         }
