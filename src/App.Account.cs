@@ -73,5 +73,21 @@ public partial class App
     }
 
     /// <summary>Hides the shell's windows while the gate is up; OnShellUnlocked shows them again.</summary>
-    partial void HideShellForLock();
+    private void HideShellForLock()
+    {
+        Widgets?.HideAllForLock();
+        TopBar?.CloseUtilityHubForLock();
+        Launchpad?.Hide();
+        TopBar?.Hide();
+        Dock?.Hide();
+        _fileZone?.Hide();
+    }
+
+    partial void OnShellUnlocked()
+    {
+        TopBar?.Show();
+        Dock?.Show();
+        _fileZone?.Show();
+        Widgets?.ShowAllAfterUnlock();
+    }
 }

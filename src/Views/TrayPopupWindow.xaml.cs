@@ -163,7 +163,7 @@ public partial class TrayPopupWindow : Window {
             // Captures smaller than 4 px are skipped.
             var preShot = ComputePreShowShellPhysicalRect(anchor);
             if (preShot.Width >= 4 && preShot.Height >= 4)
-                LiveBackdropCaptureService.CaptureNowSync("TrayGlassShell", preShot, hideHosts: true, delayMs: 80);
+                LiveBackdropCaptureService.CaptureNowSync("TrayGlassShell", preShot, highPriority: true, timeoutMs: 80);
             Show();
         }
         Activate();

@@ -1191,6 +1191,36 @@ public static class ClearGlassService
     }
 
     /// <summary>
+    /// Paints a bordered element from the live capture taken for it over tintRect (physical
+    /// pixels) before its window is shown, so the first frame is not an opaque placeholder.
+    /// nativeSize is the element's size in DIPs. False when glass is off or no capture is ready;
+    /// the caller then keeps its ordinary palette.
+    /// </summary>
+    public static bool PrePaintLiveElement(Window window, FrameworkElement element, Rect tintRect, Size nativeSize, double blurRadius, out float luma)
+    {
+        luma = 0.5f;
+        if (!Enabled || !EffectsAllowed || element is not Border border ||
+            !LiveBackdropCaptureService.TryGetBackdrop(LiveTargetKey(window.GetType().Name, element), tintRect, out AtriumBackdrop? backdrop, out Rect rect) ||
+            backdrop is null)
+        {
+            return false;
+        }
+        AppSettings saved = (System.Windows.Application.Current as App)?.Settings ?? new AppSettings();
+        GlassParameters parameters = MaterialParameters(GlassParameters.Read(saved)) with { Blur = blurRadius };
+        AtriumFullGlassSpec spec = AtriumFullGlassSpec.FromParameters(parameters, nativeSize, ThemeService.IsDark, ThemeService.IsLensIce);
+        BitmapSource? rendered = AtriumGlassRenderer.RenderFullGlassPanel(backdrop, rect, nativeSize, border.CornerRadius.TopLeft, spec, out luma, 512);
+        if (rendered is null)
+        {
+            return false;
+        }
+        RecordPanelLuminance(element, luma);
+        var brush = new ImageBrush(rendered) { Stretch = Stretch.Fill };
+        brush.Freeze();
+        border.Background = brush;
+        return true;
+    }
+
+    /// <summary>
     /// Builds a standalone background brush for a panel in the same order as Plate.Paint. The order
     /// is preset face, then tint, then live capture or wallpaper crop through the full renderer,
     /// then the tuned wallpaper composite, then the fallbacks. The auth gate and theme-excluded

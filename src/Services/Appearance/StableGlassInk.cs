@@ -66,7 +66,7 @@ internal static class StableGlassInk
     internal static bool IsExplicitlyDisabled(DependencyObject target) =>
         target.ReadLocalValue(EnabledProperty) is bool value && !value;
 
-    internal static void SetThemeRole(TextBlock text, bool secondary) =>
+    internal static void SetThemeRole(TextBlock text, bool secondary = false) =>
         text.SetValue(RoleProperty, secondary ? 1 : 0);
 
     internal static void SetSemanticRole(TextBlock text) => text.SetValue(RoleProperty, 2);

@@ -615,7 +615,7 @@ namespace SydaFen.Services.Win32
 
                     double aspect = WindowThumbnailService.GetWindowAspectRatio(h);
                     var (cardWidth, cardHeight, previewHeight) =
-                        WindowSwitcherLayoutPolicy.ComputeCardDimensions(basePreviewHeight, aspect);
+                        WindowSwitcherLayoutPolicy.ComputeCardDimensions(basePreviewHeight, aspect, 1);
 
                     string? exePath = RunningAppsService.GetProcessExePath(pid);
                     // When the executable path cannot be read, the window title stands in as the
