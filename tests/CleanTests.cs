@@ -213,6 +213,23 @@ public sealed class CleanTests : IDisposable
     }
 
     [Fact]
+    public void PopupGuardSwitchPersistsForTheNextStart()
+    {
+        var file = Path.Combine(_dir, "popup", "popup-permissions.json");
+        Assert.True(new PopupPermissionService(file).GuardEnabled);
+        Assert.True(new PopupPermissionService(file).SetGuardEnabled(false, out _));
+        Assert.False(new PopupPermissionService(file).GuardEnabled);
+    }
+
+    [Fact]
+    public void TrayButtonPointersFollowTheTargetBitness()
+    {
+        var bytes = BitConverter.GetBytes(0x1_FFFF_FFF0L);
+        Assert.Equal(new IntPtr(0x1_FFFF_FFF0L), TrayIconService.ReadPointer(bytes, 0, target64: true));
+        Assert.Equal(new IntPtr(0xFFFF_FFF0L), TrayIconService.ReadPointer(bytes, 0, target64: false));
+    }
+
+    [Fact]
     public void ElevatedTicketRoundTripRunsOnlyAnUntamperedTicket()
     {
         var source = Write("move/src.txt");
