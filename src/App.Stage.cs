@@ -24,13 +24,14 @@ public partial class App
         }
     }
 
-    partial void StartStageManager()
+    /// <summary>Windows a crashed run left stashed off screen come back at start, before sign-in.</summary>
+    partial void RecoverStageWindows()
     {
-        // Windows a crashed run left stashed off screen come back before anything else moves them.
         try { StageManagerService.RecoverOrphanedOnStartup(); }
         catch (Exception ex) { Log("stage: recovery failed: " + ex.Message); }
-        ApplyStageManagerSettingsCore();
     }
+
+    partial void StartStageManager() => ApplyStageManagerSettingsCore();
 
     /// <summary>Starts, updates or stops the stage manager and its strip from the settings.</summary>
     partial void ApplyStageManagerSettingsCore()

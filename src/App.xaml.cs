@@ -57,6 +57,7 @@ public partial class App : Application
         base.OnStartup(e);
         CheckSafeMode();
         Settings = SettingsService.Load();
+        RecoverStageWindows();
         InitAppearance();
         StartAuth();
     }
@@ -105,6 +106,7 @@ public partial class App : Application
 
     // Start-up hooks, each filled by its part's App.<Part>.cs.
     partial void CheckSafeMode();
+    partial void RecoverStageWindows();
     partial void InitAppearance();
     partial void StartAuth();
     partial void OnShellUnlocked();
