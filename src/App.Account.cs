@@ -76,6 +76,7 @@ public partial class App
     private void HideShellForLock()
     {
         Widgets?.HideAllForLock();
+        _widgetGallery?.HideGallery();
         TopBar?.CloseUtilityHubForLock();
         Launchpad?.Hide();
         TopBar?.Hide();

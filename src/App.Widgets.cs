@@ -30,7 +30,11 @@ public partial class App
 
     partial void ShowWidgetGalleryCore()
     {
-        _widgetGallery ??= new WidgetGalleryWindow();
+        if (_widgetGallery == null)
+        {
+            _widgetGallery = new WidgetGalleryWindow();
+            _widgetGallery.Closed += (_, _) => _widgetGallery = null;
+        }
         _widgetGallery.ShowGallery();
     }
 }

@@ -125,4 +125,13 @@ public sealed class WidgetsTests
         Assert.Equal(tomorrow.Max(p => p.temp), tomorrow[14].temp);
         Assert.Equal(5, WeatherCurveHelper.EvaluateTemperature(today, 6), 6);
     }
+
+    [Fact]
+    public void DailyQuoteAcceptsOnlyEnglishText()
+    {
+        Assert.True(DailyQuoteService.IsEnglishText("Brevity is the soul of wit."));
+        Assert.False(DailyQuoteService.IsEnglishText("千里之行，始于足下。 A journey"));
+        Assert.False(DailyQuoteService.IsEnglishText("   "));
+        Assert.False(DailyQuoteService.IsEnglishText("123 456"));
+    }
 }

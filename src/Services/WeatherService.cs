@@ -72,7 +72,9 @@ public sealed class WeatherService : IDisposable
         _isTestMode = testMode;
         _timer = new DispatcherTimer(DispatcherPriority.Background)
         { Interval = TimeSpan.FromMinutes(30) };
-        _timer.Tick += async (_, _) => await RefreshAsync();
+        // Forced: the last result is always just under 30 minutes old at a tick, so the cache
+        // check would skip every other refresh.
+        _timer.Tick += async (_, _) => await RefreshAsync(force: true);
         _retryTimer = new DispatcherTimer(DispatcherPriority.Background)
         { Interval = TimeSpan.FromSeconds(20) };
         // The tick stops its own timer first, so each failure schedules exactly one retry.
