@@ -81,6 +81,7 @@ public partial class App
         TopBar?.Hide();
         Dock?.Hide();
         _fileZone?.Hide();
+        _lyricsOverlay?.Hide();
     }
 
     partial void OnShellUnlocked()
@@ -89,5 +90,6 @@ public partial class App
         Dock?.Show();
         _fileZone?.Show();
         Widgets?.ShowAllAfterUnlock();
+        ShowLyricsOverlayAtStart();
     }
 }

@@ -4,7 +4,6 @@ using SydaFen.Services.Wallpaper;
 
 namespace SydaFen.Tests;
 
-// Out of the test build (tests csproj) while StaticWallpaperService waits in "not yet built".
 public class GlassLibraryTests
 {
     private static string TempDir()

@@ -145,6 +145,7 @@ namespace SydaFen.Views
                 if (App.CurrentApp?.Lyrics is { } lyr)
                     lyr.Changed -= OnLyricsChangedForSoundCard;
             }
+            App.CurrentApp?.Lyrics?.StopMetadataMonitor();
             AudioSessionService.Shared.Release();
             // Free the per-row caches so re-opens start fresh.
             _ccAppMixerHost?.Children.Clear();

@@ -1199,15 +1199,23 @@ public static class ClearGlassService
     public static bool PrePaintLiveElement(Window window, FrameworkElement element, Rect tintRect, Size nativeSize, double blurRadius, out float luma)
     {
         luma = 0.5f;
-        if (!Enabled || !EffectsAllowed || element is not Border border ||
-            !LiveBackdropCaptureService.TryGetBackdrop(LiveTargetKey(window.GetType().Name, element), tintRect, out AtriumBackdrop? backdrop, out Rect rect) ||
+        string windowTypeName = window.GetType().Name;
+        bool excludedFromThemeMaterial = IsExcludedFromThemeMaterial(windowTypeName);
+        // A preset face is painted by PanelBrush and Plate.Paint, not from the capture.
+        if (!Enabled || !EffectsAllowed || element is not Border border || (UsesPresetFace && !excludedFromThemeMaterial) ||
+            !LiveBackdropCaptureService.TryGetBackdrop(LiveTargetKey(windowTypeName, element), tintRect, out AtriumBackdrop? backdrop, out Rect rect) ||
             backdrop is null)
         {
             return false;
         }
         AppSettings saved = (System.Windows.Application.Current as App)?.Settings ?? new AppSettings();
-        GlassParameters parameters = MaterialParameters(GlassParameters.Read(saved)) with { Blur = blurRadius };
-        AtriumFullGlassSpec spec = AtriumFullGlassSpec.FromParameters(parameters, nativeSize, ThemeService.IsDark, ThemeService.IsLensIce);
+        // Same strength as PanelBrush, so the first frame matches the later repaint.
+        double strength = UsesFixedWorkbenchOpacity(windowTypeName, element.Name) ? FixedWorkbenchOpacity
+            : UsesWorkbenchBlur(windowTypeName, element.Name) ? GlassMaterialPolicy.Strength(saved.WorkbenchSurfaceOpacity)
+            : DesktopTintStrength(AppearanceService.GlobalOpacity);
+        GlassParameters parameters = MaterialParameters(GlassParameters.Read(saved)) with { Blur = blurRadius, Opacity = strength };
+        AtriumFullGlassSpec spec = AtriumFullGlassSpec.FromParameters(parameters, nativeSize,
+            !excludedFromThemeMaterial && ThemeService.IsDark, !excludedFromThemeMaterial && ThemeService.IsLensIce);
         BitmapSource? rendered = AtriumGlassRenderer.RenderFullGlassPanel(backdrop, rect, nativeSize, border.CornerRadius.TopLeft, spec, out luma, 512);
         if (rendered is null)
         {
