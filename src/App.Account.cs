@@ -82,6 +82,7 @@ public partial class App
         TopBar?.Hide();
         Dock?.Hide();
         _fileZone?.Hide();
+        _lyricsOverlay?.Hide();
     }
 
     partial void OnShellUnlocked()
@@ -90,5 +91,6 @@ public partial class App
         Dock?.Show();
         _fileZone?.Show();
         Widgets?.ShowAllAfterUnlock();
+        ShowLyricsOverlayAtStart();
     }
 }
