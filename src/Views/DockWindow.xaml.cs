@@ -92,7 +92,7 @@ public partial class DockWindow : Window
             _panel = FindChild<MagnificationPanel>(DockItems);
             if (_panel != null)
             {
-                _panel.MaxScale = App.CurrentApp.Settings.DockMaxScale;
+                _panel.MaxScale = SafeMode.Active ? 1.0 : App.CurrentApp.Settings.DockMaxScale;
                 _panel.WaveExpansionChanged += expansion =>
                 {
                     _waveExpansion = expansion;
@@ -166,7 +166,7 @@ public partial class DockWindow : Window
 
     public void SetMaxScale(double scale)
     {
-        if (_panel != null) _panel.MaxScale = scale;
+        if (_panel != null) _panel.MaxScale = SafeMode.Active ? 1.0 : scale;
         ApplyLayout();
     }
 

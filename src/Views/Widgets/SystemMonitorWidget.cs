@@ -535,7 +535,9 @@ public sealed class SystemMonitorWidget : UserControl, IDisposable, IWidgetSizeA
     private void SetCpuMode(CpuScheduleMode mode)
     {
         App.CurrentApp.CpuScheduler.SetMode(mode);
+        App.CurrentApp.Settings.CpuSchedulerMode = mode.ToString();
         RefreshCpuSchedulerDisplay();
+        DebounceSave();
     }
 
     private void OnBadgeCycleMode(object sender, MouseButtonEventArgs e)
@@ -714,7 +716,7 @@ public sealed class SystemMonitorWidget : UserControl, IDisposable, IWidgetSizeA
         // back on by itself.
         if (_emergencyStopCheck.IsChecked == true)
         {
-            App.CurrentApp.CpuScheduler.SetMode(CpuScheduleMode.Off);
+            SetCpuMode(CpuScheduleMode.Off);
             App.CurrentApp.Settings.MemoryAutoCleanEnabled = false;
             App.CurrentApp.MemoryOptimizer.SetAutoClean(false, (int)_thresholdSlider.Value);
             // Setting these boxes to false fires their own toggle handlers. Those handlers write
