@@ -337,6 +337,8 @@ public partial class SettingsPanel : System.Windows.Controls.UserControl, IDispo
 
             HideTaskbarSwitch.IsChecked = s.HideTaskbarOnStart;
             HideDesktopIconsSwitch.IsChecked = s.HideDesktopIcons;
+            WeatherAutoLocateSwitch.IsChecked = s.WeatherAutoLocate;
+            UpdateWeatherStatusText();
 
             DockIconScaleSlider.Value = s.DockIconScale;
             DockIconScaleValue.Text = $"{s.DockIconScale * 100:0}%";
