@@ -5,7 +5,7 @@ namespace SydaFen;
 
 /// <summary>
 /// [launchpad] The launchpad window: created hidden after sign-in and warmed up, so the first
-/// open is quick; the dock's launchpad item, the top bar and the launcher hotkey toggle it.
+/// open is quick; the dock's launchpad item toggles it (the program binds no launcher hotkey).
 /// </summary>
 public partial class App
 {

@@ -123,6 +123,35 @@ public class DockTests
     }
 
     [Fact]
+    public void OrganizeSortsLooseFilesIntoFoldersAndUndoPutsThemBack()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "fenrinor-organize-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        try
+        {
+            foreach (var name in new[] { "a.png", "b.txt", "c", "~$d.docx" })
+                File.WriteAllText(Path.Combine(dir, name), "");
+
+            Assert.Equal(3, DesktopFileService.OrganizeDirectories(new[] { dir }, dir));
+            Assert.True(File.Exists(Path.Combine(dir, "图片", "a.png")));
+            Assert.True(File.Exists(Path.Combine(dir, "其他", "c")));
+            Assert.True(File.Exists(Path.Combine(dir, "~$d.docx")));
+            // A second run finds everything already in place.
+            Assert.Equal(0, DesktopFileService.OrganizeDirectories(new[] { dir }, dir));
+            Assert.False(DesktopFileService.UndoLastOrganize());
+
+            File.WriteAllText(Path.Combine(dir, "e.zip"), "");
+            Assert.Equal(1, DesktopFileService.OrganizeDirectories(new[] { dir }, dir));
+            Assert.True(DesktopFileService.UndoLastOrganize());
+            Assert.True(File.Exists(Path.Combine(dir, "e.zip")));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
     public void TrayGridIsAtMostFiveWide()
     {
         Assert.Equal(1, TrayProtocol.ComputeGridColumns(0));

@@ -257,6 +257,10 @@ public partial class DockWindow : Window
         if (code == HshellFlash)
         {
             if (!_flashingWindows.Add(hwnd)) return;
+            // The UAC prompt's window is filtered out of scans unless tracked.
+            NativeMethods.GetWindowThreadProcessId(hwnd, out var pid);
+            if (string.Equals(ProcessNameCache.GetProcessName(pid, true), "consent", StringComparison.OrdinalIgnoreCase))
+                RunningAppsService.RegisterFlashingUacWindow(hwnd, pid);
             // A window of an app the dock has not listed yet shows up with the next scan.
             if (!_items.Any(i => i.Windows.Contains(hwnd))) _running?.RequestRescan();
             UpdateFlashing(hwnd);
@@ -323,13 +327,16 @@ public partial class DockWindow : Window
 
     private void OnItemsMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
-        var item = ItemFromEvent(e, out _);
+        var item = ItemFromEvent(e, out var container);
         if (item == null) return;
         e.Handled = true;
         _preview?.HidePreview();
         if (item.IsSpecial)
         {
             if (item.SpecialKey == "add") AddFromFilePicker();
+            // The tile is the control center's anchor: it opens above it, and a second click on
+            // it closes the panel instead of counting as an outside click.
+            else if (item.SpecialKey == "controlcenter") App.CurrentApp.ToggleControlCenterFromDock(container);
             else if (item.SpecialKey != "separator") LauncherService.Launch(item);
             return;
         }
@@ -488,7 +495,7 @@ public partial class DockWindow : Window
         var mode = (settings.DockAutoHideMode ?? "app").Trim().ToLowerInvariant();
         if (mode is not ("app" or "all")) return false;
         if (now < _revealedUntilMs && !_isAutoHidden) return false;
-        if (_preview is { IsVisible: true } || _menu?.IsOpen == true) return false;
+        if (_preview is { IsVisible: true } || _menu?.IsOpen == true || _trayPopup is { IsVisible: true }) return false;
         if (!NativeMethods.GetCursorPos(out var cursor)) return false;
         var band = PhysicalDockBand(settings.DockRevealBandDip);
         if (_isAutoHidden)
