@@ -112,6 +112,8 @@ public partial class TopBarWindow : Window
         InitializeCompactLayout();
         Reposition();
         InitIsland();
+        // The power capsule shows a scheduled shutdown's countdown before its card is first built.
+        AttachPowerPopupLifecycle();
 
         // The window handle exists only after SourceInitialized, so the no-activate style, message
         // hook and backdrop are applied here.
