@@ -49,6 +49,6 @@ public partial class App
         });
     }
 
-    /// <summary>In App.Monitor.Power.cs, built once its warning card (ShutdownCountdownWindow) can be.</summary>
+    /// <summary>In App.Monitor.Power.cs: the scheduled shutdown and its 60 s warning card.</summary>
     partial void StartScheduledShutdown();
 }
