@@ -30,10 +30,10 @@ public partial class App
     partial void CreateFileZone()
     {
         OnExit(() => _fileZone?.Close());
-        ApplyFileZoneVisibilityCore();
+        ApplyFileZoneVisibility();
     }
 
-    partial void ApplyFileZoneVisibilityCore()
+    public void ApplyFileZoneVisibility()
     {
         if (Settings.ShowFileZone)
         {
@@ -48,7 +48,7 @@ public partial class App
         }
     }
 
-    partial void ApplyFileZoneLayoutCore() => _fileZone?.ApplyLayout();
+    public void ApplyFileZoneLayout() => _fileZone?.ApplyLayout();
 
     partial void ApplyDesktopIconsAtStart()
     {

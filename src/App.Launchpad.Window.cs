@@ -18,7 +18,7 @@ public partial class App
         Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(() => Launchpad?.WarmUpForFastOpen()));
     }
 
-    partial void ToggleLaunchpadCore()
+    public void ToggleLaunchpad()
     {
         var launchpad = Launchpad;
         if (launchpad == null) return;
@@ -29,5 +29,5 @@ public partial class App
             launchpad.ShowLaunchpad();
     }
 
-    partial void ApplyLaunchpadIconSizeCore() => Launchpad?.ApplyLayout();
+    public void ApplyLaunchpadIconSize() => Launchpad?.ApplyLayout();
 }

@@ -31,10 +31,10 @@ public partial class App
         catch (Exception ex) { Log("stage: recovery failed: " + ex.Message); }
     }
 
-    partial void StartStageManager() => ApplyStageManagerSettingsCore();
+    partial void StartStageManager() => ApplyStageManagerSettings();
 
     /// <summary>Starts, updates or stops the stage manager and its strip from the settings.</summary>
-    partial void ApplyStageManagerSettingsCore()
+    public void ApplyStageManagerSettings()
     {
         if (_stageManager is null)
         {

@@ -27,10 +27,10 @@ public partial class App
         });
     }
 
-    partial void ShowIslandNotice(string glyph, string title, string? subtitle, int durationMs) =>
+    public void NotifyIsland(string glyph, string title, string? subtitle = null, int durationMs = 2600) =>
         TopBar?.ShowIslandToast(glyph, title, subtitle, durationMs);
 
-    partial void ApplyTopBarModeCore() => TopBar?.ApplyIslandModeFromSettings();
+    public void ApplyTopBarMode() => TopBar?.ApplyIslandModeFromSettings();
 
-    partial void ToggleControlCenterCore(FrameworkElement? anchor) => TopBar?.ToggleControlCenterFromDock(anchor);
+    public void ToggleControlCenterFromDock(FrameworkElement? anchor) => TopBar?.ToggleControlCenterFromDock(anchor);
 }

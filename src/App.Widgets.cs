@@ -28,7 +28,7 @@ public partial class App
         Widgets.ApplyFromSettingsStaggered();
     }
 
-    partial void ShowWidgetGalleryCore()
+    public void ShowWidgetGallery()
     {
         if (_widgetGallery == null)
         {

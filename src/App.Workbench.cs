@@ -11,7 +11,7 @@ public partial class App
     private SettingsWindow? _settingsWindow;
 
     /// <summary>The settings window hides when dismissed and is reused; a closed one is rebuilt.</summary>
-    partial void ShowSettingsCore()
+    public void ShowSettings()
     {
         if (_settingsWindow is null)
         {
@@ -22,11 +22,11 @@ public partial class App
     }
 
     /// <summary>Opens the workbench on its settings page at one section (e.g. "general").</summary>
-    partial void OpenWorkbenchSettingsCore(string section) => TopBar?.OpenUtilityHub("settings:" + section);
+    public void OpenWorkbenchSettings(string section) => TopBar?.OpenUtilityHub("settings:" + section);
 
-    partial void OpenWorkbenchTabCore(string tab) => TopBar?.OpenUtilityHub(tab);
+    public void OpenWorkbenchTab(string tab) => TopBar?.OpenUtilityHub(tab);
 
-    partial void OpenUtilityHubCore(string? tab) => TopBar?.OpenUtilityHub(tab);
+    public void OpenUtilityHub(string? tab = null) => TopBar?.OpenUtilityHub(tab);
 
-    partial void ToggleUtilityHubCore() => TopBar?.ToggleUtilityHub();
+    public void ToggleUtilityHub() => TopBar?.ToggleUtilityHub();
 }

@@ -133,38 +133,6 @@ public partial class App : Application
     partial void ApplyTaskbarAtStart();
     partial void ApplyDesktopIconsAtStart();
 
-    // Shell actions that many parts call; each forwards to the hook its owning part fills.
-    public void NotifyIsland(string glyph, string title, string? subtitle = null, int durationMs = 2600)
-        => ShowIslandNotice(glyph, title, subtitle, durationMs);
-    public void ApplyTopBarMode() => ApplyTopBarModeCore();
-    public void ToggleControlCenterFromDock(FrameworkElement? anchor) => ToggleControlCenterCore(anchor);
-    public void ShowSettings() => ShowSettingsCore();
-    public void OpenWorkbenchSettings(string section) => OpenWorkbenchSettingsCore(section);
-    public void OpenWorkbenchTab(string tab) => OpenWorkbenchTabCore(tab);
-    public void OpenUtilityHub(string? tab = null) => OpenUtilityHubCore(tab);
-    public void ToggleUtilityHub() => ToggleUtilityHubCore();
-    public void ShowWidgetGallery() => ShowWidgetGalleryCore();
-    public void ToggleLaunchpad() => ToggleLaunchpadCore();
-    public void ApplyLaunchpadIconSize() => ApplyLaunchpadIconSizeCore();
-    public void ApplyFileZoneVisibility() => ApplyFileZoneVisibilityCore();
-    public void ApplyFileZoneLayout() => ApplyFileZoneLayoutCore();
-    public void ApplyStageManagerSettings() => ApplyStageManagerSettingsCore();
-
-    partial void ShowIslandNotice(string glyph, string title, string? subtitle, int durationMs); // [topbar]
-    partial void ApplyTopBarModeCore(); // [topbar]
-    partial void ToggleControlCenterCore(FrameworkElement? anchor); // [topbar]
-    partial void ShowSettingsCore(); // [workbench]
-    partial void OpenWorkbenchSettingsCore(string section); // [workbench]
-    partial void OpenWorkbenchTabCore(string tab); // [workbench]
-    partial void OpenUtilityHubCore(string? tab); // [workbench]
-    partial void ToggleUtilityHubCore(); // [workbench]
-    partial void ShowWidgetGalleryCore(); // [widgets]
-    partial void ToggleLaunchpadCore(); // [launchpad]
-    partial void ApplyLaunchpadIconSizeCore(); // [launchpad]
-    partial void ApplyFileZoneVisibilityCore(); // [dock]
-    partial void ApplyFileZoneLayoutCore(); // [dock]
-    partial void ApplyStageManagerSettingsCore(); // [stage]
-
     /// <summary>Registers cleanup that ExitApp runs, last registered first.</summary>
     private void OnExit(Action action) => _exitActions.Add(action);
 

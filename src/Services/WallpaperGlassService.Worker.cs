@@ -104,21 +104,8 @@ public static partial class WallpaperGlassService
 
     private static AtriumBackdrop? ReadBackdrop(Rectangle bounds)
     {
-        // Same source, style and background colour rules as ReadAndRender.
-        var sb = new System.Text.StringBuilder(32768);
-        string path = NativeMethods.SystemParametersInfo(0x0073, (uint)sb.Capacity, sb, 0) ? sb.ToString() : "";
-        if (!File.Exists(path)) path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Themes", "TranscodedWallpaper");
-        if (!File.Exists(path) || new FileInfo(path).Length > 64L * 1024 * 1024) return null;
-        using RegistryKey? desktop = Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop", false);
-        if (desktop?.GetValue("TileWallpaper")?.ToString() == "1") return null;
-        if (!int.TryParse(desktop?.GetValue("WallpaperStyle")?.ToString(), out int style)) style = 10;
-        Color bg = Colors.Black;
-        using (var colors = Registry.CurrentUser.OpenSubKey(@"Control Panel\Colors", false))
-        {
-            var parts = colors?.GetValue("Background")?.ToString()?.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            if (parts is { Length: 3 } && byte.TryParse(parts[0], out byte rr) && byte.TryParse(parts[1], out byte gg) && byte.TryParse(parts[2], out byte bb))
-                bg = Color.FromRgb(rr, gg, bb);
-        }
+        string? path = ReadWallpaperSource(out int style, out Color bg);
+        if (path is null) return null;
         double scale = Math.Min(1d, BackdropLongSide / (double)Math.Max(bounds.Width, bounds.Height));
         int width = Math.Max(4, (int)Math.Round(bounds.Width * scale));
         int height = Math.Max(4, (int)Math.Round(bounds.Height * scale));

@@ -249,8 +249,14 @@ public static partial class WallpaperGlassService
         });
     }
 
-    private static BitmapSource? ReadAndRender(Request r)
+    /// <summary>
+    /// Reads the system wallpaper's file, style and background colour. Null when the file is
+    /// missing or too large, the wallpaper is tiled, or its style is not modelled.
+    /// </summary>
+    private static string? ReadWallpaperSource(out int style, out Color bg)
     {
+        style = 10;
+        bg = Colors.Black;
         var sb = new System.Text.StringBuilder(32768);
         string path = NativeMethods.SystemParametersInfo(0x0073, (uint)sb.Capacity, sb, 0) ? sb.ToString() : "";
         // When the system query fails or its path is gone, falls back to the transcoded copy under
@@ -262,13 +268,12 @@ public static partial class WallpaperGlassService
         // Tiled wallpapers are not modelled, so no glass is produced.
         if (desktop?.GetValue("TileWallpaper")?.ToString() == "1") return null;
         // A missing or unparseable style is treated as 10 (Fill).
-        if (!int.TryParse(desktop?.GetValue("WallpaperStyle")?.ToString(), out int style)) style = 10;
+        if (!int.TryParse(desktop?.GetValue("WallpaperStyle")?.ToString(), out style)) style = 10;
         // Wallpaper styles: 0 Center, 6 Fit, 10 Fill, 2 Stretch, 22 Span (modern
         // Windows "Span" = one image across all monitors).
         if (style != 0 && style != 2 && style != 6 && style != 10 && style != 22) return null;
         // Read the configured wallpaper color. Letterboxed styles never fall back to
         // the old black bars; Win+D desktop glass must keep Windows' background color.
-        Color bg = Colors.Black;
         using (var colors = Registry.CurrentUser.OpenSubKey(@"Control Panel\Colors", false))
         {
             // Expects three space-separated byte values; any other shape keeps black.
@@ -276,6 +281,13 @@ public static partial class WallpaperGlassService
             if (parts is { Length: 3 } && byte.TryParse(parts[0], out byte rr) && byte.TryParse(parts[1], out byte gg) && byte.TryParse(parts[2], out byte bb))
                 bg = Color.FromRgb(rr, gg, bb);
         }
+        return path;
+    }
+
+    private static BitmapSource? ReadAndRender(Request r)
+    {
+        string? path = ReadWallpaperSource(out int style, out Color bg);
+        if (path is null) return null;
         // Opened with ReadWrite and Delete sharing, so replacing the wallpaper file is not blocked
         // while it is read.
         using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);

@@ -183,62 +183,6 @@ public partial class TopBarWindow : Window
     private const long DockClickToggleDebounceMs = 260L;
     private DispatcherTimer? _ccSaveTimer;
 
-    internal void InitAttentionPopSwitch()
-    {
-        // Runs once: a second call would add another row and subscribe the Opened handler again.
-        if (_attentionPopSwitch != null) return;
-        // Any failure while building the row is logged and the switch is left out, so the control
-        // centre still opens without it.
-        try
-        {
-            var panel = CcHost;
-            var row = new Grid { Margin = new Thickness(2, 10, 2, 0) };
-            var label = new TextBlock
-            {
-                Text = "新消息图标弹出提醒",
-                FontSize = 12.5,
-                VerticalAlignment = VerticalAlignment.Top
-            };
-            label.SetResourceReference(TextBlock.ForegroundProperty, "Text.Primary");
-            row.Children.Add(label);
-
-            var desc = new TextBlock
-            {
-                Text = "开启后：Dock 隐藏时，来消息的应用图标单独弹出跳动一次，点击直达该窗口",
-                FontSize = 10.5,
-                TextWrapping = TextWrapping.Wrap,
-                Margin = new Thickness(2, 20, 48, 0)
-            };
-            desc.SetResourceReference(TextBlock.ForegroundProperty, "Text.Secondary");
-            row.Children.Add(desc);
-
-            var toggle = new ToggleButton
-            {
-                HorizontalAlignment = HorizontalAlignment.Right,
-                VerticalAlignment = VerticalAlignment.Top
-            };
-            // The switch keeps the default ToggleButton look when the MacSwitch style cannot be
-            // found.
-            if (TryFindResource("MacSwitch") is Style sw) toggle.Style = sw;
-            toggle.Checked += OnAttentionPopSwitchToggled;
-            toggle.Unchecked += OnAttentionPopSwitchToggled;
-            _attentionPopSwitch = toggle;
-            row.Children.Add(toggle);
-
-            // Put the switch row at index 2, or at the end when the panel has fewer than two
-            // children, so the insert never throws for a short panel.
-            panel.Children.Insert(Math.Min(2, panel.Children.Count), row);
-            // Re-read the setting each time the control centre opens, so the switch shows the
-            // saved value even if something else changed it while the popup was closed.
-            ControlCenterPopup.Opened += (_, _) => SyncAttentionPopSwitch();
-            SyncAttentionPopSwitch();
-        }
-        catch (Exception ex)
-        {
-            App.Log("消息弹出开关注入失败: " + ex.Message);
-        }
-    }
-
     private void SyncAttentionPopSwitch()
     {
         if (_attentionPopSwitch == null) return;

@@ -305,7 +305,7 @@ public partial class TopBarWindow
         }
         else if (danger)
         {
-            btn.Background = ClearGlassService.Background(
+            btn.Background = ClearGlassService.Background<SolidColorBrush>(
                 new SolidColorBrush(Color.FromArgb(216, 255, 69, 58)),
                 "PowerDangerBadge");
             btn.BorderBrush = new SolidColorBrush(Color.FromArgb(112, 248, 113, 113));

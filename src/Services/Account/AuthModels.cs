@@ -52,5 +52,7 @@ public enum AuthRevocationReason
     RememberedLoginExpired,
     OfflineGraceExpired,
     ClockTampered,
-    DeviceLimitExceeded
+    DeviceLimitExceeded,
+    /// <summary>The account panel's name for SignedOut.</summary>
+    UserSignedOut = SignedOut
 }

@@ -64,7 +64,7 @@ public sealed class SafeCacheCleaner : IDisposable
         // Not awaited. RunAsync catches its own exceptions, and _busy prevents overlap.
         _ = RunAsync();
     }
-    private static bool SafeSystemLoad(SystemInfoService info)
+    internal static bool SafeSystemLoad(SystemInfoService info)
     {
         var s = info?.Snapshot;
         if (s == null || !s.CpuAvailable || !s.MemoryAvailable) return false;

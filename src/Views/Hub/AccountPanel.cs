@@ -1158,10 +1158,10 @@ namespace SydaFen.Views.Hub
 
             _noticeBlock = new TextBlock { Text = initialNotice ?? "", FontSize = 12.5, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 8, 0, 0) };
             // A non-empty notice is shown in red only when the last revocation reason is something
-            // other than None or SignedOut. Ordinary sign-out messages stay muted.
+            // other than None or UserSignedOut. Ordinary sign-out messages stay muted.
             var initialIsRevocationAlert = !string.IsNullOrEmpty(initialNotice)
                 && _auth.LastRevocationReason is not (AuthRevocationReason.None
-                or AuthRevocationReason.SignedOut);
+                or AuthRevocationReason.UserSignedOut);
             if (initialIsRevocationAlert)
                 _noticeBlock.Foreground = MakeSolid(Color.FromRgb(220, 38, 38));
             else

@@ -63,7 +63,7 @@ public sealed partial class SonomaWidget : UserControl, IDisposable, IWidgetSize
                         Width = 8,
                         Height = 8,
                         CornerRadius = new CornerRadius(4),
-                        Background = ClearGlassService.Background(_accent, "OpenCalendar:Background:_accent"),
+                        Background = ClearGlassService.Background<SolidColorBrush>(_accent, "OpenCalendar:Background:_accent"),
                         VerticalAlignment = VerticalAlignment.Center,
                         HorizontalAlignment = HorizontalAlignment.Center
                     };

@@ -115,7 +115,7 @@ internal static class SystemMonitorLayout
                 }
             }
             var card = (Border)drawer.Children[0];
-            card.Background = ClearGlassService.Background(new SolidColorBrush(Color.FromArgb(24, 0, 245, 255)), "Attach:border.Background");
+            card.Background = ClearGlassService.Background<SolidColorBrush>(new SolidColorBrush(Color.FromArgb(24, 0, 245, 255)), "Attach:border.Background");
             card.BorderBrush = new SolidColorBrush(Color.FromArgb(53, 255, 255, 255));
             card.BorderThickness = new Thickness(1);
         }
@@ -127,7 +127,7 @@ internal static class SystemMonitorLayout
             Height = 28,
             HorizontalAlignment = HorizontalAlignment.Stretch,
             Margin = new Thickness(0, 4, 0, 0),
-            Background = ClearGlassService.Background(new SolidColorBrush(Color.FromArgb(40, 0, 245, 255)), "Attach:Background"),
+            Background = ClearGlassService.Background<SolidColorBrush>(new SolidColorBrush(Color.FromArgb(40, 0, 245, 255)), "Attach:Background"),
             Foreground = Brushes.White,
             BorderThickness = new Thickness(1),
             BorderBrush = new SolidColorBrush(Color.FromArgb(64, 255, 255, 255)),
