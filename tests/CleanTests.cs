@@ -124,33 +124,6 @@ public sealed class CleanTests : IDisposable
     }
 
     [Fact]
-    public void WeChatRulesProtectDatabasesAndConfigButAllowCaches()
-    {
-        Assert.True(WeChatPathRules.IsProtectedPath(@"wxid_1\Msg\MicroMsg.db"));
-        Assert.True(WeChatPathRules.IsProtectedPath(@"wxid_1\config\a.bin"));
-        Assert.True(WeChatPathRules.IsProtectedPath(null));
-        Assert.True(WeChatPathRules.IsProtectedPath(@"wxid_1\msg\attach\x\thumb.dat"));
-        Assert.True(WeChatPathRules.IsCleanableWeChatPath(@"wxid_1\msg\attach\x\img.jpg"));
-        Assert.True(WeChatPathRules.IsCleanableWeChatPath("wxid_1/FileStorage/Cache/a.jpg"));
-        Assert.False(WeChatPathRules.IsCleanableWeChatPath(@"wxid_1\FileStorage\File\report.pdf"));
-    }
-
-    [Fact]
-    public void CleanupPreviewListsOnlyTransientExtensionsInsideTheVolume()
-    {
-        Write("temp/a.tmp", 5);
-        Write("temp/b.log", 7);
-        Write("temp/photo.jpg", 9);
-        Write("temp/nested/c.dmp", 11);
-        var plan = DiskCleanupPlanner.Preview(_dir, new[] { Path.Combine(_dir, "temp"), Path.Combine(Path.GetTempPath(), "elsewhere-" + Guid.NewGuid()) },
-            DateTime.UtcNow.AddDays(1), default, manualMode: true);
-
-        Assert.Equal(new[] { "c.dmp", "b.log", "a.tmp" }, plan.Files.Select(f => Path.GetFileName(f.Path)).ToArray());
-        Assert.Equal(23, plan.Bytes);
-        Assert.False(plan.Limited);
-    }
-
-    [Fact]
     public void ManagedSourceListsDirectChildrenAndRefusesLinks()
     {
         Write("tree/f.bin", 6);

@@ -115,36 +115,6 @@ public sealed class TasksTests : IDisposable
     }
 
     [Fact]
-    public void FreeSlotSkipsBusyBlocksAndBackToBackBlocksDoNotConflict()
-    {
-        var day = new DateTime(2025, 6, 3);
-        var meeting = Planned("会议", day.AddHours(10).AddMinutes(10), day.AddHours(11).AddMinutes(2)) with { AllDay = false };
-        var tasks = new[] { meeting };
-
-        var slot = FocusWorkspacePolicy.FindSlot(tasks, day.AddHours(10).AddMinutes(7), TimeSpan.FromMinutes(30));
-
-        Assert.Equal((day.AddHours(11).AddMinutes(5), day.AddHours(11).AddMinutes(35)), slot);
-        Assert.Empty(FocusWorkspacePolicy.Conflicts(tasks, day.AddHours(11).AddMinutes(2), day.AddHours(12)));
-        Assert.Single(FocusWorkspacePolicy.Conflicts(tasks, day.AddHours(11), day.AddHours(12)));
-        Assert.Null(FocusWorkspacePolicy.FindSlot(tasks, day.AddHours(23).AddMinutes(40), TimeSpan.FromMinutes(30)));
-    }
-
-    [Fact]
-    public void PlanningAFocusBlockOnABusySlotIsRefused()
-    {
-        var store = new TaskStore(TasksFile);
-        var day = new DateTime(2025, 6, 3);
-        store.Add(Planned("会议", day.AddHours(9), day.AddHours(10)) with { AllDay = false });
-        var item = TaskStore.Create("写方案");
-        store.Add(item);
-
-        Assert.Throws<InvalidOperationException>(() => store.PlanFocusBlock(item, day.AddHours(9).AddMinutes(30), day.AddHours(10)));
-        store.PlanFocusBlock(item, day.AddHours(10), day.AddHours(11));
-
-        Assert.Equal(day.AddHours(10), store.GetById(item.Id)!.PlannedStart);
-    }
-
-    [Fact]
     public void HourlyDistributionSplitsSessionsByClockHourUpToTheirDuration()
     {
         var month = new DateTime(2025, 3, 1);

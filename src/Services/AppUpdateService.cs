@@ -929,11 +929,6 @@ public sealed class AppUpdateService : IDisposable
         }
     }
 
-    /// <summary>
-    /// The App's log, reached through this nested name so that the service's own methods load
-    /// without WPF (the tests run them); only a call that actually logs needs the App.
-    /// </summary>
-
     private static HttpRequestMessage BuildRequest(Uri uri, string userAgent, string? accept)
     {
         var req = new HttpRequestMessage(HttpMethod.Get, uri);

@@ -2185,11 +2185,6 @@ public sealed class SupabaseAuthService : ISupabaseAuthService, IDisposable
         }
     }
 
-    /// <summary>
-    /// The App's log, reached through this nested name so that the service's own methods load
-    /// without WPF (the tests run them); only a call that actually logs needs the App.
-    /// </summary>
-
     public void Dispose()
     {
         if (_isDisposed) return;

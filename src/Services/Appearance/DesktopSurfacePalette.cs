@@ -212,12 +212,11 @@ internal static class DesktopSurfacePalette
         bool? workbenchBlackOverride = null,
         float? backdropLuma = null,
         bool? dark = null,
-        bool materialOpaque = false,
         float? liveBackdropLuma = null,
         bool solidDefaultThisSession = false,
         bool isClearGlass = false)
     {
-        // dark forces the dark or light palette; materialOpaque and solidDefaultThisSession paint
+        // dark forces the dark or light palette; solidDefaultThisSession paints
         // the surface solid; liveBackdropLuma is the sampled backdrop luma; a clear-glass target is
         // painted as a glass panel rather than the workspace surface.
         backdropLuma ??= liveBackdropLuma;
@@ -258,7 +257,7 @@ internal static class DesktopSurfacePalette
         // a change to it will hit the cache below and leave stale brushes in place. Backdrop luma
         // is rounded to three places so tiny sampling jitter does not force a rebuild; -1 marks
         // "not sampled".
-        var shellSignature = $"{isDark}|{workspaceSurface}|{ClearGlassService.MaterialStyle}|{workbenchBlack}|{workbench}|{ThemeService.CurrentTheme.Id}|{ThemeService.PanelBackground}|{ThemeService.Accent}|{ThemeService.UsesDarkText}|{ThemeService.IsPalette}|{ThemeService.IsLensIce}|{ThemeService.IsClearWhite}|{ClearGlassService.StableLightContent}|{Math.Round(AppearanceService.GlobalOpacity, 3)}|{highContrast}|{glassEnabled}|{darkGlassTint}|{(backdropLuma.HasValue ? MathF.Round(backdropLuma.Value, 3) : -1f)}|{tintHex}|{stableInkOverride}|{materialOpaque || solidDefaultThisSession}";
+        var shellSignature = $"{isDark}|{workspaceSurface}|{ClearGlassService.MaterialStyle}|{workbenchBlack}|{workbench}|{ThemeService.CurrentTheme.Id}|{ThemeService.PanelBackground}|{ThemeService.Accent}|{ThemeService.UsesDarkText}|{ThemeService.IsPalette}|{ThemeService.IsLensIce}|{ThemeService.IsClearWhite}|{ClearGlassService.StableLightContent}|{Math.Round(AppearanceService.GlobalOpacity, 3)}|{highContrast}|{glassEnabled}|{darkGlassTint}|{(backdropLuma.HasValue ? MathF.Round(backdropLuma.Value, 3) : -1f)}|{tintHex}|{stableInkOverride}|{solidDefaultThisSession}";
         // The early exit applies only to workbench targets. It also requires "Desktop.Surface" to
         // be present, so a resource dictionary that was cleared gets rebuilt even when the
         // signature matches.
@@ -508,7 +507,7 @@ internal static class DesktopSurfacePalette
 
         var canvasBg = highContrast ? SystemColors.WindowColor : Colors.Transparent;
         SetWorkbenchBrush("Desktop.WorkspaceContent", canvasBg);
-        if (materialOpaque || solidDefaultThisSession) surface.A = 255;
+        if (solidDefaultThisSession) surface.A = 255;
         SetWorkbenchBrush("Desktop.Surface", surface);
         SetWorkbenchBrush("Desktop.Card", card);
         // The sidebar is 45% of the way from surface to card, then given its own alpha.
