@@ -19,17 +19,17 @@ internal sealed class HotkeyService : IDisposable
     /// IDs are only matched inside this window's WM_HOTKEY; they must stay distinct, and the audio
     /// IDs must stay contiguous from IdVolUp to IdCycleDevice for the range check in WndProc.
     /// </summary>
-    public const int IdSnip = 0x5180;            // 20896
-    public const int IdPin = 0x5181;             // 20897
-    public const int IdPomodoroToggle = 0x5182;  // 20898
-    public const int IdPomodoroMini = 0x5183;    // 20899
-    public const int IdVolUp = 0x5190;           // 20912
-    public const int IdVolDown = 0x5191;         // 20913
-    public const int IdVolMute = 0x5192;         // 20914
-    public const int IdAppVolUp = 0x5193;        // 20915
-    public const int IdAppVolDown = 0x5194;      // 20916
-    public const int IdAppMute = 0x5195;         // 20917
-    public const int IdCycleDevice = 0x5196;     // 20918
+    public const int IdSnip = 0x5180;            // 20864
+    public const int IdPin = 0x5181;             // 20865
+    public const int IdPomodoroToggle = 0x5182;  // 20866
+    public const int IdPomodoroMini = 0x5183;    // 20867
+    public const int IdVolUp = 0x5190;           // 20880
+    public const int IdVolDown = 0x5191;         // 20881
+    public const int IdVolMute = 0x5192;         // 20882
+    public const int IdAppVolUp = 0x5193;        // 20883
+    public const int IdAppVolDown = 0x5194;      // 20884
+    public const int IdAppMute = 0x5195;         // 20885
+    public const int IdCycleDevice = 0x5196;     // 20886
 
     public const uint ModAlt = 0x0001, ModControl = 0x0002, ModShift = 0x0004, ModWin = 0x0008;
     /// <summary>

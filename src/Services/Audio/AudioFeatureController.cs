@@ -181,25 +181,25 @@ internal sealed class AudioFeatureController : IDisposable
         // Unknown IDs fall through and do nothing.
         switch (id)
         {
-            case 20912: // 主音量 +
+            case HotkeyService.IdVolUp: // 主音量 +
                 AdjustMasterByStep(step);
                 break;
-            case 20913: // 主音量 -
+            case HotkeyService.IdVolDown: // 主音量 -
                 AdjustMasterByStep(-step);
                 break;
-            case 20914: // 主音量静音
+            case HotkeyService.IdVolMute: // 主音量静音
                 ToggleMasterMute();
                 break;
-            case 20915: // 前台应用音量 +
+            case HotkeyService.IdAppVolUp: // 前台应用音量 +
                 AdjustForegroundAppByStep(step);
                 break;
-            case 20916: // 前台应用音量 -
+            case HotkeyService.IdAppVolDown: // 前台应用音量 -
                 AdjustForegroundAppByStep(-step);
                 break;
-            case 20917: // 前台应用静音
+            case HotkeyService.IdAppMute: // 前台应用静音
                 ToggleForegroundAppMute();
                 break;
-            case 20918: // 切换输出设备
+            case HotkeyService.IdCycleDevice: // 切换输出设备
                 CycleOutputDevice();
                 break;
         }
