@@ -405,14 +405,15 @@ internal static class TaskbarService
         }
     }
 
-    /// <summary>Called from OnExit and the crash path. Unconditional on purpose.</summary>
+    /// <summary>Called from OnExit and the crash path. Does nothing if this service never changed the taskbar.</summary>
     public static void RestoreOnExit()
     {
+        if (_originalAppBarState is not int original) return;
         try
         {
             // Writes back the captured state exactly, including its auto-hide bit, instead of just
             // clearing auto-hide.
-            SetAppBarState(_originalAppBarState ?? AppBarAlwaysOnTop);
+            SetAppBarState(original);
             foreach (var bar in FindAll())
             {
                 NativeMethodsShell.ShowWindow(bar, NativeMethodsShell.SW_SHOW);
