@@ -138,12 +138,8 @@ public class DockTests
             Assert.True(File.Exists(Path.Combine(dir, "~$d.docx")));
             // A second run finds everything already in place.
             Assert.Equal(0, DesktopFileService.OrganizeDirectories(new[] { dir }, dir));
-            Assert.False(DesktopFileService.UndoLastOrganize());
-
-            File.WriteAllText(Path.Combine(dir, "e.zip"), "");
-            Assert.Equal(1, DesktopFileService.OrganizeDirectories(new[] { dir }, dir));
             Assert.True(DesktopFileService.UndoLastOrganize());
-            Assert.True(File.Exists(Path.Combine(dir, "e.zip")));
+            Assert.True(File.Exists(Path.Combine(dir, "a.png")));
         }
         finally
         {

@@ -313,9 +313,6 @@ public sealed class DesktopFileService : IDisposable
         // thread, such as a debounce tick during a run.
         if (_isOrganizing) return 0;
         _isOrganizing = true;
-        // Only the latest run can be undone; starting a new run drops the previous undo list, even
-        // when the new run moves nothing.
-        _lastMoves.Clear();
         int moved = 0;
         int skipped = 0;
 
@@ -341,6 +338,9 @@ public sealed class DesktopFileService : IDisposable
                         Directory.CreateDirectory(folder);
                         var dest = GetSafeDestPath(folder, Path.GetFileName(f.FullPath));
                         File.Move(f.FullPath, dest);
+                        // Only the latest run that moved something can be undone; its first move
+                        // drops the previous undo list, so a run that moves nothing keeps it.
+                        if (moved == 0) _lastMoves.Clear();
                         _lastMoves.Add((f.FullPath, dest));
                         moved++;
                     }
