@@ -43,6 +43,23 @@ public class DockTests
     }
 
     [Fact]
+    public void PinnedShortcutTargetTakesOverTheRunningAppsTile()
+    {
+        var exe = Path.Combine("C:", "Apps", "b.exe");
+        var items = new List<DockItem> { DockItem.Special("controlcenter", "控制中心") };
+        DockMergeService.EnsureAnchoredUtilities(items);
+        DockMergeService.Merge(items, new[] { Running(exe, 2, 20) });
+        Assert.Equal("workbench,launchpad,separator,~b,add,trash,controlcenter", Keys(items));
+
+        // The add tile pins b.lnk by its resolved target and arguments.
+        items.Insert(2, DockItem.FromApp(new AppItem { Name = "b", TargetPath = exe, Arguments = "--x" }));
+        DockMergeService.Merge(items, new[] { Running(exe, 2, 20) });
+        Assert.Equal("workbench,launchpad,b,add,trash,controlcenter", Keys(items));
+        Assert.True(items[2].IsRunning);
+        Assert.Equal(new nint[] { 20 }, items[2].Windows);
+    }
+
+    [Fact]
     public void WindowToggleCyclesMinimizesOrActivates()
     {
         var none = DockMergeService.DetermineWindowToggleAction(new nint[] { 0 }, 5);

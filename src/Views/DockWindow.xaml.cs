@@ -399,7 +399,11 @@ public partial class DockWindow : Window
         };
         if (dialog.ShowDialog() != true) return;
         var path = dialog.FileName;
-        AddFromApp(new AppItem { Name = System.IO.Path.GetFileNameWithoutExtension(path), TargetPath = path });
+        // A shortcut is pinned by its target and arguments, so the tile meets the running app;
+        // one that doesn't resolve stays pinned as the .lnk.
+        var (target, args) = path.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase) ? AppScanService.ResolveShortcut(path) : (path, string.Empty);
+        if (string.IsNullOrWhiteSpace(target)) (target, args) = (path, string.Empty);
+        AddFromApp(new AppItem { Name = System.IO.Path.GetFileNameWithoutExtension(path), TargetPath = target, Arguments = args });
     }
 
     private void SaveItems()
