@@ -28,6 +28,7 @@ public partial class DockWindow : Window
     private readonly ObservableCollection<DockItem> _items = new();
     private readonly RunningAppsService? _running;
     private readonly HashSet<nint> _flashingWindows = new();
+    private nint? _pendingFlash;
     private readonly DispatcherTimer _autoHideTimer;
     private readonly DispatcherTimer _previewTimer;
     private readonly DispatcherTimer _previewHideTimer;
@@ -213,7 +214,8 @@ public partial class DockWindow : Window
     private void OnRunningSnapshot(IReadOnlyList<RunningAppInfo> snapshot)
     {
         MergeRunning(snapshot);
-        UpdateFlashing(null);
+        UpdateFlashing(_pendingFlash);
+        _pendingFlash = null;
     }
 
     private void MergeRunning(IReadOnlyList<RunningAppInfo> snapshot)
@@ -261,8 +263,9 @@ public partial class DockWindow : Window
             NativeMethods.GetWindowThreadProcessId(hwnd, out var pid);
             if (string.Equals(ProcessNameCache.GetProcessName(pid, true), "consent", StringComparison.OrdinalIgnoreCase))
                 RunningAppsService.RegisterFlashingUacWindow(hwnd, pid);
-            // A window of an app the dock has not listed yet shows up with the next scan.
-            if (!_items.Any(i => i.Windows.Contains(hwnd))) _running?.RequestRescan();
+            // A window of an app the dock has not listed yet shows up with the next scan, which
+            // carries it on for the pop.
+            if (!_items.Any(i => i.Windows.Contains(hwnd))) { _pendingFlash = hwnd; _running?.RequestRescan(); }
             UpdateFlashing(hwnd);
         }
         else if (code is HshellWindowActivated or HshellRudeAppActivated)
