@@ -152,7 +152,7 @@ public sealed class LyricsPanel : StackPanel, IDisposable
     }
 
     private static LyricsOverlayWindow? Overlay()
-        => Application.Current?.Windows.OfType<LyricsOverlayWindow>().FirstOrDefault(w => w.IsVisible);
+        => Application.Current?.Windows.OfType<LyricsOverlayWindow>().FirstOrDefault();
 
     private static TextBlock Heading(string text) => new()
     {
