@@ -198,4 +198,17 @@ public sealed class TasksTests : IDisposable
         Assert.Throws<IOException>(() => broken.RecordAbandoned(DateTime.Now));
         Assert.Equal("not json", File.ReadAllText(file));
     }
+
+    [Fact]
+    public void ImportingALegacyToDoTheStoreAlreadyHoldsLeavesOne()
+    {
+        new TaskStore(TasksFile).Add(TaskStore.Create("买牛奶"));
+        File.WriteAllText(TasksFile, File.ReadAllText(TasksFile).Replace("\"SchemaVersion\": 2", "\"SchemaVersion\": 1"));
+        var store = new TaskStore(TasksFile);
+        var settings = new AppSettings { Widgets = { new WidgetInstance { Type = "todo", Payload = "{\"Items\":[{\"Text\":\"买牛奶\"}]}" } } };
+
+        Assert.True(ScheduleMigration.Run(store, settings));
+
+        Assert.Equal("买牛奶", Assert.Single(store.GetAll()).Title);
+    }
 }

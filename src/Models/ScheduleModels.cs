@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace SydaFen.Models
 {
-    public enum ScheduleKind { Task, Event, Todo }
+    public enum ScheduleKind { Task, Event, Todo = Task }
 
     /// <summary>
     /// UrgentImportant is 0, so an unset priority reads as UrgentImportant, not Normal.
