@@ -166,7 +166,7 @@ public partial class App : Application
     {
         if (_exiting) return;
         _exiting = true;
-        if (_saveTimer.IsEnabled) SaveSettingsImmediate();
+        SaveSettingsImmediate();
         for (int i = _exitActions.Count - 1; i >= 0; i--)
         {
             try { _exitActions[i](); }
