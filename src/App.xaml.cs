@@ -19,6 +19,7 @@ public partial class App : Application
     private readonly List<Action> _crashRestoreActions = new();
     private bool _shellStarted;
     private bool _exiting;
+    private Exception? _loggedCrash;
 
     public static App CurrentApp { get; private set; } = null!;
 
@@ -37,11 +38,13 @@ public partial class App : Application
         _saveTimer.Tick += (_, _) => { _saveTimer.Stop(); SaveSettingsImmediate(); };
         DispatcherUnhandledException += (_, e) =>
         {
+            _loggedCrash = e.Exception;
             WriteCrashLog(e.Exception);
             RestoreShellAfterCrash();
         };
         AppDomain.CurrentDomain.UnhandledException += (_, e) =>
         {
+            if (e.ExceptionObject == _loggedCrash) return;
             WriteCrashLog(e.ExceptionObject as Exception);
             RestoreShellAfterCrash();
         };
