@@ -1,30 +1,26 @@
-using SydaFen.Services.Abstractions;
+using SydaFen.Models;
+using SydaFen.Services;
 
 namespace SydaFen.Tests;
 
 public class StartTests
 {
-    private sealed class CountingService : IUtilityService
-    {
-        public int Initialized;
-        public string ServiceId => "counting";
-        public string DisplayName => "Counting";
-        public UtilityServiceState State { get; private set; }
-        public Task InitializeAsync(CancellationToken ct = default) { Initialized++; State = UtilityServiceState.Ready; return Task.CompletedTask; }
-        public Task TeardownOrSuspendAsync() { State = UtilityServiceState.Suspended; return Task.CompletedTask; }
-    }
-
     [Fact]
-    public async Task UtilityHostLoadsAnUnloadedServiceOnceBeforeItsWork()
+    public void SettingsSaveAndLoadBackAndACorruptFileGivesDefaults()
     {
-        using var host = new UtilityServiceHost();
-        var service = new CountingService();
-        host.Register(service);
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "settings.json");
+        var settings = new AppSettings { TopIslandLastPage = 2, LaunchpadIconSize = 96 };
 
-        var first = await host.RunAsync("COUNTING", s => Task.FromResult(s.State));
-        await host.RunAsync("counting", s => Task.FromResult(0));
+        var saved = SettingsService.TrySave(settings, out var error, path);
+        var loaded = SettingsService.Load(path);
+        File.WriteAllText(path, "{ \"LaunchpadIconSize\": ");
+        var corrupt = SettingsService.Load(path);
 
-        Assert.Equal(UtilityServiceState.Ready, first);
-        Assert.Equal(1, service.Initialized);
+        Assert.True(saved, error);
+        Assert.Equal(2, loaded.TopIslandLastPage);
+        Assert.Equal(96, loaded.LaunchpadIconSize);
+        Assert.Equal(new AppSettings().LaunchpadIconSize, corrupt.LaunchpadIconSize);
+        Assert.Equal(0, corrupt.TopIslandLastPage);
+        Assert.Equal("{ \"LaunchpadIconSize\": ", File.ReadAllText(path + ".bad"));
     }
 }
