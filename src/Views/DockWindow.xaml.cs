@@ -215,7 +215,8 @@ public partial class DockWindow : Window
     {
         MergeRunning(snapshot);
         UpdateFlashing(_pendingFlash);
-        _pendingFlash = null;
+        // Carried until a snapshot lists its window (one already in flight may not) or it stops flashing.
+        if (_pendingFlash is { } pending && (!_flashingWindows.Contains(pending) || _items.Any(i => i.Windows.Contains(pending)))) _pendingFlash = null;
     }
 
     private void MergeRunning(IReadOnlyList<RunningAppInfo> snapshot)
@@ -263,7 +264,7 @@ public partial class DockWindow : Window
             NativeMethods.GetWindowThreadProcessId(hwnd, out var pid);
             if (string.Equals(ProcessNameCache.GetProcessName(pid, true), "consent", StringComparison.OrdinalIgnoreCase))
                 RunningAppsService.RegisterFlashingUacWindow(hwnd, pid);
-            // A window of an app the dock has not listed yet shows up with the next scan, which
+            // A window of an app the dock has not listed yet shows up with a later scan, which
             // carries it on for the pop.
             if (!_items.Any(i => i.Windows.Contains(hwnd))) { _pendingFlash = hwnd; _running?.RequestRescan(); }
             UpdateFlashing(hwnd);
