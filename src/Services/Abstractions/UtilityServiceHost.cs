@@ -103,9 +103,9 @@ public sealed class UtilityServiceHost : IDisposable
                 // The time is stamped again after the work finishes, so idle time counts from the
                 // end of the last request, not its start.
                 entry.LastActiveUtc = DateTime.UtcNow;
-                // Only Idle and Suspended trigger initialization; a service in any other state is
+                // Only Unloaded and Suspended trigger initialization; a service in any other state is
                 // passed straight to the work.
-                if (entry.Service.State == UtilityServiceState.Idle ||
+                if (entry.Service.State == UtilityServiceState.Unloaded ||
                     entry.Service.State == UtilityServiceState.Suspended)
                 {
                     await entry.Service.InitializeAsync(ct).ConfigureAwait(false);
