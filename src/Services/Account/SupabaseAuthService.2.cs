@@ -882,6 +882,15 @@ public sealed partial class SupabaseAuthService : ISupabaseAuthService, IDisposa
             {
                 CurrentSession = storedSession;
                 var refreshed = await RefreshSessionAsync(ct).ConfigureAwait(false);
+                // A refresh rejected by the server has already signed out and cleared CurrentSession.
+                // Any other failure, such as a network error, keeps the stored credentials.
+                if (!refreshed.IsSuccess && CurrentSession != null)
+                {
+                    SessionValidated = false;
+                    CurrentMembership = null;
+                    NotifyAuthState();
+                    return refreshed;
+                }
                 if (!refreshed.IsSuccess || CurrentSession == null)
                 {
                     HasStoredSession = false;
@@ -906,6 +915,14 @@ public sealed partial class SupabaseAuthService : ISupabaseAuthService, IDisposa
             {
                 CurrentSession = storedSession;
                 var refreshed = await RefreshSessionAsync(ct).ConfigureAwait(false);
+                // As above: only a refresh rejected by the server clears the stored credentials.
+                if (!refreshed.IsSuccess && CurrentSession != null)
+                {
+                    SessionValidated = false;
+                    CurrentMembership = null;
+                    NotifyAuthState();
+                    return refreshed;
+                }
                 if (!refreshed.IsSuccess || CurrentSession == null)
                 {
                     HasStoredSession = false;
