@@ -141,8 +141,8 @@ public static class AppearanceService
         // The track alpha stays within 80 to 180; at t = 1 it is max(0.35, 0.4) × 255 = 102, and
         // at t = 0.5 the 0.35 floor gives 89.
         byte secondaryA = (byte)Math.Clamp(Math.Round(255 * Math.Max(0.35, t * 0.4)), 80, 180);
-        var primary = new SolidColorBrush(Color.FromArgb(255, baseColor.R, baseColor.G, baseColor.B));
-        var secondary = new SolidColorBrush(Color.FromArgb(255, 255, 255, 255));
+        var primary = new SolidColorBrush(Color.FromArgb((byte)Math.Round(255 * t), baseColor.R, baseColor.G, baseColor.B));
+        var secondary = new SolidColorBrush(Color.FromArgb((byte)Math.Round(255 * t), 255, 255, 255));
         var circle = new SolidColorBrush(Color.FromArgb(primaryA, baseColor.R, baseColor.G, baseColor.B));
         var track = new SolidColorBrush(Color.FromArgb(secondaryA, baseColor.R, baseColor.G, baseColor.B));
         // The brushes are frozen before they go into the shared application resources, which makes
