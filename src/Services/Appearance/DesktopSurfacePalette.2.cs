@@ -186,9 +186,9 @@ internal static class DesktopSurfacePalette
 
         var action = ThemeService.Accent;
         action.A = 255;
-        var white = Colors.Black;
+        var white = isDark ? Colors.White : Colors.Black;
         var contentAction = action;
-        // Darkens the content accent in 10% steps toward black until it reaches 4.5:1 against both
+        // Moves the content accent in 10% steps toward black (white in dark theme) until it reaches 4.5:1 against both
         // the card and the surface colour, for at most 30 steps. If it never gets there, the last
         // mix is used.
         for (var guard = 0; guard < 30 && MinSurfaceContrast(contentAction, cardColor, surfaceColor) < 4.5; guard++)

@@ -277,10 +277,12 @@ internal static class DesktopSurfacePalette
         muted.A = 255;
         var actionSource = ThemeService.Accent;
         actionSource.A = 255;
-        var readableOnSurface = Colors.Black;
+        // Dark themes give a dark card and surface, where black only lowers the contrast.
+        var readableOnSurface = isDark ? Colors.White : Colors.Black;
         var action = actionSource;
-        // Pulls the accent 10% toward black per step until it reaches 4.5:1 against both card and
-        // surface, stopping after 30 steps. Alpha is ignored in the contrast test.
+        // Pulls the accent 10% toward black (white in a dark theme) per step until it reaches
+        // 4.5:1 against both card and surface, stopping after 30 steps. Alpha is ignored in the
+        // contrast test.
         for (var i = 0; i < 30 && ContrastAgainstWorkbench(action) < 4.5; i++)
         {
             action = Mix(action, readableOnSurface, 0.10);
