@@ -85,10 +85,10 @@ public static class ThemeService
         {
             _followSystemTheme = settings.FollowSystemTheme;
             var normalizedPresetId = NormalizePresetId(settings.ThemePresetId);
-            // A stored id that is not a known preset is rewritten to its normalized form, and
-            // custom JSON is dropped. An imported theme whose Id is not a preset name therefore
-            // does not survive a restart.
-            if (!string.Equals(normalizedPresetId, settings.ThemePresetId, StringComparison.OrdinalIgnoreCase))
+            // Without custom JSON, a stored id that is not a known preset is rewritten to its
+            // normalized form. An imported theme keeps its own Id and JSON across a restart.
+            if (string.IsNullOrEmpty(settings.CustomThemeJson) &&
+                !string.Equals(normalizedPresetId, settings.ThemePresetId, StringComparison.OrdinalIgnoreCase))
             {
                 settings.ThemePresetId = normalizedPresetId;
                 settings.CustomThemeJson = string.Empty;
