@@ -251,6 +251,8 @@ namespace SydaFen.Services.Audio
                                         out object mgrObj);
                                     if (hr == 0 && mgrObj is CoreAudioInterop.IAudioSessionManager2 mgr)
                                     {
+                                        _sessionNotification ??= new SessionNotification(this);
+                                        mgr.RegisterSessionNotification(_sessionNotification);
                                         _sessionManager = mgr;
                                     }
                                 }
