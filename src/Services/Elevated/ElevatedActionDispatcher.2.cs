@@ -430,7 +430,7 @@ public static class ElevatedActionDispatcher
 
         using (var proc = Process.Start(psi))
         {
-            proc?.WaitForExit(15000);
+            proc?.WaitForExit();
             return new ElevatedTaskResult 
             { 
                 Success = proc?.ExitCode == 0, 

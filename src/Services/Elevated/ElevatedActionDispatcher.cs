@@ -359,7 +359,7 @@ namespace SydaFen.Services.Elevated
                 CreateNoWindow = true,
                 UseShellExecute = false
             });
-            p?.WaitForExit(15000);
+            p?.WaitForExit();
             return new ElevatedTaskResult { Success = p?.ExitCode == 0, ErrorMessage = p?.ExitCode == 0 ? null : $"DISM 返回码: {p?.ExitCode}" };
         }
 
