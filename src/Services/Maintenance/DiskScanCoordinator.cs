@@ -98,7 +98,7 @@ internal sealed class DiskDirectoryWorker : IBatchedDiskDirectorySource, IDiskDi
             }
             foreach (var entry in reply.Entries)
             {
-                ct.ThrowIfCancellationRequested();
+                if (ct.IsCancellationRequested) { Reset(); ct.ThrowIfCancellationRequested(); }
                 // A batch reply may only hold direct children of the requested folder; anything
                 // else is treated as a broken helper, and the resulting IOException counts toward
                 // nothing here but ends the read.
