@@ -574,7 +574,8 @@ namespace SydaFen.Services
         private static uint FindUwpChildPid(nint frame)
         {
             uint found = 0;
-            // 只要子窗口 pid 非零且不是本进程，就说明抓到了。
+            // 只要子窗口 pid 非零、不是宿主也不是本进程，就说明抓到了。
+            _ = NativeMethods.GetWindowThreadProcessId(frame, out var framePid);
             NativeMethods.EnumChildWindows(frame, (child, _) =>
             {
                 var sb = new StringBuilder(128);
@@ -585,7 +586,7 @@ namespace SydaFen.Services
                     {
                         _ = NativeMethods.GetWindowThreadProcessId(child, out var cpid);
                         // The process id is compared as int because Environment.ProcessId is int.
-                        if (cpid != 0 && (int)cpid != Environment.ProcessId)
+                        if (cpid != 0 && cpid != framePid && (int)cpid != Environment.ProcessId)
                         {
                             found = cpid;
                             // Returning false stops EnumChildWindows at the first match.

@@ -632,6 +632,7 @@ public sealed class Win32RunningAppsScanner : IRunningAppsScanner
         // The first child of either class owned by another process wins. Returning false stops the
         // enumeration there.
         uint found = 0;
+        NativeMethods.GetWindowThreadProcessId(frame, out uint framePid);
         NativeMethods.EnumChildWindows(frame, (child, _) =>
         {
             var cls = new StringBuilder(128);
@@ -639,7 +640,7 @@ public sealed class Win32RunningAppsScanner : IRunningAppsScanner
                 && (cls.ToString() == "Windows.UI.Core.CoreWindow" || cls.ToString() == "ApplicationFrameInputSinkWindow"))
             {
                 NativeMethods.GetWindowThreadProcessId(child, out uint p);
-                if (p != 0 && p != (uint)Environment.ProcessId) { found = p; return false; }
+                if (p != 0 && p != framePid && p != (uint)Environment.ProcessId) { found = p; return false; }
             }
             return true;
         }, IntPtr.Zero);
