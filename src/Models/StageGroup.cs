@@ -14,7 +14,7 @@ public sealed class StageGroup
     public string GroupId { get; init; } = string.Empty;
 
     /// <summary>分组主 AppKey。</summary>
-    public string PrimaryAppKey { get; init; } = string.Empty;
+    public string PrimaryAppKey { get; set; } = string.Empty;
 
     /// <summary>归属显示器键。</summary>
     public string MonitorKey { get; set; } = "PRIMARY";

@@ -358,6 +358,7 @@ public sealed class StageManagerEngine
         group.Windows.AddRange(keep);
 
         group.IsCustomMerged = false;
+        group.PrimaryAppKey = keep.Key;
         group.DisplayName = string.IsNullOrWhiteSpace(keep.First().ProcessName) ? "应用" : keep.First().ProcessName;
 
         foreach (var extra in byApp.Skip(1))
@@ -442,6 +443,8 @@ public sealed class StageManagerEngine
             ? source.Windows.FirstOrDefault()?.ProcessName ?? source.DisplayName
             : BuildMergedTitle(source);
         source.IsCustomMerged = source.Windows.Select(w => w.AppKey).Distinct(StringComparer.OrdinalIgnoreCase).Count() > 1;
+        if (!source.IsCustomMerged)
+            source.PrimaryAppKey = source.Windows[0].AppKey;
 
         var newGroup = new StageGroup
         {
