@@ -73,7 +73,7 @@ namespace SydaFen.Services.SystemTweak
             if (YellowGroupExact.Contains(groupName))
                 return ContextMenuRisk.Yellow;
 
-            if (YellowGroupPrefixes.Any(p => groupName.StartsWith(p, System.StringComparison.Ordinal)))
+            if (YellowGroupPrefixes.Any(p => (groupName ?? "").StartsWith(p, System.StringComparison.Ordinal)))
                 return ContextMenuRisk.Yellow;
 
             if (ContainsAny(haystackGroup, YellowKeywords))
