@@ -156,7 +156,7 @@ namespace SydaFen.Services.SystemTweak
                     // When the target cannot be resolved, the .lnk path itself becomes the
                     // command, so the entry still gets a key and can be classified.
                     var command = target is { Target.Length: > 0 } t
-                        ? (t.Arguments.Length > 0 ? $"{t.Target} {t.Arguments}" : t.Target)
+                        ? (t.Arguments.Length > 0 ? $"\"{t.Target}\" {t.Arguments}" : $"\"{t.Target}\"")
                         : lnk;
                     sink.Add((source, shortcutName, command));
                 }
@@ -182,7 +182,7 @@ namespace SydaFen.Services.SystemTweak
                     StartupSource.HKCU_Run => ReadApprovedState(Registry.CurrentUser, "Run", entry.Name),
                     StartupSource.HKCU_RunOnce => ReadApprovedState(Registry.CurrentUser, "RunOnce", entry.Name),
                     StartupSource.HKLM_Run => ReadApprovedState(Registry.LocalMachine, "Run", entry.Name),
-                    StartupSource.HKLM_Run32 => ReadApprovedState(Registry.LocalMachine, "Run", entry.Name),
+                    StartupSource.HKLM_Run32 => ReadApprovedState(Registry.LocalMachine, "Run32", entry.Name),
                     StartupSource.UserStartupFolder => StartupFolderEntryExists(entry),
                     StartupSource.CommonStartupFolder => StartupFolderEntryExists(entry),
                     _ => true
@@ -200,7 +200,25 @@ namespace SydaFen.Services.SystemTweak
             // them.
             var dir = GetStartupFolder(user: entry.Sources.Contains(StartupSource.UserStartupFolder));
             return dir is not null && Directory.Exists(dir)
-                && Directory.EnumerateFiles(dir, $"{entry.Name}.lnk").Any();
+                && File.Exists(Path.Combine(dir, FindShortcutFileName(dir, entry)));
+        }
+
+        private static string FindShortcutFileName(string dir, StartupAppEntry entry)
+        {
+            var byName = $"{entry.Name}.lnk";
+            if (string.IsNullOrEmpty(entry.ExePath) || !Directory.Exists(dir) || File.Exists(Path.Combine(dir, byName)))
+                return byName;
+            try
+            {
+                foreach (var lnk in Directory.EnumerateFiles(dir, "*.lnk"))
+                {
+                    if (ResolveShortcut(lnk) is { Target.Length: > 0 } t
+                        && string.Equals(ParseCommand($"\"{t.Target}\"").ExePath, entry.ExePath, StringComparison.OrdinalIgnoreCase))
+                        return Path.GetFileName(lnk);
+                }
+            }
+            catch { }
+            return byName;
         }
 
         private static bool ReadApprovedState(RegistryKey hive, string subName, string valueName)
@@ -284,8 +302,8 @@ namespace SydaFen.Services.SystemTweak
 
             string exePart;
             // A quoted command takes the text between the first two quotes as the exe. For example
-            // "C:\A B\x.exe" -a gives C:\A B\x.exe. An unquoted path containing spaces is cut at
-            // its first space.
+            // "C:\A B\x.exe" -a gives C:\A B\x.exe. An unquoted command is cut at the first space
+            // that ends an existing file, or at its first space when none does.
             if (cmd.StartsWith('"'))
             {
                 var secondQuote = cmd.IndexOf('"', 1);
@@ -294,7 +312,9 @@ namespace SydaFen.Services.SystemTweak
             else
             {
                 var space = cmd.IndexOf(' ');
-                exePart = space > 0 ? cmd[..space] : cmd;
+                var end = space;
+                while (end > 0 && !File.Exists(cmd[..end])) end = cmd.IndexOf(' ', end + 1);
+                exePart = end > 0 ? cmd[..end] : space > 0 && !File.Exists(cmd) ? cmd[..space] : cmd;
             }
 
             var name = Path.GetFileNameWithoutExtension(exePart);
@@ -356,7 +376,7 @@ namespace SydaFen.Services.SystemTweak
                     StartupSource.HKCU_Run => await ToggleApprovedHkcu("Run", entry.Name, enable).ConfigureAwait(false),
                     StartupSource.HKCU_RunOnce => await ToggleApprovedHkcu("RunOnce", entry.Name, enable).ConfigureAwait(false),
                     StartupSource.HKLM_Run => await ToggleApprovedHklm(entry.Name, enable).ConfigureAwait(false),
-                    StartupSource.HKLM_Run32 => await ToggleApprovedHklm(entry.Name, enable).ConfigureAwait(false),
+                    StartupSource.HKLM_Run32 => await ToggleApprovedHklm("Run32", entry.Name, enable).ConfigureAwait(false),
                     StartupSource.UserStartupFolder => await ToggleStartupFolderAsync(entry, user: true, enable).ConfigureAwait(false),
                     StartupSource.CommonStartupFolder => await ToggleStartupFolderAsync(entry, user: false, enable).ConfigureAwait(false),
                     _ => false
@@ -405,11 +425,14 @@ namespace SydaFen.Services.SystemTweak
             }
         }
 
-        private static async Task<bool> ToggleApprovedHklm(string valueName, bool enable)
+        private static Task<bool> ToggleApprovedHklm(string valueName, bool enable)
+            => ToggleApprovedHklm("Run", valueName, enable);
+
+        private static async Task<bool> ToggleApprovedHklm(string subName, string valueName, bool enable)
         {
             // This path is written through the elevated helper, and the value bytes are passed as
             // a hex string.
-            var path = $@"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run";
+            var path = $@"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\{subName}";
             var snap = await RegistrySnapshotService.CreateSnapshotAsync(
                 "Startup", path, $"自启管理 [{valueName}] -> {(enable ? "启用" : "禁用")}").ConfigureAwait(false);
             if (!snap.CanProceed)
@@ -418,7 +441,7 @@ namespace SydaFen.Services.SystemTweak
                 return false;
             }
 
-            // Run32 entries also write here, to the 64-bit StartupApproved\Run key.
+            // Run32 entries write to the StartupApproved\Run32 key.
             var data = EncodeStartupApprovedValue(enable, DateTime.Now);
             var ticket = new ElevatedTaskTicket
             {
@@ -439,19 +462,20 @@ namespace SydaFen.Services.SystemTweak
             var dir = GetStartupFolder(user);
             if (dir == null || !Directory.Exists(dir)) return false;
 
-            // The shortcut file is assumed to be named after the entry, because folder entries get
-            // their name from the .lnk file name.
-            var sourceFile = Path.Combine(dir, $"{entry.Name}.lnk");
+            // The shortcut file is looked up by the entry name, or else by its target, because a
+            // merged entry may take its name from a registry value.
+            var sourceFile = Path.Combine(dir, FindShortcutFileName(dir, entry));
             var disabledDir = user
                 ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MomiDesk", "DisabledStartup")
                 : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "MomiDesk", "DisabledStartup");
-            var disabledFile = Path.Combine(disabledDir, $"{entry.Name}.lnk");
+            var disabledFile = Path.Combine(disabledDir, Path.GetFileName(sourceFile));
 
             if (enable)
             {
                 var map = LoadMoveMap();
+                var fileName = FindShortcutFileName(disabledDir, entry);
                 var record = map.FirstOrDefault(m =>
-                    string.Equals(m.File, $"{entry.Name}.lnk", StringComparison.OrdinalIgnoreCase) &&
+                    string.Equals(m.File, fileName, StringComparison.OrdinalIgnoreCase) &&
                     string.Equals(m.FromDir, dir, StringComparison.OrdinalIgnoreCase));
                 // Having no move record means there is nothing to restore, and this counts as
                 // success.
@@ -476,10 +500,10 @@ namespace SydaFen.Services.SystemTweak
                     // Any older record for the same file and folder is replaced, so each shortcut
                     // has at most one record.
                     map.RemoveAll(m =>
-                        string.Equals(m.File, $"{entry.Name}.lnk", StringComparison.OrdinalIgnoreCase) &&
+                        string.Equals(m.File, Path.GetFileName(sourceFile), StringComparison.OrdinalIgnoreCase) &&
                         string.Equals(m.FromDir, dir, StringComparison.OrdinalIgnoreCase));
                     map.Add(new StartupMoveRecord(
-                        File: $"{entry.Name}.lnk",
+                        File: Path.GetFileName(sourceFile),
                         FromDir: dir,
                         ToDir: disabledDir));
                     SaveMoveMap(map);
