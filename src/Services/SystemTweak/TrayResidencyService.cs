@@ -25,6 +25,7 @@ public sealed class TrayResidencyService : IDisposable
     private HashSet<string> _denied = new(StringComparer.OrdinalIgnoreCase);
     private readonly ResidencyObservation _observation = new(2000L);
     private bool _busy;          // 防止计时器重叠执行（发现 + 保护 + 退出 串行化）
+    private bool _loadFailed;
     private volatile bool _disposed;
     private readonly string _file;
 
@@ -58,12 +59,20 @@ public sealed class TrayResidencyService : IDisposable
             catch (Exception ex)
             {
                 LastStatus = "驻留规则读取失败，未自动执行任何规则: " + ex.Message;
+                _loadFailed = true;
             }
             _timer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromSeconds(1) };
             _timer.Tick += OnTick;
             _timer.Start();
         }
     }
+
+    private HashSet<string> ReadRules() => File.Exists(_file)
+        ? (JsonSerializer.Deserialize<string[]>(File.ReadAllText(_file)) ?? Array.Empty<string>())
+            .Select(ModernTrayDiscovery.NormalizePath)
+            .Where(p => p.Length > 0 && TrayProcessSafety.CanManagePath(p, Path.GetFileNameWithoutExtension(p)))
+            .ToHashSet(StringComparer.OrdinalIgnoreCase)
+        : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// 把发现并保护/后台退出移出 UI 线程（进程枚举、身份校验、Kill 同步执行会冻结界面与计时器）；
@@ -182,7 +191,10 @@ public sealed class TrayResidencyService : IDisposable
         lock (_gate)
         {
             if (_disposed) { error = "驻留管理已停止"; return false; }
-            var next = new HashSet<string>(_denied, StringComparer.OrdinalIgnoreCase);
+            HashSet<string> current;
+            try { current = _loadFailed ? ReadRules() : _denied; }
+            catch (Exception ex) { error = "驻留规则读取失败，未变更: " + ex.Message; return false; }
+            var next = new HashSet<string>(current, StringComparer.OrdinalIgnoreCase);
             if (denied) next.Add(path); else next.Remove(path);
             // Writing a temp file and then moving it over the target means a failed write never
             // leaves a half-written rules file.
@@ -197,6 +209,7 @@ public sealed class TrayResidencyService : IDisposable
             // Memory changes only after the file save succeeds, so the file and the running rules
             // never disagree.
             _denied = next;
+            _loadFailed = false;
             // The observation for this path is restarted whether the rule was added or removed.
             _observation.Reset(path);
             LastStatus = denied ? $"已禁止 {Path.GetFileNameWithoutExtension(path)} 后台驻留：下次关闭窗口将自动直接退出（普通最小化不受影响）" : $"已恢复允许 {Path.GetFileNameWithoutExtension(path)} 后台驻留";
