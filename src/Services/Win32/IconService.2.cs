@@ -46,7 +46,7 @@ internal static class IconService
     {
         if (string.IsNullOrEmpty(path))
         {
-            return GetIconSource(fallbackPath);
+            return string.IsNullOrEmpty(fallbackPath) ? null : GetIconSource(fallbackPath);
         }
 
         // Null entries from GetIconForAumid are skipped here, so a path that failed earlier is
