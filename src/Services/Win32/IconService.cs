@@ -204,7 +204,7 @@ internal static class IconService
     {
         if (string.IsNullOrEmpty(path))
         {
-            return GetIconSource(fallbackPath);
+            return string.IsNullOrEmpty(fallbackPath) ? null : GetIconSource(fallbackPath);
         }
 
         // A cached null does not count as a hit here. Resolution runs again.
