@@ -73,7 +73,7 @@ internal static class PackagedAppResolver
             return false;
         }
 
-        var candidates = ReadPackageAumids(familyFolder);
+        var candidates = QueryCurrentPackage(familyFolder, string.Empty)?.Aumids ?? Array.Empty<string>();
         var stem = NormalizeStem(Path.GetFileNameWithoutExtension(path));
         // OrderByDescending is stable, so equal scores keep the order the package reported. An
         // empty list gives null and a false return.
@@ -268,16 +268,26 @@ internal static class PackagedAppResolver
 
             var names = new nint[count];
             var buffer = new char[bufferLength];
-            // If the second call fails (for example, because the package set changed since the
-            // size query), the whole lookup gives up rather than reading a partial buffer.
-            var rc = GetPackagesByPackageFamily(familyName, ref count, names, ref bufferLength, buffer);
-            if (rc != 0 || count == 0)
+            // The returned pointers refer into buffer, so it stays pinned until they are read.
+            var bufferPin = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+            string? fullName;
+            try
             {
-                return null;
-            }
+                // If the second call fails (for example, because the package set changed since the
+                // size query), the whole lookup gives up rather than reading a partial buffer.
+                var rc = GetPackagesByPackageFamily(familyName, ref count, names, ref bufferLength, buffer);
+                if (rc != 0 || count == 0)
+                {
+                    return null;
+                }
 
-            // Only the first full name is used when the family has several installed packages.
-            var fullName = Marshal.PtrToStringUni(names[0]);
+                // Only the first full name is used when the family has several installed packages.
+                fullName = Marshal.PtrToStringUni(names[0]);
+            }
+            finally
+            {
+                bufferPin.Free();
+            }
             if (string.IsNullOrEmpty(fullName))
             {
                 return null;
@@ -323,8 +333,7 @@ internal static class PackagedAppResolver
     {
         var aumids = new List<string>();
         var rc = OpenPackageInfoByFullName(packageFullName, 0, out var packageInfoReference);
-        // A failed open, or a SystemApps folder name that is not a package full name, yields an
-        // empty list.
+        // A failed open yields an empty list.
         if (rc != 0 || packageInfoReference == IntPtr.Zero)
         {
             return aumids;
