@@ -94,7 +94,7 @@ internal static class PackagedAppResolver
             var packageDir = sepIdx >= 0 ? rest[..sepIdx] : rest;
             if (!string.IsNullOrEmpty(packageDir))
             {
-                var aumids = ReadPackageAumids(packageDir);
+                var aumids = QueryCurrentPackage(packageDir, string.Empty)?.Aumids ?? Array.Empty<string>();
                 var exeStem = NormalizeStem(Path.GetFileNameWithoutExtension(path));
                 // FirstOrDefault yields null on an empty list, which the next check turns into
                 // false. The sort is stable, so ties keep the order the package reports.
@@ -253,11 +253,20 @@ internal static class PackagedAppResolver
 
             var fullNames = new nint[count];
             var buffer = new char[bufferLength];
-            var hr = GetPackagesByPackageFamily(familyName, ref count, fullNames, ref bufferLength, buffer);
-            if (hr != 0 || count == 0) return null;
+            var bufferPin = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+            string? packageFullName;
+            try
+            {
+                var hr = GetPackagesByPackageFamily(familyName, ref count, fullNames, ref bufferLength, buffer);
+                if (hr != 0 || count == 0) return null;
 
-            // Only the first package the family returns is used.
-            var packageFullName = Marshal.PtrToStringUni(fullNames[0]);
+                // Only the first package the family returns is used.
+                packageFullName = Marshal.PtrToStringUni(fullNames[0]);
+            }
+            finally
+            {
+                bufferPin.Free();
+            }
             if (string.IsNullOrEmpty(packageFullName)) return null;
 
             uint pathLength = 0;
