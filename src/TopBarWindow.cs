@@ -54,7 +54,7 @@ using SydaFen.Services; using SydaFen.Services.Appearance; using SydaFen.Service
  /// the position moved by more than half a DIP, because Reveal alone does not reposition the bar.
  /// </summary>
  public void RevealOnScreen(double boundsLeft, double boundsTop, double boundsWidth, double scale) { if(!Dispatcher.CheckAccess()){Dispatcher.BeginInvoke(()=>RevealOnScreen(boundsLeft,boundsTop,boundsWidth,scale));return;} if(scale<=0)scale=1; double newLeft=boundsLeft/scale, newTop=boundsTop/scale, newWidth=boundsWidth/scale; bool moved=Math.Abs(_screenLeftDip-newLeft)>0.5 || Math.Abs(_screenTopDip-newTop)>0.5 || Math.Abs(_screenWidthDip-newWidth)>0.5; _screenLeftDip=newLeft; _screenTopDip=newTop; _screenWidthDip=newWidth; Reveal(); if(moved)ApplyIslandState(false); }
- public void RevealOnPrimary() { if(!Dispatcher.CheckAccess()){Dispatcher.BeginInvoke(RevealOnPrimary);return;} double width=SystemParameters.PrimaryScreenWidth>0?SystemParameters.PrimaryScreenWidth:1280; _screenLeftDip=0; _screenTopDip=0; _screenWidthDip=width; Reveal(); }
+ public void RevealOnPrimary() { if(!Dispatcher.CheckAccess()){Dispatcher.BeginInvoke(RevealOnPrimary);return;} double width=SystemParameters.PrimaryScreenWidth>0?SystemParameters.PrimaryScreenWidth:1280; bool moved=Math.Abs(_screenLeftDip)>0.5 || Math.Abs(_screenTopDip)>0.5 || Math.Abs(_screenWidthDip-width)>0.5; _screenLeftDip=0; _screenTopDip=0; _screenWidthDip=width; Reveal(); if(moved)ApplyIslandState(false); }
  /// <summary>
  /// Never hides while a snip is in progress, while a popup is open, while the cursor is over the
  /// pill, or while the bar has keyboard focus.

@@ -397,10 +397,15 @@ public partial class TopBarWindow : Window
             return;
         }
         double dipWidth = SystemParameters.PrimaryScreenWidth > 0 ? SystemParameters.PrimaryScreenWidth : 1280;
+        bool screenChanged = Math.Abs(_screenLeftDip) > 0.5 || Math.Abs(_screenTopDip) > 0.5 || Math.Abs(_screenWidthDip - dipWidth) > 0.5;
         _screenLeftDip = 0;
         _screenTopDip = 0;
         _screenWidthDip = dipWidth;
         Reveal();
+        if (screenChanged)
+        {
+            ApplyIslandState(animate: false);
+        }
     }
 
     private void HidePill()
