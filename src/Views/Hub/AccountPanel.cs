@@ -300,6 +300,7 @@ namespace SydaFen.Views.Hub
             // Unloaded unsubscribes, and WPF can load the same control again, so the handlers are
             // attached again here.
             EnsureSubscribed();
+            if (_countdownSeconds > 0) _countdownTimer?.Start();
             if (_auth.IsAuthenticated)
             {
                 if (_isGateMode)
