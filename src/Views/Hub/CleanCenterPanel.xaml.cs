@@ -523,6 +523,10 @@ public partial class CleanCenterPanel : System.Windows.Controls.UserControl
             _busy = false;
             await RunComprehensiveScanAsync();
         }
+        catch (OperationCanceledException)
+        {
+            OverviewStatus.Text = "清理已取消。";
+        }
         finally
         {
             HeroGauge.Scanning = false;
@@ -912,6 +916,10 @@ public partial class CleanCenterPanel : System.Windows.Controls.UserControl
             // after the clean.
             await ScanBasicCoreAsync(CancellationToken.None);
         }
+        catch (OperationCanceledException)
+        {
+            BasicStatus.Text = "基础清理已取消。";
+        }
         finally
         {
             BasicProgress.SetRunning(false);
@@ -1250,6 +1258,10 @@ public partial class CleanCenterPanel : System.Windows.Controls.UserControl
 
             await LoadSystemVolumeAsync();
             await ScanTencentCoreAsync(CancellationToken.None);
+        }
+        catch (OperationCanceledException)
+        {
+            // 取消操作不作错误展示。
         }
         finally
         {
