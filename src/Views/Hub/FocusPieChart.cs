@@ -322,7 +322,7 @@ public sealed class FocusPieChart : FrameworkElement
                 var labelAnchorX = center.X + (isRight ? radius + 30 : -(radius + 30));
                 // Keeps 128 px beside the label anchor for text in narrow views; on the left the
                 // text is also floored at x = 4.
-                labelAnchorX = Math.Clamp(labelAnchorX, 128, width - 128);
+                labelAnchorX = Math.Clamp(labelAnchorX, 128, Math.Max(128, width - 128));
                 var linePen = new Pen(
                     new SolidColorBrush(Color.FromArgb(180, item.Slice.FillColor.R, item.Slice.FillColor.G,
                         item.Slice.FillColor.B)),
