@@ -118,7 +118,8 @@ public partial class StorageCleanerPanel : UserControl {
   if(_busy)return;var stop=BeginOperation("正在读取本地磁盘…");int generation=_generation;bool ready=false;string? previous=(VolumeBox.SelectedItem as DiskVolume)?.Root;
   try {
    var volumes=await Task.Run(DiskAnalysisService.GetVolumes);if(generation!=_generation)return;
-   VolumeBox.ItemsSource=volumes;VolumeBox.SelectedItem=volumes.FirstOrDefault(v=>string.Equals(v.Root,previous,StringComparison.OrdinalIgnoreCase))??volumes.FirstOrDefault();
+   _restoringVolume=true;try{VolumeBox.ItemsSource=volumes;VolumeBox.SelectedItem=volumes.FirstOrDefault(v=>string.Equals(v.Root,previous,StringComparison.OrdinalIgnoreCase))??volumes.FirstOrDefault();}finally{_restoringVolume=false;}
+   if(!string.Equals((VolumeBox.SelectedItem as DiskVolume)?.Root,previous,StringComparison.OrdinalIgnoreCase))ClearScan();
    ready=VolumeBox.SelectedItem!=null;CapacityText.Text=VolumeBox.SelectedItem is DiskVolume v?$"{v.Summary} · 已用 {v.UsedPercent:0.#}%":"正在读取磁盘信息…";VolumeUsage.Value=(VolumeBox.SelectedItem as DiskVolume)?.UsedPercent??0;
    StatusText.Text=ready?"磁盘信息已就绪 · 点击「开始分析」扫描所选磁盘":"未找到可访问的本地固定磁盘。";
   } catch(Exception ex){if(generation==_generation)StatusText.Text="读取磁盘失败："+ex.Message;} finally{FinishOperation(stop);}
