@@ -320,11 +320,17 @@ public partial class StorageCleanerPanel : UserControl
             {
                 return;
             }
+            _restoringVolume = true;
             VolumeBox.ItemsSource = volumes;
             // The root is matched case-insensitively. If the old disk is gone, the first volume is
             // chosen, or null when the list is empty.
             VolumeBox.SelectedItem = volumes.FirstOrDefault(v => string.Equals(v.Root, previous, StringComparison.OrdinalIgnoreCase))
                 ?? volumes.FirstOrDefault();
+            _restoringVolume = false;
+            if (!string.Equals((VolumeBox.SelectedItem as DiskVolume)?.Root, previous, StringComparison.OrdinalIgnoreCase))
+            {
+                ClearScan();
+            }
             ready = VolumeBox.SelectedItem is not null;
             CapacityText.Text = ready ? (VolumeBox.SelectedItem as DiskVolume) is { } v ? $"{v.Summary} · 已用 {v.UsedPercent:0.#}%" : "正在读取磁盘信息…" : "正在读取磁盘信息…";
             VolumeUsage.Value = (VolumeBox.SelectedItem as DiskVolume)?.UsedPercent ?? 0;
