@@ -1108,6 +1108,7 @@ namespace SydaFen.Views
             // 4 with 3 pages becomes 2.
             _page = count > 0 ? Math.Clamp(_page, 0, count - 1) : 0;
             BuildPageStrip(deferNeighbors);
+            SetSlideOptimization(false);
             UpdatePageDots(count);
             // Fades only when client-area animation is on and there is something to show.
             // Otherwise any earlier fade is removed and opacity is forced to 1.
@@ -1452,6 +1453,7 @@ namespace SydaFen.Views
                 _page = target;
                 _swipeOffset = 0;
                 BuildPageStrip();
+                SetSlideOptimization(false);
                 HighlightPageDots(_page);
                 QueueVisibleIcons();
                 if (SystemParameters.ClientAreaAnimation)
