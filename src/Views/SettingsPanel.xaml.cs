@@ -1320,6 +1320,7 @@ public partial class SettingsPanel : System.Windows.Controls.UserControl, IDispo
             // backdrops never change.
             if (_disposed || !string.Equals(_previewBackdrop, "wallpaper", StringComparison.OrdinalIgnoreCase))
                 return;
+            _lastPreviewSig = null;
             RenderGlassStudioPreview();
         });
     }
