@@ -18,6 +18,7 @@ namespace SydaFen.Views.Snip
         /// second recognition.
         /// </summary>
         private bool _initializingLanguages;
+        private bool _lastCopyFailed;
 
         private OcrResultWindow(BitmapSource sourceImage)
         {
@@ -145,12 +146,14 @@ namespace SydaFen.Views.Snip
         private void CopyAndClose()
         {
             CopyResultText();
+            if (_lastCopyFailed) return;
             Close();
         }
 
         private void CopyResultText()
         {
             // Copies the box contents, including any user edits.
+            _lastCopyFailed = false;
             if (string.IsNullOrEmpty(ResultBox.Text)) return;
             try
             {
@@ -165,7 +168,7 @@ namespace SydaFen.Views.Snip
                     $"{ResultBox.Text.Length} 字符",
                     2600);
             }
-            catch { /* ignore */ }
+            catch { _lastCopyFailed = true; }
         }
 
         private void OnCloseClick(object sender, RoutedEventArgs e)
