@@ -76,6 +76,7 @@ namespace SydaFen.Views.Snip
         bool _curveFlip;
         readonly List<Point> _curveDragPts = new();
         BitmapSource _pixelated;
+        Int32Rect _pixelatedCrop;
 
         // 绳索工具（贝塞尔选择 + 整组变换）
         readonly List<Point> _lassoPathPhys = new();
@@ -801,6 +802,7 @@ namespace SydaFen.Views.Snip
 
         void OnKeyDown(object sender, KeyEventArgs e)
         {
+            if (IsEditorOpen) return;
             bool ctrl = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
             bool shift = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
 
@@ -961,9 +963,15 @@ namespace SydaFen.Views.Snip
 
         BitmapSource EnsurePixelated()
         {
-            // The pixelated copy is built once per session for the crop at first use, then cached.
-            // The mosaic tool is used only after the selection is fixed, so the cache stays valid.
-            return _pixelated ??= SnipImageService.Pixelate(new CroppedBitmap(_shot.Bitmap, SelCropInt()), 12);
+            // The pixelated copy is built for the current crop at first use, then cached.
+            // It is rebuilt whenever the crop differs from the one it was built for.
+            var crop = SelCropInt();
+            if (_pixelated == null || _pixelatedCrop != crop)
+            {
+                _pixelated = SnipImageService.Pixelate(new CroppedBitmap(_shot.Bitmap, crop), 12);
+                _pixelatedCrop = crop;
+            }
+            return _pixelated;
         }
 
         void SetTool(SnipTool t)
