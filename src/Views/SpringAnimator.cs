@@ -81,7 +81,8 @@ public sealed class SpringAnimator
     {
         // Leaves velocity and the running state untouched, so a running animation continues from
         // the new value.
-        _value = _target = value;
+        _value = value;
+        if (!_running) _target = value;
     }
 
     public void SpringTo(double target, double initialVelocity = double.NaN)
