@@ -41,6 +41,7 @@ namespace SydaFen.Views
             if (!open) return;
             SyncThemingCenterControls();
             ThemingCenterPopup.IsOpen = true;
+            UpdatePopupGlass();
         }
 
         private void SyncThemingCenterControls()
