@@ -92,6 +92,16 @@ public sealed class ClockWidget : ContentControl, IDisposable
         // Unloaded stops the timer and unhooks the static events; otherwise both would keep this
         // instance alive.
         Unloaded += (_, _) => Dispose();
+        Loaded += (_, _) =>
+        {
+            if (!_disposed) return;
+            _disposed = false;
+            ThemeService.ThemeChanged += ApplyTheme;
+            AppearanceService.Changed += ApplyTheme;
+            ApplyTheme();
+            UpdateTime();
+            _timer.Start();
+        };
     }
 
     private static Border MakeDigitCard(TextBlock text, double w, double h)
