@@ -108,6 +108,16 @@ public sealed class ClockWidget : ContentControl, IDisposable
         // The theme events are static and would keep this widget alive and ticking after it leaves
         // the screen.
         Unloaded += (_, _) => Dispose();
+        Loaded += (_, _) =>
+        {
+            if (!_disposed) return;
+            _disposed = false;
+            ThemeService.ThemeChanged += ApplyTheme;
+            AppearanceService.Changed += ApplyTheme;
+            ApplyTheme();
+            UpdateTime();
+            _timer.Start();
+        };
     }
 
     private static Border MakeDigitCard(TextBlock text, double w, double h)

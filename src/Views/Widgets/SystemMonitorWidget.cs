@@ -79,6 +79,7 @@ public sealed class SystemMonitorWidget : UserControl, IDisposable, IWidgetSizeA
 
     private int _currentPreset = 1; // 0 small, 1 medium, 2 large
     private bool _observingMemory;
+    private bool _eventsAttached;
 
     public SystemMonitorWidget(WidgetInstance instance)
     {
@@ -368,14 +369,12 @@ public sealed class SystemMonitorWidget : UserControl, IDisposable, IWidgetSizeA
             // only the icon.
             _optimizeBtn.Content = _currentPreset == 0 ? "⚡" : "内存与缓存";
         };
-        // These service events are detached in Dispose, and Dispose runs on Unloaded.
-        App.CurrentApp.SystemInfo.Updated += OnSystemInfoUpdated;
-        App.CurrentApp.MemoryOptimizer.Optimized += OnMemoryOptimized;
-        App.CurrentApp.CpuScheduler.ModeChanged += RefreshCpuSchedulerDisplay;
-        App.CurrentApp.CpuScheduler.ForegroundChanged += RefreshCpuSchedulerDisplay;
-        ThemeService.ThemeChanged += RefreshReadability;
+        // These service events are detached in Dispose, and Dispose runs on Unloaded; Loaded
+        // attaches them again.
+        AttachEvents();
         Loaded += (_, _) =>
         {
+            if (!_eventsAttached) AttachEvents();
             // Memory observation follows visibility and starts only when the widget is visible
             // once loaded.
             SetMemoryObservation(IsVisible);
@@ -388,6 +387,16 @@ public sealed class SystemMonitorWidget : UserControl, IDisposable, IWidgetSizeA
         ApplySize(instance.SizePreset);
         RefreshCpuSchedulerDisplay();
         OnSystemInfoUpdated();
+    }
+
+    private void AttachEvents()
+    {
+        _eventsAttached = true;
+        App.CurrentApp.SystemInfo.Updated += OnSystemInfoUpdated;
+        App.CurrentApp.MemoryOptimizer.Optimized += OnMemoryOptimized;
+        App.CurrentApp.CpuScheduler.ModeChanged += RefreshCpuSchedulerDisplay;
+        App.CurrentApp.CpuScheduler.ForegroundChanged += RefreshCpuSchedulerDisplay;
+        ThemeService.ThemeChanged += RefreshReadability;
     }
 
     // ——— 状态抬头标题卡 · 工厂（label · 登场色｜大数字 18px 粗体｜底部常驻一行次要信息）———
@@ -1076,10 +1085,11 @@ public sealed class SystemMonitorWidget : UserControl, IDisposable, IWidgetSizeA
 
     /// <summary>
     /// This also runs on Unloaded, so a widget that is unloaded stops receiving service events. If
-    /// it is loaded again, those events are not re-attached.
+    /// it is loaded again, Loaded re-attaches them.
     /// </summary>
     public void Dispose()
     {
+        _eventsAttached = false;
         SetMemoryObservation(false);
         ThemeService.ThemeChanged -= RefreshReadability;
         // 停止状态重置与保存计时器
