@@ -148,6 +148,7 @@ namespace SydaFen.Views.Widgets.Editor
             {
                 edit.LostKeyboardFocus -= OnLost;
                 _mainHost.Children.Clear();
+                (_main.Parent as Panel)?.Children.Remove(_main);
                 _mainHost.Children.Add(_main);
             }
 
