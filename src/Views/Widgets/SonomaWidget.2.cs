@@ -39,9 +39,9 @@ public sealed partial class SonomaWidget : UserControl, IDisposable, IWidgetSize
 
         // 状态
         string selected = palette.Contains(_document.NoteColor) ? _document.NoteColor : palette[0];
-        // This always starts at 14 rather than the stored size. It must match one entry in
-        // fontSizes, or no chip starts highlighted.
-        double selectedSize = 14d; // 默认中等
+        // This starts at the stored size when it is one of fontSizes, else at 14. It must match one
+        // entry in fontSizes, or no chip starts highlighted.
+        double selectedSize = fontSizes.Where(f => Math.Abs(f - _document.NoteFontSize) < 0.1).DefaultIfEmpty(14d).First(); // 默认中等
 
         // 预览
         var inkDark = new SolidColorBrush(ColorOf("#1F1F1F"));
