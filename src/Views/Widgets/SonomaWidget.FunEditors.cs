@@ -420,7 +420,7 @@ public sealed partial class SonomaWidget : UserControl, IDisposable, IWidgetSize
         List<Border> ringList = [];
         Border? preview = null;
 
-        double selectedSize = DefaultConfiguration.DefaultDocument.NoteFontSize;
+        double selectedSize = _document.NoteFontSize;
         List<(Button, double)> sizeChips = [];
 
         var titleStack = new StackPanel { VerticalAlignment = VerticalAlignment.Top };
@@ -589,6 +589,7 @@ public sealed partial class SonomaWidget : UserControl, IDisposable, IWidgetSize
                 document.NoteTitle = titleInput.Text.Trim();
                 document.NoteContent = contentInput.Text;
                 document.NoteColor = selected;
+                document.NoteFontSize = selectedSize;
             }))
             {
                 _editor?.Close();
