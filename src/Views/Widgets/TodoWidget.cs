@@ -521,7 +521,7 @@ public sealed class TodoWidget : UserControl, IDisposable, IWidgetSizeAware
         delBtn.Click += (_, _) =>
         {
             _items.Remove(item);
-            App.CurrentApp?.TaskStore.Delete(item.Id);
+            App.CurrentApp?.TaskStore?.Delete(item.Id);
             RebuildView();
             QueueSave();
         };
@@ -586,7 +586,7 @@ public sealed class TodoWidget : UserControl, IDisposable, IWidgetSizeAware
                 // The local entry is updated first so that RebuildView reflects the change without
                 // waiting for the store's Changed event.
                 item.Priority = p;
-                App.CurrentApp?.TaskStore.ChangePriority(item.Id, p);
+                App.CurrentApp?.TaskStore?.ChangePriority(item.Id, p);
                 RebuildView();
                 QueueSave();
             };
@@ -605,7 +605,7 @@ public sealed class TodoWidget : UserControl, IDisposable, IWidgetSizeAware
         deleteMi.Click += (_, _) =>
         {
             _items.Remove(item);
-            App.CurrentApp?.TaskStore.Delete(item.Id);
+            App.CurrentApp?.TaskStore?.Delete(item.Id);
             RebuildView();
             QueueSave();
         };
@@ -657,7 +657,7 @@ public sealed class TodoWidget : UserControl, IDisposable, IWidgetSizeAware
                 TaskPriority.Urgent          => TaskPriority.Normal,
                 _                            => TaskPriority.UrgentImportant
             };
-            App.CurrentApp?.TaskStore.ChangePriority(item.Id, item.Priority);
+            App.CurrentApp?.TaskStore?.ChangePriority(item.Id, item.Priority);
             RebuildView();
             QueueSave();
         };
@@ -723,7 +723,7 @@ public sealed class TodoWidget : UserControl, IDisposable, IWidgetSizeAware
             // The local flag is flipped while the store is told to toggle. Both start from the
             // same state, so they stay in agreement.
             item.Done = !item.Done;
-            App.CurrentApp?.TaskStore.ToggleComplete(item.Id);
+            App.CurrentApp?.TaskStore?.ToggleComplete(item.Id);
             RebuildView();
             QueueSave();
         };
@@ -768,7 +768,7 @@ public sealed class TodoWidget : UserControl, IDisposable, IWidgetSizeAware
             // handler is deferred, so the loop runs over an unchanged list.
             foreach (var item in _items)
             {
-                App.CurrentApp?.TaskStore.Delete(item.Id);
+                App.CurrentApp?.TaskStore?.Delete(item.Id);
             }
             _items.Clear();
             RebuildView();
@@ -819,7 +819,7 @@ public sealed class TodoWidget : UserControl, IDisposable, IWidgetSizeAware
         _items.Add(newItem);
 
         // 同步到统一任务存储
-        App.CurrentApp?.TaskStore.Add(new TaskItem(
+        App.CurrentApp?.TaskStore?.Add(new TaskItem(
             newItem.Id, text, null, TaskPriority.Normal, null,
             new List<string>(), new List<SubTaskItem>(), null, TimeSpan.Zero,
             false, DateTime.UtcNow, null));
