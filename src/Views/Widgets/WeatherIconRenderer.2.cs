@@ -142,9 +142,9 @@ public static class WeatherIconRenderer
             ctx.BeginFigure(new Point((cx - 7) * s, (cy + 2) * s), true, true);
             ctx.LineTo(new Point((cx + 7) * s, (cy + 2) * s), true, false);
             ctx.LineTo(new Point((cx + 5.5) * s, (cy - 2.5) * s), true, false);
-            ctx.ArcTo(new Point((cx + 2) * s, (cy - 3.5) * s), new Size(2.6 * s, 2.6 * s), 0, false, SweepDirection.Clockwise, true, false);
+            ctx.ArcTo(new Point((cx + 2) * s, (cy - 3.5) * s), new Size(2.6 * s, 2.6 * s), 0, false, SweepDirection.Counterclockwise, true, false);
             ctx.ArcTo(new Point((cx - 3) * s, (cy - 3) * s), new Size(2.8 * s, 2.8 * s), 0, false, SweepDirection.Counterclockwise, true, false);
-            ctx.ArcTo(new Point((cx - 7) * s, (cy + 2) * s), new Size(2.4 * s, 2.4 * s), 0, false, SweepDirection.Clockwise, true, false);
+            ctx.ArcTo(new Point((cx - 7) * s, (cy + 2) * s), new Size(2.4 * s, 2.4 * s), 0, false, SweepDirection.Counterclockwise, true, false);
         }
         var path = new Path { Data = g, Fill = brush };
         path.RenderTransform = new ScaleTransform(scale, scale, cx * s, cy * s);
