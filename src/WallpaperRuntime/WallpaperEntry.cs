@@ -184,7 +184,7 @@ internal static class WallpaperEntry
             { await listener.ConnectAsync(cts.Token).ConfigureAwait(false); }
             while (listener.IsConnected)
             {
-                var request = await WallpaperProtocol.ReadAsync<WallpaperRequest>(listener).ConfigureAwait(false);
+                var request = await WallpaperProtocol.ReadAsync<WallpaperRequest>(listener, CancellationToken.None).ConfigureAwait(false);
                 WallpaperReply reply;
                 if (request.Operation == "Diagnose")
                 {
@@ -214,7 +214,7 @@ internal static class WallpaperEntry
                     // Any other operation before a load answers Stopped.
                     reply = await app.Dispatcher.InvokeAsync(() => window?.Control(request) ?? new WallpaperReply(WallpaperState.Stopped, "", "", "", 0, "", null, null, 0));
                 }
-                await WallpaperProtocol.WriteAsync(listener, reply).ConfigureAwait(false);
+                await WallpaperProtocol.WriteAsync(listener, reply, CancellationToken.None).ConfigureAwait(false);
                 // A Stop request or any Failed reply closes the connection after the reply is
                 // written.
                 if (request.Operation == "Stop" || reply.State == WallpaperState.Failed)
