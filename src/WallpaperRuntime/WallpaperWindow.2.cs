@@ -163,7 +163,7 @@ internal sealed class WallpaperWindow
                 or SessionSwitchReason.RemoteDisconnect or SessionSwitchReason.SessionLogoff
                 ? true : e.Reason is SessionSwitchReason.SessionUnlock or SessionSwitchReason.ConsoleConnect
                     or SessionSwitchReason.RemoteConnect or SessionSwitchReason.SessionLogon ? false : _locked;
-            if (_locked) _video.Pause();
+            if (_locked && _hasEvidence) _video.Pause();
             Tick(this, EventArgs.Empty);
         });
     private void PowerChanged(object? sender, PowerModeChangedEventArgs e)

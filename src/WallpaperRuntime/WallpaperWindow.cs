@@ -352,7 +352,7 @@ internal sealed class WallpaperWindow
                 _ => _locked,
             };
             // Pauses at once instead of waiting for the next timer tick.
-            if (_locked) _video.Pause();
+            if (_locked && _hasEvidence) _video.Pause();
             Tick(this, EventArgs.Empty);
         });
 
