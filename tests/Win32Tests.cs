@@ -84,4 +84,11 @@ public class Win32Tests
         Assert.False(HotkeyService.ShouldDeduplicateTrigger(10_000, 10_250));
         Assert.Equal("未设置", HotkeyService.Format(ctrl, 0));
     }
+
+    [Fact]
+    public void IconForAnEmptyPathWithoutFallbackIsNull()
+    {
+        Assert.Null(IconService.GetIconSource(null));
+        Assert.Null(IconService.GetIconSource(string.Empty));
+    }
 }
