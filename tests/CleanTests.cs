@@ -239,4 +239,13 @@ public sealed class CleanTests : IDisposable
         Assert.Equal((8L, 1), (bytes, deleted));
         Assert.Equal(new[] { "CBS.log", "new.log", "old.txt" }, Directory.GetFiles(Path.Combine(_dir, "logs")).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal).ToArray());
     }
+
+    [Fact]
+    public void StartupCommandKeepsAnUnquotedExePathWithSpaces()
+    {
+        var exe = Write(Path.Combine("My Apps", "tool.exe"));
+
+        Assert.Equal(exe, StartupAppService.ParseCommand($"{exe} --autostart").ExePath);
+        Assert.Equal(exe, StartupAppService.ParseCommand(exe).ExePath);
+    }
 }
