@@ -403,7 +403,7 @@ public sealed partial class SonomaWidget : UserControl, IDisposable, IWidgetSize
         Attach(card, 300, 120, 800, 800);
     }
 
-#if STICKY_NOTE_CARD_EDITOR // another copy of OpenStickyNoteEditor; the one in SonomaWidget.2.cs is built
+#if STICKY_NOTE_CARD_EDITOR // another copy of OpenStickyNoteEditor; the one in SonomaWidget.NoteClockBattery.cs is built
     /// <summary>
     /// Edits the note's title, content, colour and size with a live preview. Nothing reaches the
     /// document until Apply is clicked.
