@@ -78,7 +78,7 @@ namespace SydaFen.Views
         private static readonly SolidColorBrush HealthInactiveTabBg = CreateFrozen( 0, 0, 0, 0);      // inactive pill bg
         private static readonly SolidColorBrush HealthActiveWaterTabBg    = CreateFrozen( 76,  56, 189, 248); // sky 30% — active Water tab bg
         private static readonly SolidColorBrush HealthActiveStandTabBg    = CreateFrozen( 76,  52, 211, 153); // mint 30% — active Stand tab bg
-        // ── I5: Equalizer easing (swing-down physics on bar drain) ──
+        // ── Equalizer easing (swing-down physics on bar drain) ──
         // Fast in (tension) → hang → slow out (inertia) gives the nostalgic barber-pole EQ feel.
         private static readonly System.Windows.Media.Animation.CubicEase EqEase = CreateEqEase();
 

@@ -226,7 +226,7 @@ namespace SydaFen.Views
             IslandPomoRingArc.Data = arc;
         }
 
-        // ---------------- 🏠 健康助手面板（Phase 5 起） ----------------
+        // ---------------- 🏠 健康助手面板 ----------------
 
         // 传了 override 就优先用 override，否则使用全局 App.HealthReminders。
         private Services.HealthReminderService? CurrentHealthService()

@@ -13,7 +13,7 @@ namespace SydaFen.Services.Account
         /// </summary>
         PendingEmailVerification,
 
-        // 模式相关（P0 新增）
+        // 模式相关
         NotConfigured,
 
         // 凭据错误
