@@ -235,7 +235,7 @@ namespace SydaFen.Services
             // Monday-based week: Sunday (DayOfWeek 0) steps back 6 days, any other day steps back
             // DayOfWeek-1. For a Wednesday (3) that is -2, so the week runs Monday through Sunday
             // and Sunday still belongs to the week that began six days earlier.
-            var monday = today.AddDays((int)today.DayOfWeek == 0
+            var monday = today.AddDays(today.DayOfWeek == 0
                 ? -6 : -((int)today.DayOfWeek - 1)); // 本周一
             var sunday = monday.AddDays(6);
             // Reached only for dates two or more days ahead, so on Saturday or Sunday nothing

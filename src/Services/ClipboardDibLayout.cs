@@ -139,9 +139,9 @@ internal static class ClipboardDibReader
         if (pixelBytes > MaxDecodedBytes || paletteOffset + pixelBytes > (long)availableBytes) return false;
         // A stated imageSize must cover every row and must not run past the end of the block after
         // the palette; zero means unstated.
-        if (imageSize != 0 && ((long)imageSize < pixelBytes || imageSize > (long)availableBytes - paletteOffset)) return false;
+        if (imageSize != 0 && (imageSize < pixelBytes || imageSize > (long)availableBytes - paletteOffset)) return false;
 
-        layout = new((int)width, (int)height, (int)stride, (int)paletteOffset, rawHeight < 0, bits, extraMaskAlpha);
+        layout = new(width, (int)height, (int)stride, (int)paletteOffset, rawHeight < 0, bits, extraMaskAlpha);
         return true;
     }
 

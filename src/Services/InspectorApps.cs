@@ -180,7 +180,7 @@ internal static class InspectorApps
         // In CPU mode apps with a sample come before "采样中" ones, so unsampled apps never rank
         // above measured ones because they read 0.
         return filtered.OrderByDescending(a => cpu ? a.CpuPercent.HasValue : false)
-            .ThenByDescending(a => cpu ? (a.CpuPercent ?? 0) : (double)a.RamBytes)
+            .ThenByDescending(a => cpu ? (a.CpuPercent ?? 0) : a.RamBytes)
             .ThenBy(a => a.Name, System.StringComparer.OrdinalIgnoreCase)
             .ThenBy(a => a.Key, System.StringComparer.OrdinalIgnoreCase)
             .Take(15).ToArray();

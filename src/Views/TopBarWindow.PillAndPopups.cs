@@ -552,7 +552,7 @@ public partial class TopBarWindow : Window
     {
         UpdateExpandedButtons();
         // 坞栏呼出的控制中心会自己管状态，别让这里把它当成 TopBar 菜单。
-        if (sender != (object)ControlCenterPopup || !_controlCenterFromDock)
+        if (sender != ControlCenterPopup || !_controlCenterFromDock)
         {
             NotifyPopupOpen();
         }
@@ -681,7 +681,7 @@ public partial class TopBarWindow : Window
     }
     private void OnPopupClosed(object? sender, EventArgs e)
     {
-        if (sender == (object)ControlCenterPopup)
+        if (sender == ControlCenterPopup)
         {
             // Dock-origin state is reset on close so the next open defaults to top-bar placement.
             _controlCenterFromDock = false;

@@ -556,7 +556,7 @@ namespace SydaFen.Views
         /// <summary>
         /// The cast picks the ResourceDictionary? constructor overload for the null argument.
         /// </summary>
-        public TopBarWindow() : this((ResourceDictionary?)null)
+        public TopBarWindow() : this(null)
         {
         }
     }

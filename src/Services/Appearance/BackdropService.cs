@@ -164,13 +164,13 @@ public static class BackdropService
                 return;
             }
 
-            int none = (int)NativeMethods.DWMSBT_NONE;
+            int none = NativeMethods.DWMSBT_NONE;
             NativeMethods.DwmSetWindowAttribute(hwnd, NativeMethods.DWMWA_SYSTEMBACKDROP_TYPE, ref none, sizeof(int));
 
             // Layered windows get square corners, other windows stay rounded.
             int noRoundAtStart = window.AllowsTransparency
-                ? (int)NativeMethods.DWMWCP_DONOTROUND
-                : (int)NativeMethods.DWMWCP_ROUND;
+                ? NativeMethods.DWMWCP_DONOTROUND
+                : NativeMethods.DWMWCP_ROUND;
             NativeMethods.DwmSetWindowAttribute(hwnd, NativeMethods.DWMWA_WINDOW_CORNER_PREFERENCE, ref noRoundAtStart, sizeof(int));
 
             // The same border colour value is used in both reset paths to take the border colour
@@ -192,7 +192,7 @@ public static class BackdropService
         try
         {
             SetAccent(hwnd, new NativeMethods.AccentPolicy { AccentState = 0 });
-            int none = (int)NativeMethods.DWMSBT_NONE;
+            int none = NativeMethods.DWMSBT_NONE;
             NativeMethods.DwmSetWindowAttribute(hwnd, NativeMethods.DWMWA_SYSTEMBACKDROP_TYPE, ref none, sizeof(int));
             int noRound = NativeMethods.DWMWCP_DONOTROUND;
             NativeMethods.DwmSetWindowAttribute(hwnd, NativeMethods.DWMWA_WINDOW_CORNER_PREFERENCE, ref noRound, sizeof(int));
@@ -211,9 +211,9 @@ public static class BackdropService
         if (Environment.OSVersion.Version < MinBackdropVersion) return false;
         int backdrop = kind switch
         {
-            BackdropKind.Mica => (int)NativeMethods.DWMSBT_MAINWINDOW,
-            BackdropKind.MicaAlt => (int)NativeMethods.DWMSBT_TABBEDWINDOW,
-            _ => (int)NativeMethods.DWMSBT_TRANSIENTWINDOW
+            BackdropKind.Mica => NativeMethods.DWMSBT_MAINWINDOW,
+            BackdropKind.MicaAlt => NativeMethods.DWMSBT_TABBEDWINDOW,
+            _ => NativeMethods.DWMSBT_TRANSIENTWINDOW
         };
         return NativeMethods.DwmSetWindowAttribute(hwnd, NativeMethods.DWMWA_SYSTEMBACKDROP_TYPE, ref backdrop, sizeof(int)) == 0;
     }

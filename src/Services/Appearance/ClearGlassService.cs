@@ -607,7 +607,7 @@ public static class ClearGlassService
         }
         if (!app.Dispatcher.CheckAccess())
         {
-            app.Dispatcher.BeginInvoke((Action)Refresh);
+            app.Dispatcher.BeginInvoke(Refresh);
             return;
         }
         if (_queued)
@@ -616,7 +616,7 @@ public static class ClearGlassService
         }
 
         _queued = true;
-        app.Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)(() =>
+        app.Dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
         {
             // The flag is cleared before Publish runs, so a Refresh raised from inside Publish or
             // a subscriber queues one more pass instead of being lost.
@@ -626,7 +626,7 @@ public static class ClearGlassService
             // before surface-policy and Changed subscribers repaint.
             SafeInvoke(SurfacePolicyChanged);
             EmitChanged();
-        }));
+        });
     }
 
     /// <summary>
@@ -643,7 +643,7 @@ public static class ClearGlassService
 
         if (!app.Dispatcher.CheckAccess())
         {
-            app.Dispatcher.BeginInvoke((Action)RepaintAllImmediate);
+            app.Dispatcher.BeginInvoke(RepaintAllImmediate);
             return;
         }
 
@@ -653,7 +653,7 @@ public static class ClearGlassService
         }
 
         _immediateRepaintQueued = true;
-        app.Dispatcher.BeginInvoke(DispatcherPriority.Render, (Action)(() =>
+        app.Dispatcher.BeginInvoke(DispatcherPriority.Render, () =>
         {
             _immediateRepaintQueued = false;
             Publish();
@@ -667,7 +667,7 @@ public static class ClearGlassService
                 }
             }
             EmitChanged();
-        }));
+        });
     }
 
     private static bool ReadSystemTransparencyEnabled()
@@ -1116,7 +1116,7 @@ public static class ClearGlassService
             byte red = (byte)Math.Round(baseTint.R + ((tint.R - baseTint.R) * amount));
             byte green = (byte)Math.Round(baseTint.G + ((tint.G - baseTint.G) * amount));
             byte blue = (byte)Math.Round(baseTint.B + ((tint.B - baseTint.B) * amount));
-            byte alpha = (byte)Math.Clamp(Math.Max((int)baseTint.A,
+            byte alpha = (byte)Math.Clamp(Math.Max(baseTint.A,
                 Math.Round(48 + 90 * GlassMaterialPolicy.Strength(strength))), 48, 228);
             return Color.FromArgb(alpha, red, green, blue);
         }
@@ -2691,7 +2691,7 @@ public static class ClearGlassService
             }
 
             _repaintQueued = true;
-            Element.Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)(() =>
+            Element.Dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
             {
                 _repaintQueued = false;
                 if (!_attached || _writing || !Element.IsVisible)
@@ -2699,7 +2699,7 @@ public static class ClearGlassService
                     return;
                 }
                 Paint();
-            }));
+            });
         }
 
         public void Paint()

@@ -29,7 +29,7 @@ internal static class GlassMaterialPolicy
     /// <summary>
     /// MainAlpha spans 15-102, so this band limits it to 26-64; strength .18 gives 28.
     /// </summary>
-    internal static byte LayeredFallbackAlpha(double strength) => (byte)Math.Clamp(MainAlpha(strength), (byte)26, (byte)64);
+    internal static byte LayeredFallbackAlpha(double strength) => Math.Clamp(MainAlpha(strength), (byte)26, (byte)64);
 
     /// <summary>
     /// The match ignores case, and null is never a liquid preset.

@@ -821,7 +821,7 @@ internal static class LiveBackdropCaptureService
                 uint timeout = targetsSnapshot.Length == 0 || _sessionLocked
                     ? IdleSleepMs
                     : Environment.TickCount64 <= Interlocked.Read(ref _burstUntilTick)
-                        ? (hasHighPriority ? (uint)HighPriorityCadenceMs : (uint)StandardCadenceMs)
+                        ? (hasHighPriority ? HighPriorityCadenceMs : (uint)StandardCadenceMs)
                         : (targetsSnapshot.Length > 0 && !_sessionLocked) ? IdleReconcileMs : IdleSleepMs;
 
                 // WAIT_OBJECT_0 means the wake event fired. One past it means input is queued for
@@ -1202,7 +1202,7 @@ internal static class LiveBackdropCaptureService
         if (Interlocked.CompareExchange(ref _notifyQueued, 1, 0) != 0)
             return;
 
-        dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, (Action)(() =>
+        dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, () =>
         {
             // The flag is reset before the keys are read, so keys added after the read trigger a
             // new post instead of being stranded.
@@ -1217,7 +1217,7 @@ internal static class LiveBackdropCaptureService
             }
 
             FramesUpdated?.Invoke(keys);
-        }));
+        });
     }
 
     private static void InstallWinEventHooks()

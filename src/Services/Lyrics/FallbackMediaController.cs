@@ -158,7 +158,7 @@ internal static class FallbackMediaController
         Func<uint, uint, uint> map = mapVirtualKey
             ?? ((uint code, uint mapType) => NativeMethods.MapVirtualKey(code, mapType));
         // The injectable map lets tests build inputs without calling into user32.
-        var scan = map((uint)vk, NativeMethods.MAPVK_VK_TO_VSC);
+        var scan = map(vk, NativeMethods.MAPVK_VK_TO_VSC);
         // Key-down and then key-up. Both carry KEYEVENTF_EXTENDEDKEY because media keys are
         // extended keys.
         return new[]

@@ -266,7 +266,7 @@ public sealed class EverythingIpcClient : IUtilityService, IDisposable
         {
             var cds = new NativeMethodsShell.COPYDATASTRUCT
             {
-                dwData = (nint)2, // 查询请求（UTF-16）
+                dwData = 2, // 查询请求（UTF-16）
                 cbData = packet.Length,
                 lpData = gcHandle.AddrOfPinnedObject(),
             };
@@ -467,7 +467,7 @@ public sealed class EverythingIpcClient : IUtilityService, IDisposable
                     tcs.TrySetResult(results);
 
                     handled = true;
-                    return (nint)1; // 返回 TRUE 表示已处理
+                    return 1; // 返回 TRUE 表示已处理
                 }
             }
             catch (Exception ex)

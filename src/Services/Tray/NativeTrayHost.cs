@@ -87,7 +87,7 @@ internal sealed class NativeTrayHost : IDisposable
         foreach (var msg in messages)
         {
             // Version 4 packs the point into wParam and the icon id into lParam's high word.
-            var wParam = v4 ? (IntPtr)((screenPt.X & 0xFFFF) | ((screenPt.Y & 0xFFFF) << 16)) : (IntPtr)icon.Uid;
+            var wParam = v4 ? (screenPt.X & 0xFFFF) | ((screenPt.Y & 0xFFFF) << 16) : (IntPtr)icon.Uid;
             var lParam = v4 ? (IntPtr)((msg & 0xFFFF) | ((icon.Uid & 0xFFFF) << 16)) : (IntPtr)msg;
             ok &= NativeMethods.PostMessage(icon.Hwnd, icon.CallbackMessage, wParam, lParam);
         }
@@ -98,11 +98,11 @@ internal sealed class NativeTrayHost : IDisposable
     {
         if (msg != NativeMethodsShell.WM_COPYDATA) return IntPtr.Zero;
         var cds = Marshal.PtrToStructure<CopyDataStruct>(lParam);
-        if (cds.dwData != (IntPtr)1 || cds.cbData < 8 + 288 || cds.lpData == IntPtr.Zero) return IntPtr.Zero;
+        if (cds.dwData != 1 || cds.cbData < 8 + 288 || cds.lpData == IntPtr.Zero) return IntPtr.Zero;
         var data = new byte[cds.cbData];
         Marshal.Copy(cds.lpData, data, 0, data.Length);
         handled = true;
-        return Apply(data) ? (IntPtr)1 : IntPtr.Zero;
+        return Apply(data) ? 1 : IntPtr.Zero;
     }
 
     /// <summary>Applies one tray message; the layout is the shell's 32-bit NOTIFYICONDATAW.</summary>

@@ -217,7 +217,7 @@ internal static class DesktopIconsService
         // Sending it to an already hidden view would show the icons again.
         if (listView == IntPtr.Zero || NativeMethods.IsWindowVisible(listView))
         {
-            NativeMethods.SendMessage(host, 0x0111, (IntPtr)0x7402, IntPtr.Zero);
+            NativeMethods.SendMessage(host, 0x0111, 0x7402, IntPtr.Zero);
         }
 
         HiddenByUs = true;
@@ -252,7 +252,7 @@ internal static class DesktopIconsService
             // desktop is not flipped back to hidden.
             if (listView == IntPtr.Zero || !NativeMethods.IsWindowVisible(listView))
             {
-                NativeMethods.SendMessage(host, 0x0111, (IntPtr)0x7402, IntPtr.Zero);
+                NativeMethods.SendMessage(host, 0x0111, 0x7402, IntPtr.Zero);
             }
         }
 
@@ -337,7 +337,7 @@ internal static class DesktopIconsService
         // 重启后新的 SHELLDLL_DefView 窗口还是可见的
         if (IsVisible())
         {
-            NativeMethods.SendMessage(listView, 0x0111, (IntPtr)0x7402, IntPtr.Zero);
+            NativeMethods.SendMessage(listView, 0x0111, 0x7402, IntPtr.Zero);
             HiddenByUs = true;
             _needsExitRestore = true;
             App.Log("explorer 重启：桌面图标已重新隐藏");

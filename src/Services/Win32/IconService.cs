@@ -325,17 +325,17 @@ internal static class IconService
             var hIcon = IntPtr.Zero;
             // SMTO_ABORTIFHUNG with a 120 ms timeout stops a hung window from blocking this
             // thread. A zero return means failure or timeout.
-            if (SendMessageTimeout(hwnd, WM_GETICON, (IntPtr)ICON_BIG, IntPtr.Zero, SMTO_ABORTIFHUNG, 120, out var bigIcon) != IntPtr.Zero
+            if (SendMessageTimeout(hwnd, WM_GETICON, ICON_BIG, IntPtr.Zero, SMTO_ABORTIFHUNG, 120, out var bigIcon) != IntPtr.Zero
                 && bigIcon != IntPtr.Zero)
             {
                 hIcon = bigIcon;
             }
-            else if (SendMessageTimeout(hwnd, WM_GETICON, (IntPtr)ICON_SMALL2, IntPtr.Zero, SMTO_ABORTIFHUNG, 120, out var small2Icon) != IntPtr.Zero
+            else if (SendMessageTimeout(hwnd, WM_GETICON, ICON_SMALL2, IntPtr.Zero, SMTO_ABORTIFHUNG, 120, out var small2Icon) != IntPtr.Zero
                      && small2Icon != IntPtr.Zero)
             {
                 hIcon = small2Icon;
             }
-            else if (SendMessageTimeout(hwnd, WM_GETICON, (IntPtr)ICON_SMALL, IntPtr.Zero, SMTO_ABORTIFHUNG, 120, out var smallIcon) != IntPtr.Zero
+            else if (SendMessageTimeout(hwnd, WM_GETICON, ICON_SMALL, IntPtr.Zero, SMTO_ABORTIFHUNG, 120, out var smallIcon) != IntPtr.Zero
                      && smallIcon != IntPtr.Zero)
             {
                 hIcon = smallIcon;

@@ -452,7 +452,7 @@ internal static class TaskbarService
     private static void SetAppBarState(int value)
     {
         var data = NewData();
-        data.lParam = (IntPtr)value;
+        data.lParam = value;
         NativeMethodsShell.SHAppBarMessage(NativeMethodsShell.ABM_SETSTATE, ref data);
     }
 

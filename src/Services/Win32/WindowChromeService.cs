@@ -136,7 +136,7 @@ internal static class WindowChromeService
             var hwnd = new System.Windows.Interop.WindowInteropHelper(window).Handle;
             if (hwnd == IntPtr.Zero) return;
             // (HWND_BOTTOM, NOSIZE|NOMOVE|NOACTIVATE)
-            NativeMethods.SetWindowPos(hwnd, (IntPtr)1,
+            NativeMethods.SetWindowPos(hwnd, 1,
                 0, 0, 0, 0,
                 NativeMethods.SWP_NOMOVE | NativeMethods.SWP_NOSIZE | NativeMethods.SWP_NOACTIVATE);
         }

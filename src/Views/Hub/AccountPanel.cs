@@ -854,7 +854,7 @@ namespace SydaFen.Views.Hub
             borderFactory.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Button.BackgroundProperty));
             // Border brush is fixed per style at build time, not bound to the button.
             borderFactory.SetValue(Border.BorderBrushProperty, pureWhiteAuth
-                ? (object)MakeSolid(Color.FromRgb(17, 24, 39))
+                ? MakeSolid(Color.FromRgb(17, 24, 39))
                 : MakeSolid(Color.FromArgb(110, 255, 255, 255)));
             borderFactory.SetValue(Border.BorderThicknessProperty, new Thickness(pureWhiteAuth ? 1.2 : 1));
 

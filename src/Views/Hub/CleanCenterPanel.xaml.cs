@@ -226,7 +226,7 @@ public partial class CleanCenterPanel : System.Windows.Controls.UserControl
         }
         else if (key == "analysis" && _analysisPanel is null)
         {
-            _analysisPanel = new StorageCleanerPanel(true, (DiskAnalysisSession?)null, true);
+            _analysisPanel = new StorageCleanerPanel(true, null, true);
             AnalysisHost.Content = _analysisPanel;
         }
     }

@@ -222,7 +222,7 @@ internal sealed class CleanGroupVm : INotifyPropertyChanged
         else
         {
             int n = Rows.Count(r => r.IsSelected);
-            _isChecked = n switch { 0 => false, _ when n == Rows.Count => true, _ => (bool?)null };
+            _isChecked = n switch { 0 => false, _ when n == Rows.Count => true, _ => null };
         }
         OnPropertyChanged(nameof(IsChecked));
         OnPropertyChanged(nameof(Bytes));

@@ -90,7 +90,7 @@ public sealed class ShapeAnnotation : SnipAnnotation
             var t = (a - ctrl) / denom;
             // Extrema at t=0 or t=1 are the endpoints, which the box already holds. With p0=0,
             // p1=10, p2=0, t=0.5 and the peak is 5, half the control offset.
-            return t > 0 && t < 1 ? t : (double?)null;
+            return t > 0 && t < 1 ? t : null;
         }
         Point Eval(double t)
         {

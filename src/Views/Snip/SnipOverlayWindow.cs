@@ -1995,10 +1995,10 @@ namespace SydaFen.Views.Snip
             bool lineTool = _tool == SnipTool.Line;
             bool arrowTool = _tool == SnipTool.Arrow;
             if (_styleSep != null) _styleSep.Visibility = (lineTool || arrowTool) ? Visibility.Visible : Visibility.Collapsed;
-            if (_solidLineBtn != null) { _solidLineBtn.Visibility = lineTool ? Visibility.Visible : Visibility.Collapsed; _solidLineBtn.Background = !_lineDashed ? on : (Brush)Brushes.Transparent; }
-            if (_dashedLineBtn != null) { _dashedLineBtn.Visibility = lineTool ? Visibility.Visible : Visibility.Collapsed; _dashedLineBtn.Background = _lineDashed ? on : (Brush)Brushes.Transparent; }
-            if (_straightArrowBtn != null) { _straightArrowBtn.Visibility = arrowTool ? Visibility.Visible : Visibility.Collapsed; _straightArrowBtn.Background = !_arrowCurved ? on : (Brush)Brushes.Transparent; }
-            if (_curvedArrowBtn != null) { _curvedArrowBtn.Visibility = arrowTool ? Visibility.Visible : Visibility.Collapsed; _curvedArrowBtn.Background = _arrowCurved ? on : (Brush)Brushes.Transparent; }
+            if (_solidLineBtn != null) { _solidLineBtn.Visibility = lineTool ? Visibility.Visible : Visibility.Collapsed; _solidLineBtn.Background = !_lineDashed ? on : Brushes.Transparent; }
+            if (_dashedLineBtn != null) { _dashedLineBtn.Visibility = lineTool ? Visibility.Visible : Visibility.Collapsed; _dashedLineBtn.Background = _lineDashed ? on : Brushes.Transparent; }
+            if (_straightArrowBtn != null) { _straightArrowBtn.Visibility = arrowTool ? Visibility.Visible : Visibility.Collapsed; _straightArrowBtn.Background = !_arrowCurved ? on : Brushes.Transparent; }
+            if (_curvedArrowBtn != null) { _curvedArrowBtn.Visibility = arrowTool ? Visibility.Visible : Visibility.Collapsed; _curvedArrowBtn.Background = _arrowCurved ? on : Brushes.Transparent; }
         }
 
         void SyncToolButtons()
