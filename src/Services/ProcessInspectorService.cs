@@ -56,7 +56,7 @@ internal sealed class ProcessInspectorService
                     // Top leaves it out of the CPU ranking.
                     double? percent = _previous.TryGetValue(key, out var old) ? CpuDelta(old.Cpu, cpu, old.Time, time, Environment.ProcessorCount) : null;
                     next[key] = (cpu, time);
-                    using SafeProcessHandle handle = OpenProcess(0x1000, false, id);
+                    using SafeProcessHandle handle = OpenProcess(Win32.NativeMethods.PROCESS_QUERY_LIMITED_INFORMATION, false, id);
                     string protection = "无法核验，仅查看";
                     string? path = null;
                     // The creation time is read again through a handle. If it differs, the PID now

@@ -173,7 +173,7 @@ public sealed class RunningAppsService : IDisposable, IRunningAppsScanner
     {
         // The hooks need this delegate for as long as they are installed.
         _hookProc = OnWinEvent;   // 字段持有委托防 GC
-        AddHook(0x8000 /* EVENT_OBJECT_CREATE */, 0x8001 /* EVENT_OBJECT_DESTROY */);
+        AddHook(NativeMethods.EVENT_OBJECT_CREATE, NativeMethods.EVENT_OBJECT_DESTROY);
         AddHook(NativeMethods.EVENT_OBJECT_SHOW, NativeMethods.EVENT_OBJECT_HIDE);
         AddHook(NativeMethods.EVENT_SYSTEM_FOREGROUND, NativeMethods.EVENT_SYSTEM_FOREGROUND);
     }
@@ -305,13 +305,13 @@ public sealed class RunningAppsService : IDisposable, IRunningAppsScanner
         }
 
         // ALT 键欺骗绕过 SetForegroundWindow 限制
-        NativeMethods.keybd_event(0x12, 0, 0, NativeMethods.SelfInjectedKeyExtraInfo);
+        NativeMethods.keybd_event(NativeMethods.VK_MENU, 0, 0, NativeMethods.SelfInjectedKeyExtraInfo);
         // These calls run while the synthetic Alt press is down. The key-up below must always
         // follow, or Alt stays logically held.
         NativeMethods.SwitchToThisWindow(hwnd, true);
         NativeMethods.SetForegroundWindow(hwnd);
         NativeMethods.BringWindowToTop(hwnd);
-        NativeMethods.keybd_event(0x12, 0, 2 /*KEYEVENTF_KEYUP*/, NativeMethods.SelfInjectedKeyExtraInfo);
+        NativeMethods.keybd_event(NativeMethods.VK_MENU, 0, NativeMethods.KEYEVENTF_KEYUP, NativeMethods.SelfInjectedKeyExtraInfo);
 
         // 解除线程附加
         if (targetAttached)
@@ -424,10 +424,10 @@ public sealed class Win32RunningAppsScanner : IRunningAppsScanner
                 if (RunningAppsService.ExcludedClasses.Contains(className))
                     return true;
 
-                int exStyle = NativeMethods.GetWindowLong(h, -20 /* GWL_EXSTYLE */);
-                if ((exStyle & 0x80) != 0)  // WS_EX_TOOLWINDOW
+                int exStyle = NativeMethods.GetWindowLong(h, NativeMethods.GWL_EXSTYLE);
+                if ((exStyle & NativeMethods.WS_EX_TOOLWINDOW) != 0)
                     return true;
-                if ((exStyle & 0x08000000) != 0) // WS_EX_NOACTIVATE
+                if ((exStyle & NativeMethods.WS_EX_NOACTIVATE) != 0)
                     return true;
 
                 int cloaked;

@@ -428,7 +428,7 @@ public partial class TopBarWindow
         try
         {
             var msg = (int)wParam;
-            if (nCode >= 0 && (msg == 0x020A || msg == 0x020E) // WM_MOUSEWHEEL / WM_MOUSEHWHEEL
+            if (nCode >= 0 && (msg == NativeMethods.WM_MOUSEWHEEL || msg == NativeMethods.WM_MOUSEHWHEEL)
                           && _lastAppliedState is DynamicIslandState.CompactPill or DynamicIslandState.Expanded
                           && (_lastAppliedState != DynamicIslandState.Expanded || !_clipboardOpen) && !HasTopBarAnchoredPopupOpen && !(_compactContextMenu?.IsOpen ?? false))
             {
@@ -443,7 +443,7 @@ public partial class TopBarWindow
                     var raw = (short)((m.mouseData >> 16) & 0xFFFF);
                     if (raw != 0)
                     {
-                        var horizontal = msg == 0x020E;
+                        var horizontal = msg == NativeMethods.WM_MOUSEHWHEEL;
                         // The step is posted at Input priority instead of run inline, so the hook
                         // returns at once. State guards are checked again in
                         // HandleIslandWheelDelta, because the island may have changed by the time

@@ -586,12 +586,12 @@ public sealed class PopupPermissionService : IDisposable
                     if (w > 920 || h > 720) return true;
 
                     int style = NativeMethodsTray.GetWindowLong(hwnd, -16);   // GWL_STYLE
-                    int exStyle = NativeMethodsTray.GetWindowLong(hwnd, -20); // GWL_EXSTYLE
+                    int exStyle = NativeMethodsTray.GetWindowLong(hwnd, NativeMethodsTray.GWL_EXSTYLE);
                     bool popup = (style & unchecked((int)0x80000000)) != 0;   // WS_POPUP
                     bool maximizeBox = (style & 0x00010000) != 0;             // WS_MAXIMIZEBOX
                     bool thickFrame = (style & 0x00040000) != 0;              // WS_THICKFRAME
                     bool hasCaption = (style & 0x00C00000) != 0;              // WS_CAPTION
-                    bool toolWindow = (exStyle & 0x00000080) != 0;            // WS_EX_TOOLWINDOW
+                    bool toolWindow = (exStyle & NativeMethodsTray.WS_EX_TOOLWINDOW) != 0;
                     bool topmost = (exStyle & 0x00000008) != 0;               // WS_EX_TOPMOST
                     bool appWindow = (exStyle & 0x00040000) != 0;             // WS_EX_APPWINDOW
 

@@ -325,7 +325,7 @@ namespace SydaFen.Services.Win32
             // the RI_KEY_BREAK bit, not by the message.
             if (kb.MakeCode != 0)
             {
-                if (kb.VKey == 0x12 || kb.VKey == VK_LMENU || kb.VKey == VK_RMENU)
+                if (kb.VKey == NativeMethods.VK_MENU || kb.VKey == VK_LMENU || kb.VKey == VK_RMENU)
                 {
                     if ((kb.Flags & RI_KEY_BREAK) == 0)
                         HandleAltDown();
@@ -434,7 +434,7 @@ namespace SydaFen.Services.Win32
 
             int vk = (int)kb.vkCode;
 
-            if (vk is VK_LMENU or VK_RMENU or 0x12)
+            if (vk is VK_LMENU or VK_RMENU or NativeMethods.VK_MENU)
             {
                 if (isDown) HandleAltDown();
                 else if (isUp) HandleAltUp();
@@ -442,7 +442,7 @@ namespace SydaFen.Services.Win32
             }
 
             // Alt 可能先于钩子安装按下；LLKHF_ALTDOWN 与 GetAsyncKeyState 都兜底
-            bool altNow = (kb.flags & LLKHF_ALTDOWN) != 0 || IsKeyDownAsync(0x12);
+            bool altNow = (kb.flags & LLKHF_ALTDOWN) != 0 || IsKeyDownAsync(NativeMethods.VK_MENU);
             // The Alt key-up event can be missed. This resynchronises the state from the live key
             // state on every non-Alt key. The mouse hook stays while the switcher is open so the
             // wheel still navigates.

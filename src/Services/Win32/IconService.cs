@@ -435,11 +435,9 @@ internal static class IconService
             if (parse == 0 && pidl != IntPtr.Zero)
             {
                 var info = new NativeMethods.SHFILEINFO();
-                var shGfiPidl = 0x000000008;
                 // Only the system image index is requested, so no icon handle comes back that
                 // would need freeing.
-                var shGfiSysiconIndex = 0x000004000;
-                if (NativeMethods.SHGetFileInfoPIDL(pidl, 0, ref info, (uint)Marshal.SizeOf<NativeMethods.SHFILEINFO>(), (uint)(shGfiPidl | shGfiSysiconIndex)) != IntPtr.Zero
+                if (NativeMethods.SHGetFileInfoPIDL(pidl, 0, ref info, (uint)Marshal.SizeOf<NativeMethods.SHFILEINFO>(), NativeMethods.SHGFI_PIDL | NativeMethods.SHGFI_SYSICONINDEX) != IntPtr.Zero
                     && info.iIcon >= 0)
                 {
                     var candidates = new List<BitmapSource>();
@@ -514,8 +512,7 @@ internal static class IconService
             var candidates = new List<BitmapSource>();
 
             var info = new NativeMethods.SHFILEINFO();
-            var shGfiSysiconIndex = 0x000004000;
-            if (NativeMethods.SHGetFileInfo(path, 0, ref info, (uint)Marshal.SizeOf<NativeMethods.SHFILEINFO>(), (uint)shGfiSysiconIndex) != IntPtr.Zero
+            if (NativeMethods.SHGetFileInfo(path, 0, ref info, (uint)Marshal.SizeOf<NativeMethods.SHFILEINFO>(), NativeMethods.SHGFI_SYSICONINDEX) != IntPtr.Zero
                 && info.iIcon >= 0)
             {
                 if (GetFromImageList(NativeMethods.SHIL_JUMBO, info.iIcon, out var jumbo) && jumbo is not null)
