@@ -37,7 +37,7 @@ public partial class TopBarWindow : IComponentConnector
 		DesktopLyricsService desktopLyricsService = CurrentLyricsService();
 		if (desktopLyricsService != null && desktopLyricsService.HasActiveSession)
 		{
-			string text = (DesktopLyricsService.IsNetEaseSource(desktopLyricsService.Source) ? "网易云桌面端未开放外部进度拖动接口（支持播放/暂停与切歌）" : "当前播放器未开放系统进度跳转接口（支持播放/暂停与切歌）");
+			string message = (DesktopLyricsService.IsNetEaseSource(desktopLyricsService.Source) ? "网易云桌面端未开放外部进度拖动接口（支持播放/暂停与切歌）" : "当前播放器未开放系统进度跳转接口（支持播放/暂停与切歌）");
 			if (_sliderUnsupportedTip == null)
 			{
 				_sliderUnsupportedTip = new ToolTip
@@ -48,7 +48,7 @@ public partial class TopBarWindow : IComponentConnector
 					StaysOpen = false
 				};
 			}
-			_sliderUnsupportedTip.Content = text;
+			_sliderUnsupportedTip.Content = message;
 			_sliderUnsupportedTip.IsOpen = true;
 			if (_sliderHintTimer == null)
 			{
@@ -170,8 +170,8 @@ public partial class TopBarWindow : IComponentConnector
 	private void SubmitInlineTodo()
 	{
 		// Whitespace-only input closes the row without adding a task.
-		string text = (IslandTodoInput.Text ?? string.Empty).Trim();
-		if (text.Length == 0)
+		string title = (IslandTodoInput.Text ?? string.Empty).Trim();
+		if (title.Length == 0)
 		{
 			CloseInlineTodoInput();
 			return;
@@ -181,12 +181,12 @@ public partial class TopBarWindow : IComponentConnector
 		{
 			// The new task is an all-day item due and planned for today. If no TaskStore exists,
 			// the text is discarded but the row still closes.
-			TaskItem item = new TaskItem(Guid.NewGuid(), text, null, TaskPriority.Normal, DateTime.Today, new List<string>(), new List<SubTaskItem>(), null, TimeSpan.Zero, false, DateTime.Now, null)
+			TaskItem task = new TaskItem(Guid.NewGuid(), title, null, TaskPriority.Normal, DateTime.Today, new List<string>(), new List<SubTaskItem>(), null, TimeSpan.Zero, false, DateTime.Now, null)
 			{
 				PlannedStart = DateTime.Today,
 				AllDay = true
 			};
-			taskStore.Add(item);
+			taskStore.Add(task);
 		}
 		CloseInlineTodoInput();
 		RefreshTodoPage();
@@ -358,23 +358,22 @@ public partial class TopBarWindow : IComponentConnector
 			return;
 		}
 		// Non-file data or an empty list is ignored and the event is left unhandled.
-		if (e.Data.GetData(DataFormats.FileDrop) is not string[] array || array.Length == 0)
+		if (e.Data.GetData(DataFormats.FileDrop) is not string[] paths || paths.Length == 0)
 		{
 			return;
 		}
-		string[] array2 = array;
-		foreach (string text in array2)
+		foreach (string path in paths)
 		{
 			// Accepts only paths that still exist as a file or folder, skipping case-insensitive
 			// duplicates. At MaxShelfItems the oldest entry (index 0) is evicted for each new
 			// path.
-			if (!string.IsNullOrWhiteSpace(text) && (File.Exists(text) || Directory.Exists(text)) && !_shelfFiles.Any((string p) => p.Equals(text, StringComparison.OrdinalIgnoreCase)))
+			if (!string.IsNullOrWhiteSpace(path) && (File.Exists(path) || Directory.Exists(path)) && !_shelfFiles.Any((string p) => p.Equals(path, StringComparison.OrdinalIgnoreCase)))
 			{
 				if (_shelfFiles.Count >= MaxShelfItems)
 				{
 					_shelfFiles.RemoveAt(0);
 				}
-				_shelfFiles.Add(text);
+				_shelfFiles.Add(path);
 			}
 		}
 		_shelfDirty = true;
@@ -419,13 +418,13 @@ public partial class TopBarWindow : IComponentConnector
 			}
 			PomodoroService? pomodoroService = currentApp?.Pomodoro;
 			// With settings missing, each toggle defaults to shown.
-			bool flag = (!(settings?.TopIslandShowPomodoro ?? true)) ? false : (pomodoroService != null && pomodoroService.Running);
+			bool showPomodoro = (!(settings?.TopIslandShowPomodoro ?? true)) ? false : (pomodoroService != null && pomodoroService.Running);
 			DesktopLyricsService? desktopLyricsService = CurrentLyricsService();
 			bool media = (!(settings?.TopIslandShowMedia ?? true)) ? false : (desktopLyricsService != null && desktopLyricsService.HasActiveSession);
 			// The null-forgiving operator holds because media is only true when the service is
 			// non-null.
 			bool playing = media && desktopLyricsService!.IsPlaying;
-			bool flag2 = playing && (settings?.TopIslandInlineLyrics ?? true);
+			bool inlineLyrics = playing && (settings?.TopIslandInlineLyrics ?? true);
 			SystemInfoService? systemInfoService = currentApp?.SystemInfo;
 			// A negative BatteryPercent counts as no battery unless a snapshot exists.
 			bool battery = systemInfoService != null && (systemInfoService.Snapshot != null || systemInfoService.BatteryPercent >= 0);
@@ -434,7 +433,7 @@ public partial class TopBarWindow : IComponentConnector
 			// Positions are rounded to 0.1 DIP so sub-pixel jitter doesn't count as a surface
 			// change. Anything that changes the layout must be part of this signature, or the
 			// render methods will skip resizing.
-			IslandSurfaceSignature islandSurfaceSignature = new IslandSurfaceSignature(dynamicIslandState, Math.Round(_screenLeftDip, 1), Math.Round(_screenTopDip, 1), Math.Round(_screenWidthDip, 1), battery, isCompactPill && currentApp?.Weather.Current != null, isCompactPill && flag, isCompactPill && media, isCompactPill && flag2, dynamicIslandState == DynamicIslandState.Expanded && _clipboardOpen, showExpandedMedia);
+			IslandSurfaceSignature islandSurfaceSignature = new IslandSurfaceSignature(dynamicIslandState, Math.Round(_screenLeftDip, 1), Math.Round(_screenTopDip, 1), Math.Round(_screenWidthDip, 1), battery, isCompactPill && currentApp?.Weather.Current != null, isCompactPill && showPomodoro, isCompactPill && media, isCompactPill && inlineLyrics, dynamicIslandState == DynamicIslandState.Expanded && _clipboardOpen, showExpandedMedia);
 			// On the first pass the previous signature is null, so this reports a change.
 			bool surfaceChanged = !object.Equals(_lastSurfaceSignature, islandSurfaceSignature);
 			_lastSurfaceSignature = islandSurfaceSignature;
@@ -458,7 +457,7 @@ public partial class TopBarWindow : IComponentConnector
 				UninstallWheelHook();
 				break;
 			case DynamicIslandState.CompactPill:
-				RenderCompactPill(currentApp?.Weather.Current, flag ? pomodoroService : null, systemInfoService, desktopLyricsService, battery, media, flag2, animate, surfaceChanged);
+				RenderCompactPill(currentApp?.Weather.Current, showPomodoro ? pomodoroService : null, systemInfoService, desktopLyricsService, battery, media, inlineLyrics, animate, surfaceChanged);
 				break;
 			case DynamicIslandState.Toast:
 				RenderToast(animate, surfaceChanged);
@@ -510,12 +509,12 @@ public partial class TopBarWindow : IComponentConnector
 		{
 			// The timer runs only while the window is visible, not suppressed, and allowed by
 			// policy (which takes reduced motion into account).
-			bool flag = base.IsVisible && !_fullscreenSuppressed && DynamicIslandPolicy.ShouldRunEqualizerAnimation(state, mediaPlaying, ClearGlassService.ReducedMotion);
-			if (flag && !_eqTimer.IsEnabled)
+			bool runEqualizer = base.IsVisible && !_fullscreenSuppressed && DynamicIslandPolicy.ShouldRunEqualizerAnimation(state, mediaPlaying, ClearGlassService.ReducedMotion);
+			if (runEqualizer && !_eqTimer.IsEnabled)
 			{
 				_eqTimer.Start();
 			}
-			else if (!flag && _eqTimer.IsEnabled)
+			else if (!runEqualizer && _eqTimer.IsEnabled)
 			{
 				_eqTimer.Stop();
 				// Stopping also returns the bars to their static resting heights.
@@ -569,58 +568,57 @@ public partial class TopBarWindow : IComponentConnector
 	{
 		// Cycles through six frames, 0 to 5. The default branch handles frame 5.
 		_eqStep = (_eqStep + 1) % 6;
-		double item;
-		double item2;
-		double item3;
-		double item4;
-		double item5;
+		double bar1;
+		double bar2;
+		double bar3;
+		double bar4;
+		double bar5;
 		switch (_eqStep)
 		{
 		default:
-			(item, item2, item3, item4, item5) = (0.78, 0.56, 0.92, 0.68, 0.84);
+			(bar1, bar2, bar3, bar4, bar5) = (0.78, 0.56, 0.92, 0.68, 0.84);
 			break;
 		case 4:
-			(item, item2, item3, item4, item5) = (0.64, 1.0, 0.52, 0.76, 0.46);
+			(bar1, bar2, bar3, bar4, bar5) = (0.64, 1.0, 0.52, 0.76, 0.46);
 			break;
 		case 3:
-			(item, item2, item3, item4, item5) = (0.94, 0.6, 0.86, 0.44, 0.9);
+			(bar1, bar2, bar3, bar4, bar5) = (0.94, 0.6, 0.86, 0.44, 0.9);
 			break;
 		case 2:
-			(item, item2, item3, item4, item5) = (0.54, 0.82, 0.4, 0.94, 0.64);
+			(bar1, bar2, bar3, bar4, bar5) = (0.54, 0.82, 0.4, 0.94, 0.64);
 			break;
 		case 1:
-			(item, item2, item3, item4, item5) = (0.86, 0.48, 1.0, 0.62, 0.78);
+			(bar1, bar2, bar3, bar4, bar5) = (0.86, 0.48, 1.0, 0.62, 0.78);
 			break;
 		case 0:
-			(item, item2, item3, item4, item5) = (0.42, 0.96, 0.58, 0.88, 0.36);
+			(bar1, bar2, bar3, bar4, bar5) = (0.42, 0.96, 0.58, 0.88, 0.36);
 			break;
 		}
-		var (num, num2, num3, num4, num5) = (item, item2, item3, item4, item5);
 		if (_lastAppliedState == DynamicIslandState.CompactPill)
 		{
 			if (IslandCompactLyricPanel.Visibility == Visibility.Visible)
 			{
-				AnimateEqScale(CompactEqScale1, num);
-				AnimateEqScale(CompactEqScale2, num2);
-				AnimateEqScale(CompactEqScale3, num3);
-				AnimateEqScale(CompactEqScale4, num4);
-				AnimateEqScale(CompactEqScale5, num5);
+				AnimateEqScale(CompactEqScale1, bar1);
+				AnimateEqScale(CompactEqScale2, bar2);
+				AnimateEqScale(CompactEqScale3, bar3);
+				AnimateEqScale(CompactEqScale4, bar4);
+				AnimateEqScale(CompactEqScale5, bar5);
 			}
 			else
 			{
 				// Maps 0..1 onto 0.25..1 so bars never collapse: 0.42 becomes 0.25 + 0.315 =
 				// 0.565.
-				AnimateEqScale(EqBarScale1, 0.25 + num * 0.75);
-				AnimateEqScale(EqBarScale2, 0.25 + num2 * 0.75);
-				AnimateEqScale(EqBarScale3, 0.25 + num3 * 0.75);
-				AnimateEqScale(EqBarScale4, 0.25 + num4 * 0.75);
+				AnimateEqScale(EqBarScale1, 0.25 + bar1 * 0.75);
+				AnimateEqScale(EqBarScale2, 0.25 + bar2 * 0.75);
+				AnimateEqScale(EqBarScale3, 0.25 + bar3 * 0.75);
+				AnimateEqScale(EqBarScale4, 0.25 + bar4 * 0.75);
 			}
 		}
 		else if (_lastAppliedState == DynamicIslandState.Expanded)
 		{
-			AnimateEqScale(HeadEqScale1, 0.25 + num * 0.75);
-			AnimateEqScale(HeadEqScale2, 0.25 + num2 * 0.75);
-			AnimateEqScale(HeadEqScale3, 0.25 + num3 * 0.75);
+			AnimateEqScale(HeadEqScale1, 0.25 + bar1 * 0.75);
+			AnimateEqScale(HeadEqScale2, 0.25 + bar2 * 0.75);
+			AnimateEqScale(HeadEqScale3, 0.25 + bar3 * 0.75);
 		}
 	}
 
@@ -707,8 +705,8 @@ public partial class TopBarWindow : IComponentConnector
 				// Width is capped at the screen width minus 24 (at least 88), or 340 when the
 				// screen width is unknown or 160 or less. Example: a 120.3 measure gives ceil 121
 				// + 30 = 151, within 88..1896 on a 1920-wide screen.
-				double num = ((!double.IsFinite(_screenWidthDip) || _screenWidthDip <= 160.0) ? 340.0 : Math.Max(88.0, _screenWidthDip - 24.0));
-				width = Math.Clamp(Math.Ceiling(desiredSize) + 30.0, 88.0, num);
+				double maxWidth = ((!double.IsFinite(_screenWidthDip) || _screenWidthDip <= 160.0) ? 340.0 : Math.Max(88.0, _screenWidthDip - 24.0));
+				width = Math.Clamp(Math.Ceiling(desiredSize) + 30.0, 88.0, maxWidth);
 			}
 		}
 		else
@@ -717,8 +715,8 @@ public partial class TopBarWindow : IComponentConnector
 		}
 		// The window is 8 wider than the bar to fit its 4 DIP side margins. Differences of 1.5 or
 		// less are ignored to avoid resize churn.
-		bool flag = Math.Abs(base.Width - (width + 8.0)) > 1.5;
-		if (surfaceChanged || flag)
+		bool widthChanged = Math.Abs(base.Width - (width + 8.0)) > 1.5;
+		if (surfaceChanged || widthChanged)
 		{
 			base.Width = width + 8.0;
 			base.Height = 28.0;
