@@ -49,12 +49,7 @@ public sealed class TrayResidencyService : IDisposable
             {
                 // If there is no file or reading fails, the set stays empty and no rule runs. The
                 // timer still starts, so rules added later take effect.
-                if (File.Exists(_file))
-                    // 加载端过滤空串 + 规范化 + 安全复核（无效一律跳过不默认禁止）
-                    _denied = (JsonSerializer.Deserialize<string[]>(File.ReadAllText(_file)) ?? Array.Empty<string>())
-                        .Select(ModernTrayDiscovery.NormalizePath)
-                        .Where(p => p.Length > 0 && TrayProcessSafety.CanManagePath(p, Path.GetFileNameWithoutExtension(p)))
-                        .ToHashSet(StringComparer.OrdinalIgnoreCase);
+                _denied = ReadRules();
             }
             catch (Exception ex)
             {
@@ -67,6 +62,7 @@ public sealed class TrayResidencyService : IDisposable
         }
     }
 
+    // 加载端过滤空串 + 规范化 + 安全复核（无效一律跳过不默认禁止）
     private HashSet<string> ReadRules() => File.Exists(_file)
         ? (JsonSerializer.Deserialize<string[]>(File.ReadAllText(_file)) ?? Array.Empty<string>())
             .Select(ModernTrayDiscovery.NormalizePath)
