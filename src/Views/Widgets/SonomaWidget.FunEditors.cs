@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 
 public sealed partial class SonomaWidget : UserControl, IDisposable, IWidgetSizeAware, IWidgetMenuProvider
@@ -822,6 +823,16 @@ public sealed partial class SonomaWidget : UserControl, IDisposable, IWidgetSize
         // Focus is set on Loaded because an element cannot take keyboard focus before it is in the
         // visual tree.
         card.Loaded += (_, _) => input.Focus();
+        // PreviewKeyDown runs before the input box sees the key, so Ctrl+Z restores a deleted
+        // reminder instead of undoing typed text.
+        card.PreviewKeyDown += (_, e) =>
+        {
+            if (e.Key == Key.Z && (Keyboard.Modifiers & ModifierKeys.Control) != 0)
+            {
+                handleUndoReminderShortcut();
+                e.Handled = true;
+            }
+        };
         Attach(card, 340, 120, 1080, 560);
     }
 }
