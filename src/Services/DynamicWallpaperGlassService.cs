@@ -341,7 +341,7 @@ internal static class DynamicWallpaperGlassService
                     }
                 }
             }
-            catch (Exception exception) when (exception is IOException or ArgumentException
+            catch (Exception exception) when (exception is IOException or ArgumentException or FormatException
                                                          or InvalidOperationException or System.Runtime.InteropServices.ExternalException
                                                          or NotSupportedException or OutOfMemoryException)
             {
