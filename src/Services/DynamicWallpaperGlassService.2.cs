@@ -222,7 +222,7 @@ namespace SydaFen.Services
                         bitmap = RenderFrame(jpeg, entry.Screen.Bounds.Width,
                             entry.Screen.Bounds.Height, radius);
                 }
-                catch (Exception ex) when (ex is IOException or ArgumentException
+                catch (Exception ex) when (ex is IOException or ArgumentException or FormatException
                         or InvalidOperationException or System.Runtime.InteropServices.ExternalException
                         or NotSupportedException or OutOfMemoryException)
                 {
