@@ -21,15 +21,19 @@ internal static class WpfShim
             };
             if (typeName == null) return null;
             var path = Path.Combine(Path.GetTempPath(), "fenrinor-shim-" + Environment.ProcessId, name.Name + ".dll");
-            if (!File.Exists(path))
+            // Tests run in parallel: one writes the shim while no other reads it half written.
+            lock (typeof(WpfShim))
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-                var builder = new PersistedAssemblyBuilder(new AssemblyName(name.Name!) { Version = name.Version }, typeof(object).Assembly);
-                var module = builder.DefineDynamicModule(name.Name!);
-                var app = module.DefineType(typeName, TypeAttributes.Public | TypeAttributes.Class);
-                app.DefineDefaultConstructor(MethodAttributes.Public);
-                app.CreateType();
-                builder.Save(path);
+                if (!File.Exists(path))
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                    var builder = new PersistedAssemblyBuilder(new AssemblyName(name.Name!) { Version = name.Version }, typeof(object).Assembly);
+                    var module = builder.DefineDynamicModule(name.Name!);
+                    var app = module.DefineType(typeName, TypeAttributes.Public | TypeAttributes.Class);
+                    app.DefineDefaultConstructor(MethodAttributes.Public);
+                    app.CreateType();
+                    builder.Save(path);
+                }
             }
             return context.LoadFromAssemblyPath(path);
         };
