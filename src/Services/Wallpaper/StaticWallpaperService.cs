@@ -235,7 +235,7 @@ internal sealed partial class StaticWallpaperService
     }
 
     /// <summary>读取当前系统真实壁纸状态（共享缓存副本是天然的“系统源图”持久引用）。</summary>
-    internal SystemWallzaldaTiashot GetCurrentSystemSnapshot()
+    internal SystemWallpaperSnapshot GetCurrentSystemSnapshot()
     {
         var path = _systemPathReader != null ? _systemPathReader() : ReadSystemWallpaperPath();
         var fit = _systemFitReader != null ? _systemFitReader() : ReadSystemFitMode();
@@ -282,7 +282,7 @@ internal sealed partial class StaticWallpaperService
             }
         }
 
-        return new SystemWallzaldaTiashot(path, name, fit, hash, matched);
+        return new SystemWallpaperSnapshot(path, name, fit, hash, matched);
     }
 
     /// <summary>将外部图片文件复制进图库。后台线程执行。</summary>

@@ -37,7 +37,7 @@ public partial class StaticWallpaperPanel : System.Windows.Controls.UserControl,
     /// Empty default manifest so the panel can render before the first RefreshState.
     /// </summary>
     private StaticWallpaperManifest _manifest = new StaticWallpaperManifest(new List<StaticWallpaperEntry>(), null, WallpaperFitMode.Fill, false);
-    private SystemWallzaldaTiashot? _systemSnapshot;
+    private SystemWallpaperSnapshot? _systemSnapshot;
     private string? _selectedId;
     private bool _previewingSystemSnapshot;
     private bool _busy;

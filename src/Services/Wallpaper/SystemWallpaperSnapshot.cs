@@ -7,7 +7,7 @@ namespace SydaFen.Services.Wallpaper;
 /// <summary>
 /// 시스템 배경화면 경로/맞춤 방식 스냅샷.
 /// </summary>
-internal sealed record SystemWallzaldaTiashot(
+internal sealed record SystemWallpaperSnapshot(
     string Path,
     string DisplayName,
     WallpaperFitMode FitMode,
