@@ -72,13 +72,52 @@ namespace SydaFen.Services.Audio
             [PreserveSig] int ClearAllPersistedApplicationDefaultEndpoints();
         }
 
+        [ComImport]
+        [Guid("2a59116d-6c4f-45e0-a74f-707e3fef9258")]
+        [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+        private interface IAudioPolicyConfigFactoryLegacy
+        {
+            // 旧版 IID 下的同一布局（Build 21390 之前）。
+            [PreserveSig] int GetIids(out uint iidCount, out IntPtr iids);
+            [PreserveSig] int GetRuntimeClassName(out IntPtr className);
+            [PreserveSig] int GetTrustLevel(out int trustLevel);
+
+            [PreserveSig] int __add_CtxVolumeChange();
+            [PreserveSig] int __remove_CtxVolumeChanged();
+            [PreserveSig] int __add_RingerVibrateStateChanged();
+            [PreserveSig] int __remove_RingerVibrateStateChange();
+            [PreserveSig] int __SetVolumeGroupGainForId();
+            [PreserveSig] int __GetVolumeGroupGainForId();
+            [PreserveSig] int __GetActiveVolumeGroupForEndpointId();
+            [PreserveSig] int __GetVolumeGroupsForEndpoint();
+            [PreserveSig] int __GetCurrentVolumeContext();
+            [PreserveSig] int __SetVolumeGroupMuteForId();
+            [PreserveSig] int __GetVolumeGroupMuteForId();
+            [PreserveSig] int __SetRingerVibrateState();
+            [PreserveSig] int __GetRingerVibrateState();
+            [PreserveSig] int __SetPreferredChatApplication();
+            [PreserveSig] int __ResetPreferredChatApplication();
+            [PreserveSig] int __GetPreferredChatApplication();
+            [PreserveSig] int __GetCurrentChatApplications();
+            [PreserveSig] int __add_ChatContextChanged();
+            [PreserveSig] int __remove_ChatContextChanged();
+
+            // 第二段虚表 —— 确实用到的方法
+            [PreserveSig] int SetPersistedDefaultAudioEndpoint(
+                uint processId, int flow, int role, IntPtr deviceId);
+            [PreserveSig] int GetPersistedDefaultAudioEndpoint(
+                uint processId, int flow, int role, out IntPtr deviceId);
+            [PreserveSig] int ClearAllPersistedApplicationDefaultEndpoints();
+        }
+
         private static IAudioPolicyConfigFactory _factory;
+        private static IAudioPolicyConfigFactoryLegacy _legacyFactory;
         private static bool _probed;
 
         /// <summary>是否支持进程级路由（需要 Windows 10 1803+）。</summary>
         public static bool IsAvailable
         {
-            get { return Environment.OSVersion.Version.Build >= 17134 && GetFactory() != null; }
+            get { return Environment.OSVersion.Version.Build >= 17134 && (GetFactory() != null || _legacyFactory != null); }
         }
 
         private static IAudioPolicyConfigFactory GetFactory()
@@ -101,7 +140,9 @@ namespace SydaFen.Services.Audio
 
                 try
                 {
-                    _factory = Marshal.GetObjectForIUnknown(pFactory) as IAudioPolicyConfigFactory;
+                    object rcw = Marshal.GetObjectForIUnknown(pFactory);
+                    _factory = rcw as IAudioPolicyConfigFactory;
+                    _legacyFactory = _factory == null ? rcw as IAudioPolicyConfigFactoryLegacy : null;
                     return _factory;
                 }
                 finally
@@ -130,7 +171,7 @@ namespace SydaFen.Services.Audio
             try
             {
                 var f = GetFactory();
-                if (f == null) return false;
+                if (f == null && _legacyFactory == null) return false;
 
                 IntPtr hDevice = IntPtr.Zero;
                 try
@@ -146,8 +187,8 @@ namespace SydaFen.Services.Audio
                     foreach (var pid in group.Pids)
                     {
                         if (pid == 0) continue;
-                        int hrC = f.SetPersistedDefaultAudioEndpoint(pid, 0, 0, hDevice);
-                        int hrM = f.SetPersistedDefaultAudioEndpoint(pid, 0, 1, hDevice);
+                        int hrC = f != null ? f.SetPersistedDefaultAudioEndpoint(pid, 0, 0, hDevice) : _legacyFactory.SetPersistedDefaultAudioEndpoint(pid, 0, 0, hDevice);
+                        int hrM = f != null ? f.SetPersistedDefaultAudioEndpoint(pid, 0, 1, hDevice) : _legacyFactory.SetPersistedDefaultAudioEndpoint(pid, 0, 1, hDevice);
                         if (hrC == 0 || hrM == 0) any = true;
                     }
                     return any;
@@ -171,9 +212,10 @@ namespace SydaFen.Services.Audio
             try
             {
                 var f = GetFactory();
-                if (f == null) return null;
+                if (f == null && _legacyFactory == null) return null;
                 IntPtr hDevice;
-                if (f.GetPersistedDefaultAudioEndpoint(pid, 0, 1, out hDevice) != 0 || hDevice == IntPtr.Zero)
+                int hr = f != null ? f.GetPersistedDefaultAudioEndpoint(pid, 0, 1, out hDevice) : _legacyFactory.GetPersistedDefaultAudioEndpoint(pid, 0, 1, out hDevice);
+                if (hr != 0 || hDevice == IntPtr.Zero)
                     return null;
                 try
                 {
@@ -200,7 +242,8 @@ namespace SydaFen.Services.Audio
             try
             {
                 var f = GetFactory();
-                return f != null && f.ClearAllPersistedApplicationDefaultEndpoints() == 0;
+                return f != null ? f.ClearAllPersistedApplicationDefaultEndpoints() == 0
+                    : _legacyFactory != null && _legacyFactory.ClearAllPersistedApplicationDefaultEndpoints() == 0;
             }
             catch (Exception ex)
             {
