@@ -728,10 +728,10 @@ public sealed class SystemMonitorWidget : UserControl, IDisposable, IWidgetSizeA
             SetCpuMode(CpuScheduleMode.Off);
             App.CurrentApp.Settings.MemoryAutoCleanEnabled = false;
             App.CurrentApp.MemoryOptimizer.SetAutoClean(false, (int)_thresholdSlider.Value);
+            App.CurrentApp.Settings.CacheAutoCleanEnabled = false;
             // Setting these boxes to false fires their own toggle handlers. Those handlers write
             // the same false values again and attempt a save.
             _autoCleanCheck.IsChecked = false;
-            App.CurrentApp.Settings.CacheAutoCleanEnabled = false;
             App.CurrentApp.CacheCleaner.Cancel();
             _cacheAutoCheck.IsChecked = false;
             App.Log("系统监视小组件: 用户触发应急停止——CPU 调度已置 Off、自动清理已关闭、限频计时器已停止");
