@@ -307,6 +307,13 @@ namespace SydaFen.Views
                 backingSlider.Value = System.Math.Round(ratio * 100);
             }
 
+            backingSlider.ValueChanged += (_, e) =>
+            {
+                UpdateFillVisual(e.NewValue);
+                valueText.Text = Math.Round(e.NewValue).ToString();
+                onValueChanged(e.NewValue);
+            };
+
             root.MouseLeftButtonDown += (_, e) =>
             {
                 // Only the second press of a double-click reaches here, and only when a toggle
